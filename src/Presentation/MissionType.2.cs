@@ -1,0 +1,9 @@
+namespace Ember.Presentation
+{
+    /// The type of mission.
+    public enum MissionType
+    {
+        FirstBattle,
+        StandardBattle
+    }
+}
