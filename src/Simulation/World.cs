@@ -3125,7 +3125,7 @@ namespace Ember.Simulation
                     // Id 1 is the player HQ from the initial spawn order.
                     if (candidate.building) score += candidate.id == 1 ? 12 : 5;
                     if (e.antiAir && candidate.airborne) score += 35;
-                    if (e.airborne && e.antiAir) score += 18;
+                    if (e.airborne && candidate.antiAir) score += 18;
                     score += 20 * (1 - (float)candidate.hp / Math.Max(1, candidate.maxHp));
                     if (bestId == 0 || inRange && !bestInRange || inRange == bestInRange && inRange
                         && candidate.building != bestBuilding && !candidate.building
@@ -3675,7 +3675,7 @@ namespace Ember.Simulation
         {
             Array.Copy(result.player,Visible[0],result.player.Length);
             Array.Copy(result.enemy,Visible[1],result.enemy.Length);
-            Array.Copy(result.explored,Explored,result.explored.Length);
+            for (int i=0; i<Explored.Length; i++) Explored[i] |= result.explored[i];
             for (int team=0; team<2; team++)
                 foreach (Entity building in Entities)
                     if (building.definition.Building && building.team!=team && CanSee(team,building.position))
