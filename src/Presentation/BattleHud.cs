@@ -1186,6 +1186,29 @@ namespace Ember.Presentation {
 	public static bool HasFuelBar (Entity entity) {
 		return entity != null && entity.definition.airborne && entity.definition.fuelCapacity > 0f;
 	}
+	/// <summary>
+	/// Health bars over the player's units and structures and the enemies it knows, with a fuel
+	/// bar under aircraft that carry fuel and the standing order as a badge on the player's own.
+	/// </summary>
+	void HealthBars (World w) {
+		foreach (Entity entity in w.Entities) {
+			if (!entity.Alive || !w.IsKnown(0, entity)) continue;
+			// The harness hides aircraft bars to look at the aircraft alone.
+			if (w.HideAircraftStatusBarsTest && entity.definition.airborne) continue;
+			Vector3 screen = Session.View.StatusBarScreenPosition(entity);
+			if (screen.z < 0f) continue;
+			float x = screen.x / scale, y = (Screen.height - screen.y) / scale;
+			if (x < 0f || x > 1440f || y < 74f || y > height) continue;
+			float width = entity.definition.Building ? 64f : 36f, ratio = Mathf.Clamp01(entity.hp / (float)Mathf.Max(1, entity.definition.hp));
+			Rect bar = new Rect(x - width * .5f, y - 4f, width, 4f);
+			bool fuel = HasFuelBar(entity);
+			Box(new Rect(bar.x - 1f, bar.y - 1f, bar.width + 2f, bar.height + (fuel ? 5f : 2f)), new Color(.02f, .04f, .05f, .85f));
+			Box(new Rect(bar.x, bar.y, bar.width * ratio, bar.height), HealthColor(ratio));
+			if (fuel) Box(new Rect(bar.x, bar.yMax + 1f, bar.width * Mathf.Clamp01(entity.fuel / entity.definition.fuelCapacity), 2f), Art.OreColor);
+			int badge = entity.team != 0 ? -1 : entity.holdFire ? 10 : entity.holdPosition ? 0 : entity.deployed ? 1 : -1;
+			if (badge >= 0) DrawUnitStateBadge(new Rect(bar.xMax + 3f, bar.y - 6f, 14f, 14f), badge);
+		}
+	}
 	void ProductionTimers (World w) {
 		foreach (Entity building in w.Entities) {
 			if (!building.Alive || building.team != 0 || !building.definition.Building || building.queued == "") continue;

@@ -156,15 +156,15 @@ public void StartMovementPlaytest(GroundMovementMode mode, int unitCount, bool o
   World.AI = false;
   World.CurrentGroundMovementMode = mode;
 
-  // Each movement mode switches the World's pathing flags. Only EmberAdaptive turns off spatial
+  // Each movement mode switches the World's pathing flags. Only FullScan turns off spatial
   // queries, and each of the other two flags is on only for its own mode.
-  World.UseSpatialMovementQueries = mode != GroundMovementMode.EmberAdaptive;
+  World.UseSpatialMovementQueries = mode != GroundMovementMode.FullScan;
   World.UseDirectGroundShortcut = mode == GroundMovementMode.DirectFirst;
   World.UseTrafficAwareCost = mode == GroundMovementMode.TrafficAware;
   // The unit count is clamped to 20..200. The fixed seed 4242 makes each benchmark run place units
-  // the same way. Runtime faults are disabled for manual inspection.
+  // the same way. Orders are not issued automatically for manual inspection.
   MovementBenchmark = GroundMovementRandomBenchmark.Setup(World, Mathf.Clamp(unitCount, 20, 200), 4242, 30, 0, obstacleCourse,
-    enableRuntimeFaults: !manualInspect);
+    autoIssueOrders: !manualInspect);
   View.Focus = new Vector3(72f, 0, 72f);
   View.Zoom = 42f;
   View.SnapCamera();
@@ -199,7 +199,7 @@ void UpdatePlacementPreview(Vector2 screen) {
   else {
     var point = View.Ground(new Vector3(screen.x, screen.y, 0));
     string reason;
-    bool canPlace = World.CanPlace(0, Placing, point, out reason, ignoreAchievement: true);
+    bool canPlace = World.CanPlace(0, Placing, point, out reason);
     View.Placement(Placing, point, canPlace);
   }
 }
@@ -209,7 +209,7 @@ bool TryPlaceAt(Vector2 screen) {
   string reason;
   // A rejected site still returns true, because the click was used by placement. The preview turns
   // red and the reason is shown.
-  if (!World.CanPlace(0, Placing, point, out reason, ignoreAchievement: true)) {
+  if (!World.CanPlace(0, Placing, point, out reason)) {
     View.Placement(Placing, point, false);
     Toast(reason);
     return true;
@@ -881,6 +881,28 @@ void HandleTouchTap(Vector2 screen) {
   }
 }
 public bool OverUI() { return OverUI(Input.mousePosition); }
+/// <summary>
+/// True when a screen pixel (bottom-left origin) falls on a HUD control, so the click does not also
+/// act on the world. The HUD draws on a 1440-wide canvas with a top-left origin.
+/// </summary>
+public bool OverUI(Vector2 screen) {
+  var hud = GetComponent<BattleHud>(); if (hud == null) return false;
+  float scale = Screen.width / 1440f, height = Screen.height / scale;
+  Vector2 p = new Vector2(screen.x / scale, (Screen.height - screen.y) / scale);
+  // Minimap, the top bar's settings, SOUND and PAUSE buttons, and the camera tuner while it is open.
+  if (BattleHud.MinimapFrame.Contains(p) || BattleHud.MatchSettingsButtonRect.Contains(p) || new Rect(1200, 18, 105, 40).Contains(p) || new Rect(1315, 18, 100, 40).Contains(p)) return true;
+  if (View.CameraTunerOpen && BattleHud.CameraTunerFrame.Contains(p)) return true;
+  // The open dock; the construction shortcut at the bottom left of the safe area while the
+  // construction list is shut (on touch screens its hit area reaches 54 higher), else the list's
+  // close button.
+  if (ShowCommands && p.x <= hud.CommandDockWidth && p.y >= height - hud.CommandDockHeight) return true;
+  bool touch = Application.isMobilePlatform || Screen.height <= 800;
+  float shortcutTop = (Screen.height - Screen.safeArea.y) / scale - (touch ? 107f : 83f) * .8f - (touch ? 54f : 0f), close = touch ? 120f : 96f;
+  if (!hud.ConstructionListOpen && p.x <= (touch ? 130f : 110f) * .8f && p.y >= shortcutTop) return true;
+  if (hud.ConstructionListOpen && new Rect(1440f - close - 12f, height - close - 32f, close, close).Contains(p)) return true;
+  // The dock's own production panel is drawn only while the dock shows unit production.
+  return hud.IsPointerOverTacticalControls(p) || hud.IsPointerOverBuildingContext(p) || ShowCommands && !hud.ConstructionListOpen && hud.IsPointerOverProductionPanel(p);
+}
 void OnDestroy() {
   if (tacticalAudio != null) Destroy(tacticalAudio.gameObject);
   if (backgroundMusic != null) Destroy(backgroundMusic.gameObject);

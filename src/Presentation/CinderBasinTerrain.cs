@@ -89,7 +89,7 @@ Vector3[,] ring=new Vector3[4,7];float[] radii={1,.94f,.76f,.53f},heights={0,.29
 for(int r=0;r<4;r++)for(int i=0;i<7;i++){float angle=yaw+i*Mathf.PI*2/7,radius=radii[r]*R(.87f,1.12f);ring[r,i]=p+Vector3.Scale(new(Mathf.Cos(angle)*radius+lean*r,heights[r]+(r==0?0:R(-.055f,.055f)),Mathf.Sin(angle)*radius),scale);}
 for(int r=0;r<3;r++)for(int i=0;i<7;i++){int next=(i+1)%7;var shade=color*R(.82f,1.08f);g.Quad(ring[r,i],ring[r+1,i],ring[r+1,next],ring[r,next],new(shade.r,shade.g,shade.b,0));if(r==1&&i%2==0){
 // Facets stand proud a few millimetres from their own stone.
-var a=Vector3.Lerp(ring[r,i],ring[r+1,i],.15f),b=Vector3.Lerp(ring[r,next],ring[r+1,next],.15f);var outward=((a+b)*.5f-p);outward.y=0;outward=outward.normalized*.008f;g.Quad(a+outward,a+outward+Vector3.up*.035f,b+outward+Vector3.up*.035f,b+outward,C(.27f,.31f,.32f));}}
+Vector3 a=Vector3.Lerp(ring[r,i],ring[r+1,i],.15f),b=Vector3.Lerp(ring[r,next],ring[r+1,next],.15f);var outward=((a+b)*.5f-p);outward.y=0;outward=outward.normalized*.008f;g.Quad(a+outward,a+outward+Vector3.up*.035f,b+outward+Vector3.up*.035f,b+outward,C(.27f,.31f,.32f));}}
 var top=Vector3.zero;for(int i=0;i<7;i++)top+=ring[3,i];top/=7;for(int i=0;i<7;i++){var shade=Color.Lerp(color,C(.57f,.59f,.39f),R(.15f,.48f));g.Tri(top,ring[3,(i+1)%7],ring[3,i],new(shade.r,shade.g,shade.b,0));}}
 /// <summary>
 /// Blossom trees come only from these three fixed map regions.
@@ -109,11 +109,11 @@ void Branch(Geometry g,Vector3 start,Vector3 end,float r0,float r1,Color color){
 // If the branch runs along the forward axis, the cross product is near zero, so a fixed side
 // vector stands in to keep the ring valid.
 var axis=(end-start).normalized;var side=Vector3.Cross(axis,Vector3.forward).normalized;if(side.sqrMagnitude<.01f)side=Vector3.right;var depth=Vector3.Cross(axis,side);color.a=0;
-for(int i=0;i<6;i++){float a=i*Mathf.PI/3,b=(i+1)*Mathf.PI/3;var pa=side*Mathf.Cos(a)+depth*Mathf.Sin(a),pb=side*Mathf.Cos(b)+depth*Mathf.Sin(b);g.Quad(start+pa*r0,end+pa*r1,end+pb*r1,start+pb*r0,color*R(.86f,1.1f));}}
+for(int i=0;i<6;i++){float a=i*Mathf.PI/3,b=(i+1)*Mathf.PI/3;Vector3 pa=side*Mathf.Cos(a)+depth*Mathf.Sin(a),pb=side*Mathf.Cos(b)+depth*Mathf.Sin(b);g.Quad(start+pa*r0,end+pa*r1,end+pb*r1,start+pb*r0,color*R(.86f,1.1f));}}
 void Crown(Geometry g,Vector3 p,Vector3 size,Color color,bool pink){
 const int Longitude=9;var equator=new Vector3[3,Longitude];float rotation=R(0,6.28f);
 for(int ring=0;ring<3;ring++)for(int i=0;i<Longitude;i++){float a=rotation+i*Mathf.PI*2/Longitude,r=(ring==1?1:.64f)*R(.83f,1.15f);equator[ring,i]=p+Vector3.Scale(new Vector3(Mathf.Cos(a)*r,(ring-1)*.72f+R(-.14f,.14f),Mathf.Sin(a)*r),size);}
-for(int i=0;i<Longitude;i++){int n=(i+1)%Longitude;for(int band=0;band<2;band++){var shade=color*R(band==0?.73f:.96f,band==0?.93f:1.13f);g.Quad(equator[band,i],equator[band+1,i],equator[band+1,n],equator[band,n],new(shade.r,shade.g,shade.b,.3f));}var top=color*R(.98f,1.12f),under=color*.67f;g.Tri(p+Vector3.up*size.y,equator[2,n],equator[2,i],new(top.r,top.g,top.b,.42f));g.Tri(p-Vector3.up*size.y,equator[0,i],equator[0,n],new(under.r,under.g,under.b,.2f));}
+for(int i=0;i<Longitude;i++){int n=(i+1)%Longitude;for(int band=0;band<2;band++){var shade=color*R(band==0?.73f:.96f,band==0?.93f:1.13f);g.Quad(equator[band,i],equator[band+1,i],equator[band+1,n],equator[band,n],new(shade.r,shade.g,shade.b,.3f));}Color top=color*R(.98f,1.12f),under=color*.67f;g.Tri(p+Vector3.up*size.y,equator[2,n],equator[2,i],new(top.r,top.g,top.b,.42f));g.Tri(p-Vector3.up*size.y,equator[0,i],equator[0,n],new(under.r,under.g,under.b,.2f));}
 // Each crown gets Tile (24) leaf cards on the upper part of an ellipsoid, with height ranging from
 // -0.3 to 0.85. The sqrt term keeps them near the surface.
 for(int i=0;i<Tile;i++){float angle=R(0,6.28f),height=R(-.3f,.85f),radius=Mathf.Sqrt(1-height*height)*R(.82f,1.08f);var q=p+Vector3.Scale(new Vector3(Mathf.Cos(angle)*radius,height,Mathf.Sin(angle)*radius),size);var shade=Color.Lerp(color,pink?C(1,.82f,.8f):C(.56f,.73f,.29f),R(.12f,.55f));shade.a=.6f;Leaf(g,q,R(.1f,.19f),angle,shade);}}

@@ -129,7 +129,7 @@ namespace Ember.Presentation {
             }
         }
         void BuildRadar(int team,Bounds bounds) {
-            var signal=MissileFactoryPalette.Signal(team), cold=MissileFactoryPalette.ColdWhite;
+            Color signal=MissileFactoryPalette.Signal(team), cold=MissileFactoryPalette.ColdWhite;
             float roof=bounds.max.y+.05f;
             // The radar sits at x 1.55, kept 0.65 inside each side. If the bounds are narrower
             // than 1.3, the clamp's min exceeds its max.

@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace Ember.Presentation
 {
-    public enum MissionCardState { Normal, Hovered, Selected, Pressed, Disabled }
-
     [Serializable]
     public sealed class MissionDefinition
     {

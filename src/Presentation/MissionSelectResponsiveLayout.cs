@@ -2,8 +2,6 @@ using UnityEngine;
 
 namespace Ember.Presentation
 {
-    public enum MissionSelectLayoutMode { Desktop, Tablet, Phone }
-
     //Reference-fit 1920x1080 for canvas hit testing and pointer coordinates
     public sealed class MissionSelectResponsiveLayout : MonoBehaviour
     {

@@ -53,9 +53,9 @@ namespace Ember.Testing {
         // Out-of-range movement_mode values are clamped into the enum range 0..3. For example, 7
         // becomes 3 and -2 becomes 0.
         Session.World.CurrentGroundMovementMode = (GroundMovementMode)Math.Max(0, Math.Min(3, scenario.movement_mode));
-        // Spatial queries are only allowed when the mode is not LegacyBaseline. The baseline
+        // Spatial queries are only allowed when the mode is not FullScan. The baseline
         // therefore always runs without them, whatever the scenario asks for.
-        Session.World.UseSpatialMovementQueries = scenario.movement_spatial_queries && Session.World.CurrentGroundMovementMode != GroundMovementMode.LegacyBaseline;
+        Session.World.UseSpatialMovementQueries = scenario.movement_spatial_queries && Session.World.CurrentGroundMovementMode != GroundMovementMode.FullScan;
         Session.World.UseDirectGroundShortcut = Session.World.CurrentGroundMovementMode == GroundMovementMode.DirectFirst;
         Session.World.UseTrafficAwareCost = Session.World.CurrentGroundMovementMode == GroundMovementMode.TrafficAware;
         Session.World.UseParallelRevealTest = scenario.parallel_reveal;

@@ -10,28 +10,32 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
-    public class TextAsset
+    public class TextAsset : Object
     {
         readonly byte[] data;
-        public TextAsset(byte[] data) { this.data = data; }
+        internal TextAsset(string name, byte[] data) { this.name = name; this.data = data; }
         public string text => Encoding.UTF8.GetString(data);
         public byte[] bytes => data;
     }
 
+    // Absent assets (prefabs, textures, audio, GLB models) load as null, as in Unity without them.
     public static class Resources
     {
         public static string Folder => Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        public static T Load<T>(string path) where T : class
+        public static T Load<T>(string path) where T : Object
         {
+            if (typeof(T) == typeof(Shader)) return Shader.LoadPlaceholder(path) as T;
             if (typeof(T) == typeof(TextAsset))
                 foreach (var extension in new[] { ".json", ".txt", ".bytes" })
                 {
                     string file = Path.Combine(Folder, path + extension);
-                    if (File.Exists(file)) return new TextAsset(File.ReadAllBytes(file)) as T;
+                    if (File.Exists(file)) return new TextAsset(Path.GetFileName(path), File.ReadAllBytes(file)) as T;
                 }
             return null;
         }
+
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     public static class JsonUtility

@@ -1,9 +1,0 @@
-namespace Ember.Presentation
-{
-    /// The type of mission.
-    public enum MissionType
-    {
-        FirstBattle,
-        StandardBattle
-    }
-}
