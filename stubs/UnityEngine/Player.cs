@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public static class Player
     {
-        // Runs createScene, then up to `-frames N` frames (default 600) at a fixed 1/60 s each, until
+        // Runs createScene, then up to `-frames N` frames (no limit by default) at a fixed 1/60 s each, until
         // Application.Quit; returns the exit code given to Quit (0 by default).
         public static int Run(string[] args, Action createScene)
         {
@@ -22,7 +22,7 @@ namespace UnityEngine
             Application.Reset();
             QualitySettings.Reset();
             PlayerPrefs.Reload();
-            int frames = 600;
+            int frames = int.MaxValue;
             for (int i = 0; i + 1 < args.Length; i++) if (args[i] == "-frames") frames = int.Parse(args[i + 1], CultureInfo.InvariantCulture);
             InputDevice.Configure(args);
             RunInitializers();
