@@ -1798,7 +1798,7 @@ namespace Ember.Presentation {
 		// A card is selected by press and release inside it, away from its start button. A scroll
 		// drag suppresses the selection.
 		if (current.type == EventType.MouseDown && current.button == 0 && r.Contains(current.mousePosition) && !start.Contains(current.mousePosition)) pressedMission = missionIndex;
-		if (current.type == EventType.MouseUp && current.button == 0 && r.Contains(current.mousePosition) && !start.Contains(current.mousePosition) && !menuSuppressClick) {
+		if (current.type == EventType.MouseUp && current.button == 0 && r.Contains(current.mousePosition) && !start.Contains(current.mousePosition) && !menuSuppressClick && !inputBlocked) {
 			selectedMission = missionIndex;
 			pressedMission = -1;
 			current.Use();
