@@ -51,6 +51,9 @@ namespace UnityEngine
             {
                 for (int i = info.Properties.Count - 1; i >= 0; i--)
                     if (!(info.Properties[i].AttributeProvider is FieldInfo field) || field.IsDefined(typeof(NonSerializedAttribute))) info.Properties.RemoveAt(i);
+                // Unity writes a null string as "".
+                foreach (JsonPropertyInfo property in info.Properties)
+                    if (property.PropertyType == typeof(string) && property.Get != null) { var get = property.Get; property.Get = o => get(o) ?? ""; }
             });
             return new JsonSerializerOptions
             {
