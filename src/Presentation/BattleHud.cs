@@ -138,7 +138,7 @@ namespace Ember.Presentation {
 	// queue.
 	if (ContextButton(new Rect(x + 290f, y + 321f, 102f, 28f), Local("HỦY LỆNH", "CANCEL"), cancelReady)) { Session.Issue(new Order { action = "cancel_train", entity = building.id }); queueAuto = false; }
 	string queue = Local("SẴN SÀNG NHẬN LỆNH", "AWAITING ORDERS"); float progress = 0f;
-	if (cancelReady) {
+	if (building.queued != "") {
 		// Progress guards against a zero duration with a 0.01 floor. The queue label's unit count
 		// includes the unit currently being built, hence the + 1.
 		Definition q = w.Catalog.Get(building.queued); progress = 1f - Mathf.Clamp01(building.queueRemaining / Mathf.Max(.01f, q.duration));

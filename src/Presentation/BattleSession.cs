@@ -136,7 +136,7 @@ public void StartMatch() {
   if (Loading && View != null && !View.PresentationReady) return;
   // Outside test mode, a view that is not ready means a fresh load is needed, so it restarts the
   // loading path rather than entering gameplay.
-  if (!TestMode && !Loading && View != null && !View.PresentationReady) { BeginMatch(World != null && World.MissionOne); return; }
+  if (!TestMode && MovementBenchmark == null && !Loading && View != null && !View.PresentationReady) { BeginMatch(World != null && World.MissionOne); return; }
   if (View != null && !TestMode) View.ApplyGameplayZoomLimit();
   // Even the already-complete startup scene button can be pressed before this
   // runtime instantiation has completed. Never activate Playing while the old

@@ -94,9 +94,8 @@ namespace UnityEngine
         // Open groups and scroll views: the offset they add to GUI coordinates and their clip in screen pixels.
         struct Clip { public Vector2 offset; public Rect screen; }
         static readonly List<Clip> clips = new List<Clip>();
-        static readonly Dictionary<string, int> seen = new Dictionary<string, int>();
         static List<string> recording;
-        static string hotControl;
+        static int hotControl = -1, buttons;
 
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
@@ -108,7 +107,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             color = Color.white; enabled = true; matrix = Matrix4x4.identity; skin = new GUISkin();
-            hotControl = null; clips.Clear(); Event.current = null;
+            hotControl = -1; clips.Clear(); Event.current = null;
         }
 
         // One IMGUI pass for one event; returns what a Repaint pass drew.
@@ -116,11 +115,11 @@ namespace UnityEngine
         {
             Event.current = e; color = Color.white; enabled = true; matrix = Matrix4x4.identity;
             clips.Clear(); clips.Add(new Clip { screen = new Rect(0f, 0f, Screen.width, Screen.height) });
-            seen.Clear();
+            buttons = 0;
             var drawn = recording = new List<string>();
             bool release = e.type == EventType.MouseUp;
             onGui();
-            if (release) hotControl = null;
+            if (release) hotControl = -1;
             Event.current = null; recording = null; clips.Clear();
             return drawn;
         }
@@ -198,21 +197,18 @@ namespace UnityEngine
         public static bool Button(Rect position, string text, GUIStyle style) => DoButton(position, text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(position, content?.text);
 
-        // The pressed button is known by its screen rect and how many buttons had that rect before it
-        // in the pass, standing in for Unity's control ids.
+        // The pressed button is known by its place among the pass's buttons, as Unity's control ids are,
+        // so a button that moves between press and release (a panel following the camera) still fires.
         static bool DoButton(Rect position, string text)
         {
             Rect screen = ToScreen(position);
-            string key = Format(screen);
-            seen.TryGetValue(key, out int n);
-            seen[key] = n + 1;
-            key += "#" + n;
+            int key = buttons++;
             Event e = Event.current;
             if (e.type == EventType.Repaint) Record(enabled ? "button" : "button-off", screen, text);
             else if (e.type == EventType.MouseDown && e.button == 0 && enabled && Hit(position, e)) { hotControl = key; e.Use(); }
             else if (e.type == EventType.MouseUp && hotControl == key)
             {
-                hotControl = null; e.Use();
+                hotControl = -1; e.Use();
                 return enabled && Hit(position, e);
             }
             return false;

@@ -18,7 +18,8 @@ namespace UnityEngine
         public byte[] bytes => data;
     }
 
-    // Absent assets (prefabs, textures, audio, GLB models) load as null, as in Unity without them.
+    // Absent assets (prefabs, textures, audio, GLB models) load as null, as in Unity without them; an
+    // audio clip present as a 16-bit .wav file loads with its name, channels and length (silent here).
     public static class Resources
     {
         public static string Folder => Path.Combine(AppContext.BaseDirectory, "Resources");
@@ -32,6 +33,13 @@ namespace UnityEngine
                     string file = Path.Combine(Folder, path + extension);
                     if (File.Exists(file)) return new TextAsset(Path.GetFileName(path), File.ReadAllBytes(file)) as T;
                 }
+            string wav = Path.Combine(Folder, path + ".wav");
+            if (typeof(T) == typeof(AudioClip) && File.Exists(wav))
+            {
+                byte[] b = File.ReadAllBytes(wav);
+                int channels = BitConverter.ToInt16(b, 22);
+                return AudioClip.Create(Path.GetFileName(path), (b.Length - 44) / 2 / channels, channels, BitConverter.ToInt32(b, 24), false) as T;
+            }
             return null;
         }
 
