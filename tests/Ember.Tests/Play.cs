@@ -14,7 +14,8 @@ namespace Ember.Tests
         static Play()
         {
             // PlayerPrefs of the test runs stay apart from a player's.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "ember-tests"));
+            string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ember-tests")).FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         }
 
         public static int ExitCode { get; private set; }
