@@ -5,35 +5,6 @@ using Xunit;
 
 namespace Ember.Tests
 {
-    // Plays like Play.Run, in the language a player chose before, and notes look(session) at the
-    // listed frames, in LateUpdate: after that frame's world input, before its GUI pass (the screen
-    // then is the one drawn the frame before).
-    static class Watch
-    {
-        sealed class Eye : MonoBehaviour
-        {
-            public Action<int> See;
-            void LateUpdate() { See(Time.frameCount - 1); }
-        }
-
-        public static Dictionary<int, T> Run<T>(int frames, string script, Func<BattleSession, T> look, IEnumerable<int> at, string language = "en")
-        {
-            _ = Play.ExitCode;
-            PlayerPrefs.SetString("ember.language", language);
-            var frameSet = new HashSet<int>(at);
-            var seen = new Dictionary<int, T>();
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, script);
-            Player.Run(new[] { "-frames", frames.ToString(), "-input", file }, () =>
-            {
-                var session = new GameObject("Battle Session").AddComponent<BattleSession>();
-                new GameObject("Eye").AddComponent<Eye>().See = f => { if (frameSet.Contains(f)) seen[f] = look(session); };
-            });
-            File.Delete(file);
-            return seen;
-        }
-    }
-
     // Ashen Dawn (card button 554,717) on 1920x1080; its camera does not move on its own, so these
     // screen points hold: ranger 31 at 742,395, ranger 33 at 821,297, missile trucks 37-51 inside
     // 480,70-880,255, Bastions 35-36 inside 980,280-1130,320, fighter 54 parked at 860,797,
@@ -48,7 +19,7 @@ namespace Ember.Tests
         [Fact]
         public void LoadingTopBarSoundPauseHelpRestartAndMenu()
         {
-            var seen = Watch.Run(160, Play.StartBattle + "60 click 1670 50\n63 click 1820 50\n72 click 960 511\n84 key F1\n87 key F1\n90 click 1820 50\n93 click 960 587\n150 click 1820 50\n153 click 960 663\n",
+            var seen = Play.Watch(160, Play.StartBattle + "60 click 1670 50\n63 click 1820 50\n72 click 960 511\n84 key F1\n87 key F1\n90 click 1820 50\n93 click 960 587\n150 click 1820 50\n153 click 960 663\n",
                 s => (s.Loading, s.Playing, s.Paused, s.ShowHelp, s.Muted, s.World, s.World.Tick, Play.Screen),
                 new[] { 8, 58, 62, 65, 71, 74, 83, 86, 89, 95, 149, 156 });
             Assert.True(seen[8].Loading);
@@ -77,7 +48,7 @@ namespace Ember.Tests
         [Fact]
         public void SelectionByClickShiftBoxDoubleClickTabRailGroupsAndKeys()
         {
-            var seen = Watch.Run(205, AshenDawn + @"90 click 742 395
+            var seen = Play.Watch(205, AshenDawn + @"90 click 742 395
 96 click 821 297
 97 key LeftShift
 100 click 742 395
@@ -135,7 +106,7 @@ namespace Ember.Tests
         [Fact]
         public void OrdersAirMinimapHealthBarsAndMissileExhausts()
         {
-            var seen = Watch.Run(1200, AshenDawn + @"90 click 742 395
+            var seen = Play.Watch(1200, AshenDawn + @"90 click 742 395
 94 click 1250 430 1
 100 key X
 102 click 1250 460
@@ -201,7 +172,7 @@ namespace Ember.Tests
         [Fact]
         public void EscapeClosesOneLayerAPress()
         {
-            var seen = Watch.Run(80, Play.StartBattle + "60 key X\n62 key F10\n64 click 336 53\n67 key F1\n70 key Escape\n72 key Escape\n74 key Escape\n76 key Escape\n78 key Escape\n",
+            var seen = Play.Watch(80, Play.StartBattle + "60 key X\n62 key F10\n64 click 336 53\n67 key F1\n70 key Escape\n72 key Escape\n74 key Escape\n76 key Escape\n78 key Escape\n",
                 s => (s.ShowHelp, s.ShowMatchSettings, s.View.CameraTunerOpen, s.AttackOrder, s.Paused), new[] { 69, 71, 73, 75, 77, 79 });
             Assert.Equal((true, true, true, true, false), seen[69]);
             Assert.Equal((false, true, true, true, false), seen[71]);
@@ -217,7 +188,7 @@ namespace Ember.Tests
         [Fact]
         public void HudClicksDoNotReachTheWorld()
         {
-            var seen = Watch.Run(80, Play.StartBattle + "60 key Tab\n63 click 1670 50\n66 click 1850 618 1\n69 click 735 1010 1\n72 click 100 150\n76 click 1250 300\n",
+            var seen = Play.Watch(80, Play.StartBattle + "60 key Tab\n63 click 1670 50\n66 click 1850 618 1\n69 click 735 1010 1\n72 click 100 150\n76 click 1250 300\n",
                 s => (Selection: string.Join(",", s.Selection()), s.Muted, Orders: s.World.Get(4).order + " " + s.World.Get(5).order, s.View.Focus),
                 new[] { 62, 71, 75, 78 });
             Assert.Equal("4,5", seen[62].Selection);
@@ -234,7 +205,7 @@ namespace Ember.Tests
         [Fact]
         public void GroupAttackMoveAndDoubleClickRules()
         {
-            var seen = Watch.Run(118, Play.StartBattle + "60 key Tab\n62 key Alpha1 ctrl\n64 click 1840 973\n67 key Alpha1 ctrl\n69 key Alpha1\n73 key X\n75 click 1250 300 1\n78 click 812 479\n110 click 812 479\n114 click 812 479\n",
+            var seen = Play.Watch(118, Play.StartBattle + "60 key Tab\n62 key Alpha1 ctrl\n64 click 1840 973\n67 key Alpha1 ctrl\n69 key Alpha1\n73 key X\n75 click 1250 300 1\n78 click 812 479\n110 click 812 479\n114 click 812 479\n",
                 s => (Selection: string.Join(",", s.Selection()), s.AttackOrder, Orders: s.World.Get(4).order + " " + s.World.Get(5).order),
                 new[] { 61, 66, 71, 74, 77, 80, 112, 116 });
             Assert.Equal("4,5", seen[61].Selection);

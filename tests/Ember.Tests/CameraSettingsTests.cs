@@ -15,7 +15,7 @@ namespace Ember.Tests
         public void CameraPansWithKeysAndMiddleDragZoomsWithTheWheelAndSpaceGoesHome()
         {
             var focus = new Dictionary<int, Vector3>(); float zoomBefore = 0;
-            var s = Probe.Run(195, Play.StartBattle + Lines(130, 145, "key D") + Lines(150, 159, "key UpArrow") +
+            var s = Play.RunEnglish(195, Play.StartBattle + Lines(130, 145, "key D") + Lines(150, 159, "key UpArrow") +
                 "165 move 960 540\n166 down 960 540 2\n" + string.Concat(Enumerable.Range(1, 5).Select(i => (166 + i) + " move " + (960 + 10 * i) + " 540\n")) + "172 up 1010 540 2\n" +
                 "176 scroll 2\n178 move 600 800\n180 scroll 2\n190 key Space\n",
                 (f, b) =>
@@ -37,7 +37,7 @@ namespace Ember.Tests
             string Camera(BattleView v) => v.ViewMode + " " + v.CameraTunerOpen + " " + v.Pitch + " " + v.Yaw + " " + v.Zoom + " " + v.FieldOfView + " " + v.Camera.orthographic;
             try
             {
-                Probe.Run(200, Play.StartBattle +
+                Play.RunEnglish(200, Play.StartBattle +
                     "130 key F10\n135 click 97 372\n140 click 209 420\n145 click 209 468\n150 click 209 516\n" + // PITCH -, YAW +, ZOOM +, FOV +
                     "160 key F9\n165 click 209 372\n170 click 327 579\n" +                                     // reset, PITCH +, DONE
                     "180 " + OpenSettings + "185 click 605 541\n190 click 605 733\n",                           // FIXED RTS, AERIAL PERSPECTIVE
@@ -49,7 +49,7 @@ namespace Ember.Tests
                 Assert.Equal("AerialPerspective False 62 0 21 35 False", seen[193]);
 
                 float kept = 0;
-                var s = Probe.Run(150, Play.StartBattle + "130 " + OpenSettings + "135 click 605 637\n140 click 142 579\n145 click 327 579\n", // CAMERA TUNER, RESET CAMERA, DONE
+                var s = Play.RunEnglish(150, Play.StartBattle + "130 " + OpenSettings + "135 click 605 637\n140 click 142 579\n145 click 327 579\n", // CAMERA TUNER, RESET CAMERA, DONE
                     (f, b) => { if (f == 125) kept = b.View.Pitch; });
                 Assert.Equal(62f, kept);
                 Assert.Equal(60f, s.View.Pitch);
@@ -63,13 +63,13 @@ namespace Ember.Tests
         {
             try
             {
-                var s = Probe.Run(170, Play.StartBattle + "130 " + OpenSettings + "135 click 605 327\n140 click 605 402\n" + // ENEMY AI, REVEAL MAP
+                var s = Play.RunEnglish(170, Play.StartBattle + "130 " + OpenSettings + "135 click 605 327\n140 click 605 402\n" + // ENEMY AI, REVEAL MAP
                     "144 " + OverSettings + "145 scroll -10\n150 click 1259 589\n155 click 1259 664\n160 click 1205 739\n165 click 672 813\n", (f, b) => { });
                 Assert.False(s.World.AI);
                 Assert.True(s.World.RevealMap);
 
                 string kept = null;
-                Probe.Run(160, Play.StartBattle + "130 " + OpenSettings + "134 " + OverSettings + "135 scroll -10\n150 click 570 860\n", // RESET TO DEFAULTS
+                Play.RunEnglish(160, Play.StartBattle + "130 " + OpenSettings + "134 " + OverSettings + "135 scroll -10\n150 click 570 860\n", // RESET TO DEFAULTS
                     (f, b) => { if (f == 140) kept = Play.Screen; });
                 Assert.Contains("76%", kept);
                 Assert.Contains("114%", kept);
@@ -89,7 +89,7 @@ namespace Ember.Tests
         public void MovementTestStartedFromTheSettingsRunsUntilStopped()
         {
             string overlay = null, mode = null; int units = 0; bool manual = true, stopped = false;
-            var s = Probe.Run(193, Play.StartBattle +
+            var s = Play.RunEnglish(193, Play.StartBattle +
                 "130 " + OpenSettings + "132 " + OverSettings + "133 scroll -30\n135 click 1037 560\n137 click 811 627\n139 click 709 704\n141 click 589 799\n" + // DIRECT-FIRST, CORNERS, 50, START AUTO
                 "146 " + OpenSettings + "148 " + OverSettings + "149 scroll -30\n151 click 589 799\n" +                                                           // STOP + RESET
                 "182 " + OpenSettings + "184 " + OverSettings + "185 scroll -30\n187 click 1311 704\n189 click 589 799\n",                                       // MANUAL INSPECT, START MANUAL

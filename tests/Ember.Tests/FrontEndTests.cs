@@ -11,10 +11,9 @@ namespace Ember.Tests
         [Fact]
         public void MenuLanguageSettingsQuitAndCardKeys()
         {
-            _ = Play.ExitCode;
             PlayerPrefs.SetInt("ashen_vector_graphics_quality", 2);
             ColorTheme.Select(ColorThemeMode.Military);
-            var seen = Watch.Run(200, "2 click 249 832\n5 click 680 506\n8 click 1240 630\n11 click 1240 506\n14 click 635 738\n17 key Escape\n20 click 1725 60\n23 click 427 832\n",
+            var seen = Play.Watch(200, "2 click 249 832\n5 click 680 506\n8 click 1240 630\n11 click 1240 506\n14 click 635 738\n17 key Escape\n20 click 1725 60\n23 click 427 832\n",
                 s => (s.ShowFrontEndSettings, s.ShowHelp, s.GraphicsQuality, ColorTheme.Mode, Play.Screen), new[] { 1, 4, 7, 10, 13, 16, 19, 22 }, "vi");
             Assert.Contains("CHỌN MÀN", seen[1].Screen);
             Assert.True(seen[4].ShowFrontEndSettings);

@@ -20,7 +20,6 @@ namespace Ember.Tests
             foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "example.dll"), "-harnessScenario",
                 Path.Combine(AppContext.BaseDirectory, "Scenarios", scenario), "-harnessOutput", output })
                 start.ArgumentList.Add(arg);
-            start.Environment["XDG_DATA_HOME"] = Path.Combine(Path.GetTempPath(), "ember-tests");
             using var process = Process.Start(start);
             Task<string> log = process.StandardOutput.ReadToEndAsync(), errors = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(90000)) { process.Kill(true); Assert.Fail(scenario + " did not finish"); }

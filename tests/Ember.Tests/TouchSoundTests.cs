@@ -38,7 +38,7 @@ namespace Ember.Tests
         public void TouchSelectsOrdersPansAndZooms()
         {
             int[] boxed = null, tapped = null; string order = null; Vector3 focusBefore = default, focusAfter = default; float zoomBefore = 0;
-            var s = Probe.Run(230,
+            var s = Play.RunEnglish(230,
                 "5 touch 0 began 1366 717\n6 touch 0 ended 1366 717\n" +                          // START BATTLE, Cinder Basin
                 "150 touch 0 began 700 400\n180 touch 0 moved 850 480\n181 touch 0 moved 1000 560\n183 touch 0 ended 1000 560\n" + // long press, drag
                 "190 touch 0 began 813 485\n192 touch 0 ended 813 485\n" +                        // tap a Ranger
@@ -65,7 +65,7 @@ namespace Ember.Tests
         public void CombatSoundsAndMusicFollowTheBattleUntilSoundIsMuted()
         {
             string calm = null, fighting = null; bool enemyShotHeard = false; int shotsAtMute = 0;
-            var s = Music.With(() => Probe.Run(280, Play.StartBattle + "210 click 1670 50\n", // SOUND
+            var s = Music.With(() => Play.RunEnglish(280, Play.StartBattle + "210 click 1670 50\n", // SOUND
                 (f, b) =>
                 {
                     var voices = b.GetComponentsInChildren<AudioSource>().Where(a => a.name.StartsWith("Battle voice")).ToList();
