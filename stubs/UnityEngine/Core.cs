@@ -9,7 +9,7 @@ using System.Text.Json;
 namespace UnityEngine
 {
     public enum HideFlags { HideAndDontSave = 61 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Quad }
     public enum Space { Self = 1 }
     public enum RuntimeInitializeLoadType { SubsystemRegistration = 4 }
 
@@ -120,7 +120,6 @@ namespace UnityEngine
     public static class QualitySettings
     {
         static readonly string[] levels = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
-        static int level;
 
         public static string[] names => (string[])levels.Clone();
         public static int vSyncCount { get; set; }
@@ -129,12 +128,11 @@ namespace UnityEngine
         public static float shadowDistance { get; set; }
         public static int shadowCascades { get; set; }
 
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Math.Clamp(index, 0, levels.Length - 1);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { }
 
         internal static void Reset()
         {
-            level = levels.Length - 1; vSyncCount = 1; shadows = ShadowQuality.All;
+            vSyncCount = 1; shadows = ShadowQuality.All;
             shadowResolution = ShadowResolution.High; shadowDistance = 150f; shadowCascades = 4;
         }
 

@@ -30,7 +30,7 @@ namespace UnityEngine
         internal static Vector2 mouse, mouseDelta;
         internal static float scroll;
         internal static readonly bool[] held = new bool[3], down = new bool[3], up = new bool[3];
-        internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>(), keysUp = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>();
         internal static readonly List<Touch> touches = new List<Touch>();
 
         public static Vector3 mousePosition => new Vector3(mouse.x, Screen.height - mouse.y, 0f);
@@ -40,7 +40,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => up[button];
         public static bool GetKey(KeyCode key) => keys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => keysUp.Contains(key);
         public static int touchCount => touches.Count;
         public static Touch GetTouch(int index) => touches[index];
         public static bool touchSupported => InputDevice.Mobile;
@@ -185,7 +184,7 @@ namespace UnityEngine
 
         static void ClearFrame()
         {
-            Array.Clear(Input.down); Array.Clear(Input.up); Input.keysDown.Clear(); Input.keysUp.Clear();
+            Array.Clear(Input.down); Array.Clear(Input.up); Input.keysDown.Clear();
             Input.scroll = 0f; Input.mouseDelta = new Vector2(0f, 0f);
         }
 
@@ -223,7 +222,7 @@ namespace UnityEngine
         static void Key(KeyCode key, bool pressed)
         {
             if (pressed ? !Input.keys.Add(key) : !Input.keys.Remove(key)) return;
-            (pressed ? Input.keysDown : Input.keysUp).Add(key);
+            if (pressed) Input.keysDown.Add(key);
             if (pressed) queue.Add(new Event(EventType.KeyDown, 0, Input.mouse, new Vector2(0f, 0f), key));
         }
 

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (not Unity's code): particle systems, trails, lines, gradients and
 // curves. Nothing is simulated or drawn; settings are kept so that they read back.
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -16,35 +15,27 @@ namespace UnityEngine
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        internal GradientColorKey[] colorKeys = new GradientColorKey[0];
-        internal GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public struct Keyframe
     {
-        internal float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+        public Keyframe(float time, float value) { }
     }
 
     public class AnimationCurve
     {
-        internal readonly Keyframe[] keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public AnimationCurve(params Keyframe[] keys) { }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
@@ -55,19 +46,15 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            internal float min, max;
-            internal AnimationCurve curve;
-            public MinMaxCurve(float min, float max) { this.min = min; this.max = max; curve = null; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { min = max = multiplier; this.curve = curve; }
+            public MinMaxCurve(float min, float max) { }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant, constant);
         }
 
         public struct MinMaxGradient
         {
-            internal Color color;
-            internal Gradient gradient;
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient { color = color };
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient };
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient();
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient();
         }
 
         public class MainModule
@@ -169,7 +156,6 @@ namespace UnityEngine
 
     public class TrailRenderer : Renderer
     {
-        internal readonly List<Vector3> positions = new List<Vector3>();
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = .1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -182,8 +168,8 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public int numCapVertices { get; set; }
         public bool emitting { get; set; } = true;
-        public void AddPosition(Vector3 position) => positions.Add(position);
-        public void Clear() => positions.Clear();
+        public void AddPosition(Vector3 position) { }
+        public void Clear() { }
     }
 
     public class LineRenderer : Renderer
