@@ -702,7 +702,7 @@ void Controls() {
     // any order.
     if (RallyOrder) {
       RallyOrder = false;
-      Toast("Đã hủy chọn điểm tập kết.");
+      Toast(Language.Code == "vi" ? "Đã hủy chọn điểm tập kết." : "Rally point selection cancelled.");
       return;
     }
     if (Placing != null || AttackOrder) {
@@ -728,11 +728,10 @@ void Controls() {
   if (Dragging) DragEnd = mouse;
   if (Input.GetMouseButtonUp(0) && Dragging) {
     Dragging = false; bool add = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-    if (!add) Selected.Clear();
     // An armed box selection, or a drag longer than 8 px, selects by rectangle. Anything shorter
     // is treated as a click.
     if (BoxSelectionArmed || Vector2.Distance(DragStart, DragEnd) > 8) {
-      BoxSelectionArmed = false;
+      BoxSelectionArmed = false; if (!add) Selected.Clear();
       Rect rect = Rect.MinMaxRect(Mathf.Min(DragStart.x, DragEnd.x), Mathf.Min(DragStart.y, DragEnd.y), Mathf.Max(DragStart.x, DragEnd.x), Mathf.Max(DragStart.y, DragEnd.y));
       foreach (var entity in World.Entities) if (entity.Alive && entity.team == 0 && !entity.definition.Building) { Vector3 screen = View.Camera.WorldToScreenPoint(View.VisualPosition(entity)); if (screen.z > 0 && rect.Contains(screen)) Selected.Add(entity.id); }
     } else {
@@ -864,8 +863,8 @@ void HandleTouchTap(Vector2 screen) {
   Entity hit = World.Get(id);
   Entity structure = FriendlyStructureAt(ground);
   // A tap near a friendly structure targets that structure, unless the tap hit a friendly unit or
-  // an enemy.
-  if (structure != null && (hit == null || hit.team == 0 && hit.definition.Building)) { id = structure.id; hit = structure; }
+  // an enemy. With aircraft selected, a tap on an airfield lands them there.
+  if (structure != null && (hit == null || hit.team == 0 && hit.definition.Building)) { if (TryLandAt(ground)) return; id = structure.id; hit = structure; }
   if (hit != null && hit.team == 1) Issue(new Order { action = "attack", target = id, ids = Selection() });
   else if (hit == null && Selected.Count > 0) {
     if (TryLandAt(ground)) return;

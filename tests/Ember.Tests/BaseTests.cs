@@ -40,14 +40,16 @@ namespace Ember.Tests
         [Fact]
         public void FactoryPanelQueuesABatchCancelsItAndSetsARally()
         {
-            int queuedCount = 0; bool auto = false; string queued = null; int creditsQueued = 0;
+            int queuedCount = 0; bool auto = false; string queued = null, cancelled = null; int creditsQueued = 0;
             var s = Play.RunEnglish(350, AshenDawn +
                 "200 click 1128 717\n220 click 990 551\n" +                 // clear the selection, the Tank Factory
                 "230 click 1227 696\n235 click 1422 696\n240 click 1220 560\n" + // x5, AUTO, Ranger
                 "300 click 1592 696\n" +                                    // CANCEL
+                "310 click 1231 412\n314 click 1128 717 1\n" +             // SET RALLY, right-click cancels it
                 "320 click 1231 412\n330 move 1128 717\n335 click 1128 717\n",   // SET RALLY, a destination
                 (f, b) =>
                 {
+                    if (f == 317) cancelled = b.Notice;
                     if (f != 290) return;
                     Entity factory = First(b.World, 0, "foundry");
                     queued = factory.queued; queuedCount = factory.queueCount; auto = factory.queueAuto; creditsQueued = b.World.Teams[0].credits;
@@ -56,6 +58,7 @@ namespace Ember.Tests
             Entity foundry = First(s.World, 0, "foundry");
             Assert.Equal("", foundry.queued);
             Assert.InRange(s.World.Teams[0].credits - creditsQueued, 600, 620); // the four pending Rangers refunded
+            Assert.Equal("Rally point selection cancelled.", cancelled);
             Assert.True(foundry.hasRally);
             Assert.InRange(foundry.rallyPoint.x, 29f, 34f);
             Assert.DoesNotContain("Exception", Play.Errors);

@@ -8,8 +8,8 @@ namespace Ember.Tests
     // Ashen Dawn (card button 554,717) on 1920x1080; its camera does not move on its own, so these
     // screen points hold: ranger 31 at 742,395, ranger 33 at 821,297, missile trucks 37-51 inside
     // 480,70-880,255, Bastions 35-36 inside 980,280-1130,320, fighter 54 parked at 860,797,
-    // airfield 17 at 1407,542. HUD: SOUND 1670,50, PAUSE 1820,50, match settings 336,53 (REVEAL MAP
-    // 605,402, CLOSE 960,953); rail GROUP 1 1850,290, GROUP 2 1850,399, BOX-SELECT 1850,509,
+    // airfield 17 at 1407,542, airfield 19's free pad 3 at 1588,273. HUD: SOUND 1670,50, PAUSE
+    // 1820,50, match settings 336,53 (REVEAL MAP 605,402, CLOSE 960,953); rail GROUP 1 1850,290, GROUP 2 1850,399, BOX-SELECT 1850,509,
     // ALL UNITS 1850,618, ON-SCREEN 1850,727, AIR UNITS 1850,837, clear 1840,973; unit commands
     // HOLD 735,1010, HOLD FIRE 847, DEPLOY 959, RETRACT 1071, CANCEL 1183; minimap 19-280 square.
     public class BattleControlTests
@@ -126,6 +126,7 @@ namespace Ember.Tests
 160 key R
 166 click 860 797
 170 click 1407 542 1
+176 click 1588 273
 180 click 254 45
 186 key Tab
 190 click 336 53
@@ -139,11 +140,11 @@ namespace Ember.Tests
             {
                 Entity ranger = s.World.Get(31);
                 var exhaust = UnityEngine.Object.FindFirstObjectByType<MissileExhaust>();
-                return (Ranger: State(s.World, 31), Truck: State(s.World, 37), Fighter: State(s.World, 54), Other: State(s.World, 57),
+                return (s.Notice, Ranger: State(s.World, 31), Truck: State(s.World, 37), Fighter: State(s.World, 54), Other: State(s.World, 57),
                     Moved: Point.Distance(ranger.destination, s.View.Ground(new Vector3(1250, 650, 0))) < 1.5f, s.View.Focus,
                     EnemyCoreBar: s.View.GetComponentsInChildren<UnitStatusAnchor>(true).Any(a => Vector3.Distance(a.transform.position, new Vector3(129.5f, 0, 129.5f)) < 1f),
                     Flame: exhaust != null && exhaust.transform.Find("Missile flame").GetComponent<ParticleSystem>().isPlaying);
-            }, new[] { 97, 105, 109, 113, 117, 121, 133, 139, 143, 155, 163, 173, 184, 203, 205, 211, 221 }.Concat(Enumerable.Range(1000, 200)));
+            }, new[] { 97, 105, 109, 113, 117, 121, 133, 139, 143, 155, 163, 173, 179, 184, 203, 205, 211, 221 }.Concat(Enumerable.Range(1000, 200)));
             Assert.StartsWith("move ", seen[97].Ranger);
             Assert.True(seen[97].Moved);
             Assert.StartsWith("attack_move ", seen[105].Ranger);
@@ -158,6 +159,8 @@ namespace Ember.Tests
             Assert.Equal("return 0 brace0 returning 0", seen[163].Fighter);
             Assert.StartsWith("relocate 0 brace0 ", seen[173].Fighter);
             Assert.EndsWith(" 17", seen[173].Fighter);
+            Assert.EndsWith(" 19", seen[179].Fighter);
+            Assert.Equal("Landing course set.", seen[179].Notice);
             Assert.True(seen[184].Focus.x > 100 && seen[184].Focus.z > 100);
             Assert.False(seen[184].EnemyCoreBar);
             Assert.True(seen[203].EnemyCoreBar);

@@ -37,15 +37,18 @@ namespace Ember.Tests
         [Fact]
         public void TouchSelectsOrdersPansAndZooms()
         {
-            int[] boxed = null, tapped = null; string order = null; Vector3 focusBefore = default, focusAfter = default; float zoomBefore = 0;
-            var s = Play.RunEnglish(230,
+            int[] boxed = null, tapped = null; string order = null, landing = null; Vector3 focusBefore = default, focusAfter = default; float zoomBefore = 0;
+            Entity airfield = null, fighter = null;
+            var s = Play.RunEnglish(240,
                 "5 touch 0 began 1366 717\n6 touch 0 ended 1366 717\n" +                          // START BATTLE, Cinder Basin
                 "150 touch 0 began 700 400\n180 touch 0 moved 850 480\n181 touch 0 moved 1000 560\n183 touch 0 ended 1000 560\n" + // long press, drag
                 "190 touch 0 began 813 485\n192 touch 0 ended 813 485\n" +                        // tap a Ranger
                 "200 touch 0 began 1128 717\n202 touch 0 ended 1128 717\n" +                      // tap open ground
                 "210 touch 0 began 1080 600\n211 touch 0 moved 1040 600\n212 touch 0 moved 1000 600\n213 touch 0 moved 960 600\n214 touch 0 ended 960 600\n" +
                 "219 touch 0 began 800 540\n219 touch 1 began 1100 540\n221 touch 0 moved 750 540\n221 touch 1 moved 1150 540\n" +
-                "222 touch 0 moved 700 540\n222 touch 1 moved 1200 540\n224 touch 0 ended 700 540\n224 touch 1 ended 1200 540\n",
+                "222 touch 0 moved 700 540\n222 touch 1 moved 1200 540\n224 touch 0 ended 700 540\n224 touch 1 ended 1200 540\n" +
+                "228 touch 0 began 899 431\n229 touch 0 ended 899 431\n" +                        // tap the Fighter
+                "232 touch 0 began 1219 382\n233 touch 0 ended 1219 382\n",                       // tap the airfield's pad 3
                 (f, b) =>
                 {
                     if (f == 186) boxed = b.Selection();
@@ -53,12 +56,16 @@ namespace Ember.Tests
                     if (f == 205) order = b.World.Get(4).order;
                     if (f == 209) focusBefore = b.View.Focus;
                     if (f == 216) { focusAfter = b.View.Focus; zoomBefore = b.View.Zoom; }
+                    if (f == 226) { airfield = b.World.Spawn("airfield", 0, new Point(35.5f, 21.5f)); fighter = b.World.Spawn("fighter", 0, new Point(28f, 16f)); }
+                    if (f == 235) landing = b.Notice;
                 }, "-mobile");
             Assert.Equal(new[] { 4, 5 }, boxed);
             Assert.Equal(new[] { 4 }, tapped);
             Assert.Equal("move", order);
             Assert.InRange(focusAfter.x - focusBefore.x, 3f, 6f);
             Assert.Equal(zoomBefore - 7f, s.View.Zoom, 1);
+            Assert.Equal("Landing course set.", landing);
+            Assert.Equal(airfield.id, fighter.landingAirfield);
         }
 
         [Fact]
