@@ -940,13 +940,16 @@ namespace Ember.Simulation
                 // at 70%.
                 float orbitRadius = helicopter ? Math.Max(2.5f, e.definition.range * HelicopterAttackStandoffFactor)
                     : e.definition.range * .7f;
-                // A fighter passing through gun range without being aligned breaks the pass
-                // and lines up again.
+                // A fighter passing through gun range without being aligned breaks the pass: it
+                // flies on along its heading until out of range, then lines up again.
                 bool fighterPass = fighter && distance <= e.definition.range + target.definition.radius
                     && !fighterAligned;
                 // Bombers always fly over the target, because bombs fall where the aircraft is.
                 bool energeticAttack = KnowsCombatTarget(e, target) && e.definition.id != "bomber";
-                if (!energeticAttack || distance > orbitRadius || fighterPass)
+                if (fighterPass)
+                    FlyToward(e, new Point(e.position.x + MathF.Sin(e.heading) * e.definition.range,
+                        e.position.z + MathF.Cos(e.heading) * e.definition.range), dt);
+                else if (!energeticAttack || distance > orbitRadius)
                         FlyToward(e, target.position, dt);
                 else if (e.definition.fixedWing)
                     // Fixed-wing aircraft circle the target between passes.

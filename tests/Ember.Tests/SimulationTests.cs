@@ -263,6 +263,21 @@ namespace Ember.Tests
             Assert.Equal(fighter.definition.fuelCapacity, fighter.fuel);
         }
 
+        // A fighter that is not lined up when it reaches the target flies on out of range and comes
+        // back for another pass, so it spends all its missiles on a structure.
+        [Fact]
+        public void FighterAttackingAStructureSpendsItsAmmunition()
+        {
+            var w = Calm();
+            var fighter = Spawn(w, "fighter", 0, 30.5f, 30.5f);
+            Spawn(w, "airfield", 0, 26.5f, 12.5f);
+            var plant = w.Spawn("resource_hub", 1, new Point(40.5f, 38.5f), false);
+            w.Reveal();
+            Assert.True(Order(w, "attack", ids: new[] { fighter.id }, target: plant.id));
+            for (int i = 0; i < 400 && fighter.flight == "flying"; i++) w.Update();
+            Assert.Equal(("returning", 0), (fighter.flight, fighter.ammo));
+        }
+
         // A scout (ranger 4, moved there) shows cells and enemies; once it leaves, the cells stay explored and the enemy
         // building stays known, but the enemy unit does not.
         [Fact]
