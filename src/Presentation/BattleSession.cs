@@ -867,7 +867,6 @@ void HandleTouchTap(Vector2 screen) {
   if (structure != null && (hit == null || hit.team == 0 && hit.definition.Building)) { if (TryLandAt(ground)) return; id = structure.id; hit = structure; }
   if (hit != null && hit.team == 1) Issue(new Order { action = "attack", target = id, ids = Selection() });
   else if (hit == null && Selected.Count > 0) {
-    if (TryLandAt(ground)) return;
     Issue(new Order { action = "move", moveStyle = MoveStyle.Assault, ids = Selection(), x = ground.x, z = ground.z });
   }
   else if (hit == null) ClearSelection();
