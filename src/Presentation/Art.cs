@@ -260,9 +260,8 @@ namespace Ember.Presentation
         {
             GameObject glow = GameObject.CreatePrimitive(PrimitiveType.Sphere); glow.name = "Ashen light";
             glow.transform.SetParent(parent, false); glow.transform.localPosition = at; glow.transform.localScale = Vector3.one * size;
-            // The collider removal here is always deferred with Object.Destroy, unlike the
-            // Application.isPlaying split used by Part.
-            Object.Destroy(glow.GetComponent<Collider>());
+            // The collider removal uses the same Application.isPlaying split as Part.
+            if (Application.isPlaying) Object.Destroy(glow.GetComponent<Collider>()); else Object.DestroyImmediate(glow.GetComponent<Collider>());
             glow.GetComponent<Renderer>().sharedMaterial = EmissiveMaterial(color);
             // A point light is added only for a positive range. Units pass 0 and get an emissive
             // sphere without a light.

@@ -1028,7 +1028,7 @@ namespace Ember.Presentation {
 		Rect viewport = new Rect(r.x + 34, r.y + 104, r.width - 68, panelHeight - 160f);
 		UpdateMatchSettingsScroll(viewport, 1120f);
 		float contentWidth = viewport.width - 20f;
-		GUI.BeginScrollView(viewport, new Vector2(0f, matchSettingsScroll), new Rect(0, 0, contentWidth, 1120f), GUIStyle.none, GUI.skin.verticalScrollbar);
+		matchSettingsScroll = GUI.BeginScrollView(viewport, new Vector2(0f, matchSettingsScroll), new Rect(0, 0, contentWidth, 1120f), GUIStyle.none, GUI.skin.verticalScrollbar).y;
 		Box(new Rect(0, 0, contentWidth, 1), line);
 		Label(0, 15, 800, vi ? "TÙY CHỌN CHƠI THỬ" : "PLAYTEST OPTIONS", small, Art.Teal);
 		if (Button(new Rect(0, 44, 300, 46), w.AI ? (vi ? "AI ĐỊCH: BẬT" : "ENEMY AI ON") : (vi ? "AI ĐỊCH: TẮT" : "ENEMY AI OFF"), true, w.AI)) w.AI = !w.AI;
@@ -1561,7 +1561,6 @@ namespace Ember.Presentation {
 			if (first != null && first.definition.Building) AirCommands = first.definition.id == "aircraft_factory";
 		}
 		if (first != null && first.definition.Building) {
-			AirCommands = first.definition.id == "aircraft_factory";
 			string id = first.definition.id;
 			if (id == "foundry" || id == "missile_factory" || id == "aircraft_factory") RadialProduction(w, first);
 			else if (id == "relay") RadialResearch(w, first);
@@ -1609,7 +1608,7 @@ namespace Ember.Presentation {
 			if (Button(new Rect(774, y + 41, 70, 30), "x10", true, queueQuantity == 10)) queueQuantity = 10;
 			if (Button(new Rect(850, y + 41, 120, 30), queueAuto ? "AUTO ON" : "AUTO OFF", true, queueAuto)) queueAuto = !queueAuto;
 			if (Button(new Rect(976, y + 41, 210, 30), "SET RALLY POINT", true)) { Session.RallyOrder = true; Session.Toast("Click a destination for new units."); }
-			Label(626, y + 76, 560, first.hasRally ? "Rally point active" : "No rally point", small, Art.Teal);
+			Label(626, y + 76, 560, factory.hasRally ? "Rally point active" : "No rally point", small, Art.Teal);
 		}
 		if (!constructionPanel) {
 			for (int i = 0; i < ids.Length; i++) {
@@ -1823,7 +1822,7 @@ namespace Ember.Presentation {
 		if (touch.phase == TouchPhase.Began) { menuTouching = true; menuTouchMoved = false; menuSuppressClick = false; }
 		else if (menuTouching && (touch.phase == TouchPhase.Moved || touch.phase == TouchPhase.Stationary)) {
 			if (Mathf.Abs(touch.deltaPosition.y) > .01f) {
-				menuScroll = Mathf.Clamp(menuScroll - touch.deltaPosition.y / Mathf.Max(.01f, scale), 0f, maxScroll);
+				menuScroll = Mathf.Clamp(menuScroll + touch.deltaPosition.y / Mathf.Max(.01f, scale), 0f, maxScroll);
 				if (Mathf.Abs(touch.deltaPosition.y) > 3f) menuTouchMoved = true;
 			}
 			if (menuTouchMoved) menuSuppressClick = true;

@@ -80,6 +80,7 @@ namespace Ember.Presentation
         {
             // Only the birth time is rewritten, so a later Stamp or Flush keeps the previewed age
             // until the slot is reused.
+            Warm();
             for (int i = 0; i < count; i++) for (int q = 0; q < 4; q++) timing[i * 4 + q].x = Time.time - age;
             dirty = true; Flush();
         }

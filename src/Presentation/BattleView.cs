@@ -269,8 +269,8 @@ namespace Ember.Presentation {
         }
         int InferShadowQualityPreset() {
             if (QualitySettings.shadows == ShadowQuality.Disable) return 0;
-            // Shadows are already on, so distance 60 or more counts as preset 2.
-            return QualitySettings.shadowDistance >= 60 ? 2 : 1;
+            // Shadows are already on, so a distance beyond preset 1's 62 counts as preset 2.
+            return QualitySettings.shadowDistance > 62 ? 2 : 1;
         }
 
         public void SetGraphicsQuality(int preset) {
@@ -445,7 +445,7 @@ namespace Ember.Presentation {
             // The margin is ceil(24 * 1.2) = 29 cells, so the texture is 144 + 58 = 202 texels
             // square.
             int margin = Mathf.CeilToInt(24f * 1.2f), resolution = 144 + margin * 2;
-            fogTexture = new Texture2D(resolution, resolution, TextureFormat.RGBA32, false); fogTexture.filterMode = FilterMode.Bilinear; fogTexture.wrapMode = TextureWrapMode.Clamp;
+            fogTexture = new Texture2D(resolution, resolution, TextureFormat.RGBA32, false); fogTexture.filterMode = FilterMode.Bilinear; fogTexture.wrapMode = TextureWrapMode.Clamp; lastFogTick = -1;
             // Render queue 3100 draws the fog after the default transparent queue (3000).
             fogMaterial = new Material(Shader.Find("Sprites/Default")); fogMaterial.mainTexture = fogTexture; fogMaterial.renderQueue = 3100;
             var go = new GameObject("Tactical fog"); go.transform.SetParent(transform);
@@ -1030,7 +1030,7 @@ namespace Ember.Presentation {
                 rings[e.id].transform.position = new Vector3(model.transform.position.x, .06f, model.transform.position.z);
                 // The rotor spins 105 degrees per simulation tick, smoothed by the interpolation
                 // fraction.
-                if (rotors.TryGetValue(e.id, out Transform rotor)) rotor.localRotation = Quaternion.Euler(0, (World.Tick + interpolation) * 105, 0);
+                if (rotors.TryGetValue(e.id, out Transform rotor) && rotor != null) rotor.localRotation = Quaternion.Euler(0, (World.Tick + interpolation) * 105, 0);
             }
             SyncFogTexture();
             SyncProjectiles(interpolation);

@@ -84,7 +84,7 @@ namespace Ember.Presentation
                 // Canted fin with a team marking.
                 g.Panel(new[] { V(direction * .41f, .39f, -.67f), V(direction * .66f, 1.03f, -1.02f),
                     V(direction * .69f, 1.02f, -1.33f), V(direction * .44f, .39f, -1.35f) },
-                    Vector3.right * .055f, ivory);
+                    Vector3.right * (direction * .055f), ivory);
                 g.Panel(new[] { V(direction * .61f, .88f, -1f), V(direction * .665f, 1.035f, -1.09f),
                     V(direction * .68f, 1.025f, -1.27f), V(direction * .625f, .88f, -1.24f) },
                     Vector3.right * (direction * .061f), markColor);

@@ -36,7 +36,7 @@ namespace Ember.Presentation
             Transform rotor = Add(root.transform, "Rotor", mainBlades, V(0f, 1.48f, -0.25f));
             // Placed on the end of the tail rotor housing tube, which runs from x 0 to 0.23 at y
             // 0.92, z -2.02.
-            Transform tail = Add(root.transform, "Tail rotor", tailBlades, V(0.19f, 0.92f, -2.02f));
+            Transform tail = Add(root.transform, "Tail rotor", tailBlades, V(0.23f, 0.92f, -2.02f));
             // Rolls the flat blade disc onto its side so it spins in a vertical plane;
             // HelicopterRotors reapplies the same 90 degree roll every frame.
             tail.localRotation = Quaternion.Euler(0f, 0f, 90f);

@@ -356,8 +356,8 @@ namespace Ember.Presentation
                 if (Session == null) return true;
                 if (!Session.Playing || Session.Paused || Session.ShowHelp ||
                     Session.ShowMatchSettings || Session.World == null || Session.World.Winner >= 0) return false;
-                // Only team 0 buildings are hidden by fog; other teams' dishes always turn.
-                return Entity == null || Entity.team != 0 || Session.World.CanSee(0, Entity.position);
+                // Only other teams' buildings are hidden by fog; team 0 dishes always turn.
+                return Entity == null || Entity.team == 0 || Session.World.CanSee(0, Entity.position);
             }
         }
         private void Update()

@@ -72,7 +72,10 @@ namespace Ember.Presentation
                         new Color(0.28f, 0.28f, 1f, 2.1f),
                         new Color(0.28f, 0.28f, 1f, 2.1f)
                     };
-                    exhaustMesh.RecalculateNormals();
+                    // Both windings share the four vertices, so the normals are set to face aft
+                    // (local +Z, as the nozzle is turned round) rather than recalculated, which
+                    // would cancel them out.
+                    exhaustMesh.normals = new[] { Vector3.forward, Vector3.forward, Vector3.forward, Vector3.forward };
                     exhaustMesh.RecalculateBounds();
                 }
                 // This adds components each time Build runs, so a root must be built only once.
@@ -223,10 +226,10 @@ namespace Ember.Presentation
                 }
                 g.SurfaceLine(s * 0.21f, 1.15f, s * 0.21f, 1.02f,
                     0.013f, identity);
-                // Green/red navigation lights follow each side.
+                // Red on the left wing and green on the right, as navigation lights go.
                 Color navigation = s < 0
-                    ? new Color(0.13f, 1.0f, 0.37f, 0.2f)
-                    : new Color(1.0f, 0.1f, 0.06f, 0.2f);
+                    ? new Color(1.0f, 0.1f, 0.06f, 0.2f)
+                    : new Color(0.13f, 1.0f, 0.37f, 0.2f);
                 // The navigation marks sit near the wing tips at |x| ≈ 1.67, just past the hull's
                 // widest span of 1.73 at z = -2.2.
                 g.SurfaceLine(s * 1.672f, -2.15f, s * 1.666f, -2.21f,

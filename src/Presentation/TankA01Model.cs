@@ -206,7 +206,7 @@ namespace Ember.Presentation
         [Serializable] sealed class PrimitiveData { public Attributes attributes; public int indices = -1, material = -1, mode; }
         [Serializable] sealed class Attributes { public int POSITION = -1, NORMAL = -1, TEXCOORD_0 = -1; }
         [Serializable] sealed class MaterialData { public string name; public PbrData pbrMetallicRoughness; }
-        [Serializable] sealed class PbrData { public float[] baseColorFactor; public float metallicFactor, roughnessFactor; }
+        [Serializable] sealed class PbrData { public float[] baseColorFactor; public float metallicFactor, roughnessFactor = 1f; }
 
         static Document ReadDocument(byte[] data, out byte[] bin)
         {
@@ -246,8 +246,8 @@ namespace Ember.Presentation
             Vector3[] values = new Vector3[accessor.count];
             for (int i = 0; i < values.Length; i++)
             {
-                int at = ElementOffset(document, accessor, i, 3);
-                values[i] = new Vector3(ReadFloat(document, accessor, bin, at), ReadFloat(document, accessor, bin, at + 4), ReadFloat(document, accessor, bin, at + 8));
+                int at = ElementOffset(document, accessor, i, 3), size = ComponentSize(accessor.componentType);
+                values[i] = new Vector3(ReadFloat(document, accessor, bin, at), ReadFloat(document, accessor, bin, at + size), ReadFloat(document, accessor, bin, at + size * 2));
             }
             return values;
         }
@@ -258,8 +258,8 @@ namespace Ember.Presentation
             Vector2[] values = new Vector2[accessor.count];
             for (int i = 0; i < values.Length; i++)
             {
-                int at = ElementOffset(document, accessor, i, 2);
-                values[i] = new Vector2(ReadFloat(document, accessor, bin, at), ReadFloat(document, accessor, bin, at + 4));
+                int at = ElementOffset(document, accessor, i, 2), size = ComponentSize(accessor.componentType);
+                values[i] = new Vector2(ReadFloat(document, accessor, bin, at), ReadFloat(document, accessor, bin, at + size));
             }
             return values;
         }

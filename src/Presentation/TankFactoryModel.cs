@@ -714,21 +714,22 @@ namespace Ember.Presentation
             Color32[] colors = new Color32[accessor.count];
             for (int index = 0; index < colors.Length; index++)
             {
-                // The stride uses four components, so a packed RGB colour accessor would be read
-                // with the wrong step. Byte colours are read straight into Color32.
-                int offset = ElementOffset(document, accessor, index, 4);
+                // An RGB colour accessor has three components and is opaque. Byte colours are read
+                // straight into Color32.
+                int components = accessor.type == "VEC3" ? 3 : 4;
+                int offset = ElementOffset(document, accessor, index, components);
                 if (accessor.componentType == 5121)
                     colors[index] = new Color32(
                         bin[offset],
                         bin[offset + 1],
                         bin[offset + 2],
-                        bin[offset + 3]);
+                        components == 4 ? bin[offset + 3] : (byte)255);
                 else
                     colors[index] = new Color(
                         ReadFloat(document, accessor, bin, offset),
                         ReadFloat(document, accessor, bin, offset + 4),
                         ReadFloat(document, accessor, bin, offset + 8),
-                        ReadFloat(document, accessor, bin, offset + 12));
+                        components == 4 ? ReadFloat(document, accessor, bin, offset + 12) : 1f);
             }
             return colors;
         }
@@ -805,11 +806,11 @@ namespace Ember.Presentation
             Vector3[] values = new Vector3[accessor.count];
             for (int index = 0; index < values.Length; index++)
             {
-                int offset = ElementOffset(document, accessor, index, 3);
+                int offset = ElementOffset(document, accessor, index, 3), size = ComponentSize(accessor.componentType);
                 values[index] = new Vector3(
                     ReadFloat(document, accessor, bin, offset),
-                    ReadFloat(document, accessor, bin, offset + 4),
-                    ReadFloat(document, accessor, bin, offset + 8));
+                    ReadFloat(document, accessor, bin, offset + size),
+                    ReadFloat(document, accessor, bin, offset + size * 2));
             }
             return values;
         }
@@ -820,10 +821,10 @@ namespace Ember.Presentation
             Vector2[] values = new Vector2[accessor.count];
             for (int index = 0; index < values.Length; index++)
             {
-                int offset = ElementOffset(document, accessor, index, 2);
+                int offset = ElementOffset(document, accessor, index, 2), size = ComponentSize(accessor.componentType);
                 values[index] = new Vector2(
                     ReadFloat(document, accessor, bin, offset),
-                    ReadFloat(document, accessor, bin, offset + 4));
+                    ReadFloat(document, accessor, bin, offset + size));
             }
             return values;
         }
@@ -940,7 +941,7 @@ namespace Ember.Presentation
         [Serializable] private sealed class PrimitiveData
         {
             public Attributes attributes;
-            public int indices, material, mode;
+            public int indices = -1, material, mode;
         }
         /// <summary>
         /// The -1 defaults mark attributes that are missing from the JSON. Without them, a missing

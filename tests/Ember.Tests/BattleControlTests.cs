@@ -170,6 +170,14 @@ namespace Ember.Tests
             Assert.Contains(seen, pair => pair.Key >= 1000 && pair.Value.Flame);
         }
 
+        // Under the harness's cube aircraft test a helicopter is drawn as a cube, which has no rotor.
+        [Fact]
+        public void CubeAircraftTestDrawsAHelicopterWithoutErrors()
+        {
+            Play.RunEnglish(130, Play.StartBattle, (f, s) => { if (f == 120) { s.World.CubeAircraftVisualTest = true; s.World.Spawn("helicopter", 0, new Point(30f, 30f)); } });
+            Assert.DoesNotContain("Exception", Play.Errors);
+        }
+
         // Each Escape closes only the topmost layer: help, match settings, camera tuner, then the
         // armed attack-move; with nothing left it pauses.
         [Fact]

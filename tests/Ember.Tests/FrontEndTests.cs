@@ -35,6 +35,33 @@ namespace Ember.Tests
             ColorTheme.Select(ColorThemeMode.Military);
         }
 
+        // MEDIUM keeps its shadows through a style change, with the camera zoomed all the way out in
+        // the battle before (scroll, then PAUSE, MAIN MENU, SETTINGS).
+        [Fact]
+        public void MediumGraphicsKeepTheirShadowsThroughAStyleChange()
+        {
+            try
+            {
+                var s = Play.RunEnglish(125, Play.StartBattle + "60 move 960 540\n61 scroll -20\n100 click 1820 50\n103 click 960 663\n106 click 249 832\n109 click 960 506\n112 click 1240 630\n");
+                Assert.Equal((1, ColorThemeMode.AnimeFantasy), (s.GraphicsQuality, ColorTheme.Mode));
+                Assert.InRange(QualitySettings.shadowDistance, 60f, 62f);
+            }
+            finally
+            {
+                ColorTheme.Select(ColorThemeMode.Military);
+                PlayerPrefs.SetInt("ashen_vector_graphics_quality", 2); PlayerPrefs.SetFloat("Ember.Camera.Fixed.Zoom", 18f); PlayerPrefs.SetFloat("Ember.Camera.Aerial.Zoom", 21f);
+            }
+        }
+
+        // On a 1280x720 phone the menu runs past the screen: a swipe up brings up what lies below.
+        [Fact]
+        public void SwipeUpScrollsThePhoneMenu()
+        {
+            Play.RunEnglish(12, "5 touch 0 began 600 500\n6 touch 0 moved 600 400\n7 touch 0 moved 600 300\n8 touch 0 ended 600 300\n", null, "-mobile", "-screen", "1280x720");
+            string title = Play.Screen.Split('\n').First(line => line.EndsWith("] SELECT OPERATION"));
+            Assert.True(int.Parse(title.Split('[', ',')[2]) < 117, title);
+        }
+
         // A click on a card's body (Cinder Basin's at 1366,600) chooses it for Enter.
         [Fact]
         public void ClickOnACardChoosesItForEnter()
