@@ -115,9 +115,10 @@ public class RTSTankA01Controller : MonoBehaviour
     {
         if (!barrelPitch) return;
         // Pitch is clamped to -8..12 degrees by default and then approached at a limited rate, so
-        // one call moves the barrel only part of the way.
+        // one call moves the barrel only part of the way. A positive turn about local X tips +Z
+        // down, so elevation is a negative turn.
         degrees = Mathf.Clamp(degrees, minBarrelPitch, maxBarrelPitch);
-        Quaternion target = Quaternion.Euler(degrees, 0f, 0f);
+        Quaternion target = Quaternion.Euler(-degrees, 0f, 0f);
         barrelPitch.localRotation = Quaternion.RotateTowards(
             barrelPitch.localRotation, target, barrelPitchSpeed * Time.deltaTime);
     }
@@ -127,6 +128,15 @@ public class RTSTankA01Controller : MonoBehaviour
         // A shot fired during recoil is dropped, not queued. Otherwise two coroutines would fight
         // over barrelRecoil.
         if (!firing && barrelRecoil) StartCoroutine(RecoilRoutine());
+    }
+
+    // Deactivation stops the recoil coroutine, so the barrel is put back at rest and the next
+    // Fire after reactivation is taken.
+    void OnDisable()
+    {
+        if (!firing) return;
+        firing = false;
+        barrelRecoil.localPosition = recoilBaseLocalPos;
     }
 
     IEnumerator RecoilRoutine()
