@@ -26,7 +26,7 @@ namespace Ember.Simulation
         readonly HashSet<int> aiAssault = new();
         readonly HashSet<string> aiLostBuildings = new();
         readonly Dictionary<int, int> aiRetreatUntil = new();
-        int nextAssault = 180, aiWaveStarted = -10000;
+        int nextAssault = 180, aiWaveStarted = -10000, aiAircraftCycle;
         public string AIPlan = "Develop economy";
         int lastPlayerMoveTick = -1000;
         Point lastPlayerMoveAnchor;
@@ -1339,15 +1339,14 @@ namespace Ember.Simulation
             if (plannedGround >= 8 && Count(1,"foundry") < 2)
             { AIPlan="Expand ground production"; AIBuild(hq,"foundry"); return; }
 
-            int cycle = 0;
             // Iterates a copy, because training can spawn units into Entities.
             foreach (Entity producer in Entities.ToArray())
                 if (producer.Alive && producer.Ready && producer.team == 1 && producer.queued == "")
             {
                 if (producer.definition.id == "aircraft_factory")
                 {
-                    // Aircraft factories cycle fighter, fighter, bomber, helicopter.
-                    int slot = cycle++ % 4;
+                    // Aircraft factories cycle fighter, fighter, bomber, helicopter across AI ticks.
+                    int slot = aiAircraftCycle++ % 4;
                     AITrain(producer, slot == 3 ? "helicopter" : slot == 2 ? "bomber" : "fighter", 1, true);
                 }
                 else if (producer.definition.id == "foundry")

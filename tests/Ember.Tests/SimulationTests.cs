@@ -352,6 +352,16 @@ namespace Ember.Tests
             Assert.Equal(World.MaxPopulation, w.Count(0));
         }
 
+        // The Ashen Dawn AI's first aircraft factory is short of alloy at ticks 700, 720 and 740,
+        // so its cycle moves on from fighter, fighter and bomber and it trains helicopters.
+        [Fact]
+        public void MissionOneAICyclesItsAircraftKinds()
+        {
+            var w = NewWorld(missionOne: true);
+            Run(w, 800);
+            Assert.Equal("helicopter", w.Building(1, "aircraft_factory").queued);
+        }
+
         [Theory]
         [InlineData("hq", 24.5f, 8.5f, "Choose a constructible structure.")]
         [InlineData("aircraft_factory", 24.5f, 8.5f, "Build an Airfield first.")]
