@@ -2969,7 +2969,8 @@ namespace Ember.Simulation
         bool ApplyParallelMovement(Entity e)
         {
             if (parallelMovementProposals == null) return false;
-            if (!parallelMovementProposals.TryGetValue(e.id, out MovementProposal p)) {
+            // A proposal is stale once combat handling has emptied the path it was made for.
+            if (!parallelMovementProposals.TryGetValue(e.id, out MovementProposal p) || e.pathIndex >= e.path.Count) {
                 // A unit with a path but no accepted proposal waits this tick. Returning true
                 // skips the normal Travel.
                 if (e.pathIndex < e.path.Count) { e.waitTicks++; e.maxWaitTicks=Math.Max(e.maxWaitTicks,e.waitTicks); return true; }
