@@ -173,7 +173,7 @@ namespace Ember.Testing {
       // Stationary fights get locked targets. With combat simulation suppressed, every armed unit
       // is stopped and pinned instead, so nothing fires.
       if (stationary && !scenario.suppress_combat_simulation) LockStationaryTargets(playerIds, enemyIds);
-      else if (stationary) foreach (Entity e in Session.World.Entities) if (e.Alive && e.definition.damage > 0) { e.target = 0; e.order = "stop"; e.forcedMove = true; e.path.Clear(); e.pathIndex = 0; e.moving = false; e.orderDestination = e.destination = e.position; }
+      else if (stationary) { foreach (Entity e in Session.World.Entities) if (e.Alive && e.definition.damage > 0) { e.target = 0; e.order = "stop"; e.forcedMove = true; e.path.Clear(); e.pathIndex = 0; e.moving = false; e.orderDestination = e.destination = e.position; } }
       else {
         // Both sides attack-move to the same point (72, 50), so the two groups meet in the middle.
         Session.World.Apply(new Order { team = 0, action = "attack_move", ids = playerIds, x = 72, z = 50 });

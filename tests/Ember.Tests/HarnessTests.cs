@@ -91,6 +91,19 @@ namespace Ember.Tests
             });
         }
 
+        // The moving fixture attack-moves both sides to (72, 50), here with parallel movement; the
+        // suppressed stationary one, on Ashen Dawn (whose base has unarmed structures), orders nothing.
+        [Theory]
+        [InlineData("combat-moving.json", 2)]
+        [InlineData("combat-suppressed.json", 0)]
+        public void CombatFixtureAttackMovesOnlyTheMovingFight(string scenario, int orders)
+        {
+            Assert.Equal(0, Run(scenario, out string output));
+            JsonElement state = State(output);
+            Assert.Equal(orders, Int(state, "commands_accepted"));
+            Assert.Equal(orders > 0, Int(state, "shots_fired") > 0);
+        }
+
         [Fact]
         public void RandomMovementBenchmarkOrdersEveryUnit()
         {
