@@ -92,9 +92,9 @@ public sealed class GroundMovementSlotBenchmark {
         if(reached>=Math.Ceiling(units.Count*.8))TargetsReached++;
     }
     public void BeforeTick(int tick){
-        // After the last target has been issued no further ticks are scored, so the final target's
-        // arrivals are never recorded.
-        if(targetIndex>=targets.Length||tick%intervalTicks!=0)return;
+        if(tick%intervalTicks!=0)return;
+        // The final target's arrivals are recorded once, one interval after it was issued.
+        if(targetIndex>=targets.Length){if(tick==lastTargetTick+intervalTicks)RecordPreviousTarget();return;}
         RecordPreviousTarget();
         // The index moves on even when the order is rejected, so a rejected target is not retried.
         Point target=targets[targetIndex++];

@@ -362,6 +362,18 @@ namespace Ember.Tests
             Assert.Equal("helicopter", w.Building(1, "aircraft_factory").queued);
         }
 
+        // The harness's slot benchmark, driven as HarnessDriver drives it: one interval after the
+        // final target it scores the arrivals there too.
+        [Fact]
+        public void SlotBenchmarkScoresTheFinalTarget()
+        {
+            var w = Calm();
+            var bench = Ember.Testing.GroundMovementSlotBenchmark.Setup(w, 20, 300, false);
+            int last = 300 * bench.TargetCount, scored = 0;
+            while (w.Tick <= last) { if (w.Tick == last) scored = bench.SlotsReached; bench.BeforeTick(w.Tick); w.Update(); }
+            Assert.True(bench.SlotsReached > scored);
+        }
+
         [Theory]
         [InlineData("hq", 24.5f, 8.5f, "Choose a constructible structure.")]
         [InlineData("aircraft_factory", 24.5f, 8.5f, "Build an Airfield first.")]
