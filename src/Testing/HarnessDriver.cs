@@ -591,7 +591,7 @@ namespace Ember.Testing {
         Session.AdvanceOneTick();
       }
       if (!scenario.skip_presentation) Session.View.Sync(Session.Selected, 1, 1);
-      long processTicks = Process.GetCurrentProcess().TotalProcessorTime.Ticks;
+      long processTicks; using (Process process = Process.GetCurrentProcess()) processTicks = process.TotalProcessorTime.Ticks;
       double wallSeconds = Time.realtimeSinceStartup;
       // The wall-clock delta is floored at 0.0001 ms so that fps and cpu_percent never divide by
       // zero.
