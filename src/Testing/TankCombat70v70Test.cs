@@ -29,7 +29,7 @@ namespace Ember.Testing {
             world.StressPresentationTest = true;
             ClearObstacles(world);
             // Existing units may exceed 70, in which case every one is kept, reset and returned;
-            // ArmMovement then needs at least as many opponents, or indexing fails.
+            // ArmMovement then wraps round the shorter opponent list.
             var leftUnits = CombatTanks(world, 0);
             var rightUnits = CombatTanks(world, 1);
             for (var index = leftUnits.Count; index < TanksPerSide; index++) leftUnits.Add(world.Spawn("ranger", 0, FormationPosition(0, index), false));
@@ -69,7 +69,7 @@ namespace Ember.Testing {
             for (var index = 0; index < tanks.Count; index++) {
                 var tank = tanks[index];
                 tank.destination = tank.orderDestination = CombatDestination(team, index);
-                tank.order = "attack_move"; tank.resumeOrder = "attack_move"; tank.target = opponents[index].id;
+                tank.order = "attack_move"; tank.resumeOrder = "attack_move"; tank.target = opponents[index % opponents.Count].id;
                 // The path holds only the destination and repathClock 1000 keeps it from being
                 // rebuilt, so movement cost stays fixed between runs.
                 tank.forcedMove = false; tank.path.Clear(); tank.path.Add(tank.destination); tank.pathIndex = 0; tank.repathClock = 1000f;
