@@ -419,19 +419,19 @@ namespace Ember.Simulation
         public static Point PadPosition(Entity field, int pad)
             => new(field.position.x + (pad % 2 == 0 ? -1.65f : 1.65f), field.position.z + (pad < 2 ? -1.65f : 1.65f));
         /// <summary>
-        /// Counts queued fixed-wing units as occupying a pad, so a new order cannot overbook the
-        /// hangars. Each ready airfield gives four pads.
+        /// Counts queued fixed-wing units, the whole batch, as occupying pads, so a new order of
+        /// quantity units cannot overbook the hangars. Each ready airfield gives four pads.
         /// </summary>
-        public bool HasHangarCapacity(int team)
+        public bool HasHangarCapacity(int team, int quantity = 1)
         {
             int pads = 0, planes = 0;
             foreach (Entity e in Entities) if (e.Alive && e.team == team)
             {
                 if (e.Ready && e.definition.id == "airfield") pads += 4;
                 if (e.definition.fixedWing) planes++;
-                if (e.queued != "" && Catalog.Get(e.queued).fixedWing) planes++;
+                if (e.queued != "" && Catalog.Get(e.queued).fixedWing) planes += 1 + e.queueCount;
             }
-            return planes < pads;
+            return planes + quantity <= pads;
         }
         /// <summary>
         /// Unlike HasHangarCapacity, queued units are not counted. The producer calling this is the
@@ -2254,11 +2254,11 @@ namespace Ember.Simulation
                     if (actor == null || actor.team != team || !actor.Ready) return Deny("Select a production structure.");
                     if (def.Building || !ResearchUnlocked(team, def)) return Deny("Research the required technology to unlock this unit.");
                     if (def.producer != actor.definition.id) return Deny("Wrong production structure.");
-                    if (def.airborne && Building(team,"airfield") == null) return Deny("Build an Airfield first.");
-                    if (def.fixedWing && !HasHangarCapacity(team)) return Deny("Airfield full: build another Airfield (4 pads).");
-                    if (Count(team) >= MaxPopulation) return Deny("Field population limit reached.");
                     // Quantity is clamped to 1–10.
                     int quantity = Math.Max(1, Math.Min(10, command.quantity));
+                    if (def.airborne && Building(team,"airfield") == null) return Deny("Build an Airfield first.");
+                    if (def.fixedWing && !HasHangarCapacity(team, quantity)) return Deny("Airfield full: build another Airfield (4 pads).");
+                    if (Count(team) >= MaxPopulation) return Deny("Field population limit reached.");
                     // A queue holds one unit type at a time.
                     if (actor.queued != "" && actor.queued != command.kind)
                         return Deny("Finish the current production type first.");
