@@ -352,6 +352,28 @@ namespace Ember.Tests
             Assert.Equal(World.MaxPopulation, w.Count(0));
         }
 
+        // The Ashen Dawn AI's first aircraft factory is short of alloy at ticks 700, 720 and 740,
+        // so its cycle moves on from fighter, fighter and bomber and it trains helicopters.
+        [Fact]
+        public void MissionOneAICyclesItsAircraftKinds()
+        {
+            var w = NewWorld(missionOne: true);
+            Run(w, 800);
+            Assert.Equal("helicopter", w.Building(1, "aircraft_factory").queued);
+        }
+
+        // The harness's slot benchmark, driven as HarnessDriver drives it: one interval after the
+        // final target it scores the arrivals there too.
+        [Fact]
+        public void SlotBenchmarkScoresTheFinalTarget()
+        {
+            var w = Calm();
+            var bench = Ember.Testing.GroundMovementSlotBenchmark.Setup(w, 20, 300, false);
+            int last = 300 * bench.TargetCount, scored = 0;
+            while (w.Tick <= last) { if (w.Tick == last) scored = bench.SlotsReached; bench.BeforeTick(w.Tick); w.Update(); }
+            Assert.True(bench.SlotsReached > scored);
+        }
+
         [Theory]
         [InlineData("hq", 24.5f, 8.5f, "Choose a constructible structure.")]
         [InlineData("aircraft_factory", 24.5f, 8.5f, "Build an Airfield first.")]
