@@ -99,15 +99,15 @@ public class RTSTankA01Controller : MonoBehaviour
         // The direction is flattened onto the tank's up plane so that yaw never picks up pitch. A
         // vertical or zero direction yields nothing and is ignored, because LookRotation would be
         // undefined.
-        Vector3 local = Vector3.ProjectOnPlane(worldDirection, transform.up);
-        if (local.sqrMagnitude < 0.0001f) return;
+        Vector3 flat = Vector3.ProjectOnPlane(worldDirection, transform.up);
+        if (flat.sqrMagnitude < 0.0001f) return;
 
-        Quaternion target = Quaternion.LookRotation(local, transform.up);
+        Quaternion target = Quaternion.LookRotation(flat, transform.up);
         // The world-space target is converted into the parent's space, since localRotation is what
         // gets stepped. This requires turretYaw to have a parent.
-        Quaternion local01 = Quaternion.Inverse(turretYaw.parent.rotation) * target;
+        Quaternion localTarget = Quaternion.Inverse(turretYaw.parent.rotation) * target;
         turretYaw.localRotation = Quaternion.RotateTowards(
-            turretYaw.localRotation, local01, turretTurnSpeed * Time.deltaTime);
+            turretYaw.localRotation, localTarget, turretTurnSpeed * Time.deltaTime);
     }
 
     /// <summary>Degrees above horizontal; requires Barrel_Pitch as child of turret yaw.</summary>
