@@ -179,7 +179,7 @@ namespace Ember.Simulation
         private readonly Dictionary<int, bool[]> clearanceMaps = new Dictionary<int, bool[]>();
         private int searchId;
         private readonly MinHeap open = new MinHeap();
-        public int MaxExpandedNodes = 100000, MaxPathLength = 1024;
+        public int MaxExpandedNodes = DefaultSearchBudget, MaxPathLength = 1024;
         public int LastExpandedNodes;
         public bool LastSearchBudgetExceeded;
         public int Requests, Unreachable;

@@ -54,9 +54,9 @@ namespace Ember.Simulation
         public readonly List<Ore> Ores = new();
         public readonly List<SimEvent> Events = new();
         public readonly Faction[] Teams = { new(), new() };
-        public readonly bool[][] Visible = { new bool[144 * 144], new bool[144 * 144] };
+        public readonly bool[][] Visible = { new bool[Navigation.Size * Navigation.Size], new bool[Navigation.Size * Navigation.Size] };
         readonly HashSet<int>[] knownBuildings = { new(), new() };   // remembered enemy structures (buildings persist in fog)
-        public readonly bool[] Explored = new bool[144 * 144];
+        public readonly bool[] Explored = new bool[Navigation.Size * Navigation.Size];
         public int Tick, Winner = -1, Accepted, Rejected, DamageDealt, ShotsFired, CollisionViolations, Waves;
         public int FirstCollisionTick = -1, FirstCollisionA, FirstCollisionB;
         public long MovementCandidateChecks, MovementBroadPhaseCandidates, MovementFullScanCandidates,
@@ -110,18 +110,18 @@ namespace Ember.Simulation
                 {
                     // Wall cells everywhere except three pass gaps: z 20–28, z 33–38 and z 44–53.
                     bool wall = (z < 20 || z > 28) && (z < 44 || z > 53) && (z <= 32 || z >= 39);
-                    if (wall) Nav.Terrain[z * 144 + x] = true;
+                    if (wall) Nav.Terrain[z * Navigation.Size + x] = true;
                 }
-            for (int z = 40; z < 46; z++) for (int x = 10; x < 16; x++) Nav.Terrain[z * 144 + x] = true;
-            for (int z = 25; z < 31; z++) for (int x = 55; x < 62; x++) Nav.Terrain[z * 144 + x] = true;
+            for (int z = 40; z < 46; z++) for (int x = 10; x < 16; x++) Nav.Terrain[z * Navigation.Size + x] = true;
+            for (int z = 25; z < 31; z++) for (int x = 55; x < 62; x++) Nav.Terrain[z * Navigation.Size + x] = true;
             for (int z = 18; z < 128; z++)
                 for (int x = 69; x < 75; x++)
-                    if ((z < 42 || z > 58) && (z < 84 || z > 100)) Nav.Terrain[z * 144 + x] = true;
+                    if ((z < 42 || z > 58) && (z < 84 || z > 100)) Nav.Terrain[z * Navigation.Size + x] = true;
             for (int z = 77; z < 82; z++)
                 for (int x = 44; x < 126; x++)
-                    if ((x < 60 || x > 78) && (x < 100 || x > 116)) Nav.Terrain[z * 144 + x] = true;
-            for (int z = 104; z < 112; z++) for (int x = 28; x < 36; x++) Nav.Terrain[z * 144 + x] = true;
-            for (int z = 36; z < 44; z++) for (int x = 108; x < 117; x++) Nav.Terrain[z * 144 + x] = true;
+                    if ((x < 60 || x > 78) && (x < 100 || x > 116)) Nav.Terrain[z * Navigation.Size + x] = true;
+            for (int z = 104; z < 112; z++) for (int x = 28; x < 36; x++) Nav.Terrain[z * Navigation.Size + x] = true;
+            for (int z = 36; z < 44; z++) for (int x = 108; x < 117; x++) Nav.Terrain[z * Navigation.Size + x] = true;
 
             Spawn("hq", 0, new(14.5f, 14.5f));
             // Ids are reserved in blocks. The player HQ gets id 1, the two rangers get 4 and 5,
@@ -157,7 +157,7 @@ namespace Ember.Simulation
                         if (!open) continue;
                         Trees.Add(tree);
                         // A tree blocks its navigation cell for ground movement.
-                        Nav.Terrain[Navigation.Cell(tree.z) * 144 + Navigation.Cell(tree.x)] = true;
+                        Nav.Terrain[Navigation.Cell(tree.z) * Navigation.Size + Navigation.Cell(tree.x)] = true;
                     }
             Teams[0].credits = StartingCredits;
             Teams[1].credits = EnemyStartingCredits;
@@ -217,7 +217,7 @@ namespace Ember.Simulation
                     = fighter.patrolCenter = PadPosition(field, pad);
                 // The deck height equals AirfieldDeckHeight, so the parked aircraft use the small
                 // ground-level body radius.
-                fighter.height = fighter.previousHeight = .85f;
+                fighter.height = fighter.previousHeight = AirfieldDeckHeight;
                 fighter.homeAirfield = field.id;
                 fighter.pad = pad;
                 fighter.flight = "parked";
@@ -562,9 +562,9 @@ namespace Ember.Simulation
             // Never let a far-off patrol or stale course vector pull an aircraft near the
             // edge further out; aim first back into meaningful airspace.
             if (e.position.x <= margin && goal.x <= e.position.x) goal.x = recover.x;
-            if (e.position.x >= 144 - margin && goal.x >= e.position.x) goal.x = recover.x;
+            if (e.position.x >= Navigation.Size - margin && goal.x >= e.position.x) goal.x = recover.x;
             if (e.position.z <= margin && goal.z <= e.position.z) goal.z = recover.z;
-            if (e.position.z >= 144 - margin && goal.z >= e.position.z) goal.z = recover.z;
+            if (e.position.z >= Navigation.Size - margin && goal.z >= e.position.z) goal.z = recover.z;
             if (e.flightClearance > 0)
             {
                 // Altitude changes for avoidance are temporary; return to cruise level afterwards.
@@ -648,8 +648,8 @@ namespace Ember.Simulation
             float separation = radius + Math.Abs(e.id) % 4 * 2.2f;
             center = FlightBounds(center);                        // keep identity-derived orbit offsets inside the field
             // Keeps the whole circle at least 4 units inside the map.
-            center = new(Math.Max(separation + 4, Math.Min(144 - separation - 4, center.x)),
-                         Math.Max(separation + 4, Math.Min(144 - separation - 4, center.z)));
+            center = new(Math.Max(separation + 4, Math.Min(Navigation.Size - separation - 4, center.x)),
+                         Math.Max(separation + 4, Math.Min(Navigation.Size - separation - 4, center.z)));
             float currentAngle = (float)Math.Atan2(e.position.z - center.z, e.position.x - center.x);
             // The chase point leads the current bearing by 0.65 rad plus an id-based amount, so
             // FlyToward traces the circle.
@@ -1572,7 +1572,7 @@ namespace Ember.Simulation
             }
             // With nothing known, the AI aims at the point mirrored through the map centre from
             // its own HQ.
-            return best != null ? best.position : new(144 - hq.position.x, 144 - hq.position.z);
+            return best != null ? best.position : new(Navigation.Size - hq.position.x, Navigation.Size - hq.position.z);
         }
         Point AIDefensiveRally(Entity hq)
         {
@@ -2070,7 +2070,7 @@ namespace Ember.Simulation
         /// <summary>
         /// Cell indexes the 144 × 144 grid as z × 144 + x.
         /// </summary>
-        public bool CanSee(int team, Point p) => Visible[team][Navigation.Cell(p.z)*144+Navigation.Cell(p.x)];
+        public bool CanSee(int team, Point p) => Visible[team][Navigation.Cell(p.z)*Navigation.Size+Navigation.Cell(p.x)];
         bool HasConstructionAccess(int team, Point p)
         {
             foreach (Entity e in Entities) if (e.Alive && e.Ready && e.team == team
@@ -2103,7 +2103,7 @@ namespace Ember.Simulation
             int reach=(int)Math.Ceiling(e.definition.radius)+2;
             int cx=Navigation.Cell(e.position.x),cz=Navigation.Cell(e.position.z);
             for(int z=cz-reach;z<=cz+reach;z++) for(int x=cx-reach;x<=cx+reach;x++)
-                if(x>=1&&z>=1&&x<143&&z<143&&!e.definition.airborne&&reachable[z*144+x]) return true;
+                if(x>=1&&z>=1&&x<143&&z<143&&!e.definition.airborne&&reachable[z*Navigation.Size+x]) return true;
             return false;
         }
         bool HasGroundProductionExit(Entity producer)
@@ -3042,7 +3042,7 @@ namespace Ember.Simulation
                 int x = Navigation.Cell(from.x + (to.x-from.x)*t);
                 int z = Navigation.Cell(from.z + (to.z-from.z)*t);
                 // Only terrain blocks shots. Structures and units do not.
-                if (Nav.Terrain[z*144+x]) return false;
+                if (Nav.Terrain[z*Navigation.Size+x]) return false;
             }
             return true;
         }
@@ -3117,7 +3117,7 @@ namespace Ember.Simulation
                 bool bestInRange = false, bestBuilding = false;
                 for (int j = 0; j < inputs.Length; j++) {
                     TargetInput candidate = inputs[j];
-                    if (!TargetCanAttack(e, candidate) || candidate.team == e.team || !visible[Navigation.Cell(candidate.z)*144+Navigation.Cell(candidate.x)]) continue;
+                    if (!TargetCanAttack(e, candidate) || candidate.team == e.team || !visible[Navigation.Cell(candidate.z)*Navigation.Size+Navigation.Cell(candidate.x)]) continue;
                     float dx = e.x-candidate.x, dz = e.z-candidate.z;
                     float d = (float)Math.Sqrt(dx*dx+dz*dz);
                     d=Math.Max(0,d-candidate.radius);
@@ -3641,7 +3641,7 @@ namespace Ember.Simulation
         }
         static RevealResult ComputeReveal(RevealInput[] inputs, bool revealMap, bool parallel)
         {
-            const int size = 144 * 144;
+            const int size = Navigation.Size * Navigation.Size;
             bool[] player = new bool[size];
             bool[] enemy = new bool[size];
             bool[] explored = new bool[size];
@@ -3661,7 +3661,7 @@ namespace Ember.Simulation
                     // an integer when captured.
                     if(dx*dx+dz*dz<=sight*sight)
                     {
-                        int i=z*144+x;
+                        int i=z*Navigation.Size+x;
                         // Parallel writes only ever set true, so races cannot lose a reveal.
                         visible[i]=true;
                         if(e.team==0) explored[i]=true;
