@@ -709,9 +709,8 @@ namespace Ember.Simulation
                 // Isolation harness: fly back and forth between the two ends of the same row.
                 if (Point.Distance(e.position, e.destination) < 1.5f)
                 {
-                    float y = e.position.z;
                     e.destination = e.orderDestination = new(e.destination.x < 72 ? 136
-                        : 8, y);
+                        : 8, e.position.z);
                 }
                 FlyToward(e, e.destination, dt);
                 return;
@@ -3193,8 +3192,7 @@ namespace Ember.Simulation
             // without a target.
             if (victim.target==0 || current==null || victim.team==1)
             {
-                string resume=victim.order=="move"||victim.order=="attack_move"?victim.order:"stop";
-                victim.resumeOrder=resume; victim.target=attacker.id;
+                victim.resumeOrder=victim.order=="move"||victim.order=="attack_move"?victim.order:"stop"; victim.target=attacker.id;
                 victim.order="attack"; victim.forcedMove=false;
             }
         }
