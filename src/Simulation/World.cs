@@ -1234,8 +1234,8 @@ namespace Ember.Simulation
             // A Construction Workshop goes forward, toward the map centre.
             if (kind == "construction_yard" && hq != null)
             {
-                Point defensive = new(72, 72);
-                double baseDirection = Math.Atan2(defensive.z - hq.position.z, defensive.x - hq.position.x);
+                Point mapCentre = new(72, 72);
+                double baseDirection = Math.Atan2(mapCentre.z - hq.position.z, mapCentre.x - hq.position.x);
                 // Workshop sites are searched on a 12–15 ring within ±0.72 rad of the bearing
                 // toward the centre.
                 for (int radius = 12; radius <= 15; radius++)
@@ -1395,7 +1395,7 @@ namespace Ember.Simulation
             // The first matching rule wins. Research branches leave want null and only spend on
             // the upgrade.
             string want = null;
-            int ranger = Count(1,"ranger") + Count(1,"bulwark");
+            int groundUnits = Count(1,"ranger") + Count(1,"bulwark");
             int air = Count(1,"fighter")+Count(1,"bomber");
             // Extra missile factories and foundries are justified only once 16 or more fighters
             // and bombers exist.
@@ -1415,7 +1415,7 @@ namespace Ember.Simulation
             else if (want == null && Teams[1].aviationTech && Count(1,"airfield")<5) want="airfield";
             else if (want == null && Building(1,"airfield")!=null && Count(1,"aircraft_factory") < 3) want = "aircraft_factory";
             else if (want == null && danger && Count(1, "turret") < 5) want = "turret";
-            else if (want == null && Count(1,"missile_factory")==0 && ranger>=4) want="missile_factory";
+            else if (want == null && Count(1,"missile_factory")==0 && groundUnits>=4) want="missile_factory";
             else if (want == null && Building(1,"relay")!=null && !Teams[1].weaponsTech)
             { AIPlan="Research weapon technology";
                 if (Teams[1].credits >= ResearchCost(ResearchWeapons))
@@ -1452,7 +1452,7 @@ namespace Ember.Simulation
                 && HasHangarCapacity(1)
                 && Teams[1].aviationTech
                      && (visibleAir > 0 || Planned("fighter") + Planned("bomber")
-                         < Math.Max(expectedAir, ranger / 2)))
+                         < Math.Max(expectedAir, groundUnits / 2)))
             {
                 // With no enemy aircraft in sight and more fighters than bombers, the AI builds a
                 // bomber.
@@ -1465,13 +1465,13 @@ namespace Ember.Simulation
             {
                 if (producer.definition.id == "foundry")
                 {
-                    // The bulwark target is ranger / 3, at least 4, and 2 more while in danger.
-                    int modest = Math.Max(4, ranger / 3 + (danger ? 2 : 0));
+                    // The bulwark target is groundUnits / 3, at least 4, and 2 more while in danger.
+                    int modest = Math.Max(4, groundUnits / 3 + (danger ? 2 : 0));
                     AITrain(producer, Teams[1].heavyArmorTech
                                       && Planned("bulwark") < modest ? "bulwark" : "ranger");
                 }
                 if (producer.definition.id == "missile_factory"
-                    && Planned("missile_truck") < Math.Max(8, ranger / 3 + 3))
+                    && Planned("missile_truck") < Math.Max(8, groundUnits / 3 + 3))
                     AITrain(producer, "missile_truck");
                 if (producer.definition.id == "aircraft_factory")
                 {
@@ -3424,9 +3424,9 @@ namespace Ember.Simulation
                             // Multi-launchers need 0.6 s on a steady aim before firing.
                             if(e.aimClock<.6f) continue;
                         }
-                        bool mobileSalvo=e.definition.id=="aegis_tower";
-                        bool salvo=(multi||mobileSalvo)&&e.salvoRemaining>0&&e.salvoTarget==target.id;
-                        bool ready=(multi||mobileSalvo)?(salvo?e.salvoClock<=0:e.cooldown<=0)
+                        bool towerSalvo=e.definition.id=="aegis_tower";
+                        bool salvo=(multi||towerSalvo)&&e.salvoRemaining>0&&e.salvoTarget==target.id;
+                        bool ready=(multi||towerSalvo)?(salvo?e.salvoClock<=0:e.cooldown<=0)
                             :e.cooldown<=(IsArtillery(e)||e.definition.id=="rocket_crawler"?.0001f:0);
                         if(ready)
                         {
@@ -3482,7 +3482,7 @@ namespace Ember.Simulation
                                 Projectiles.Add(new() { id = nextProjectile++, source = e.id, target = target.id, team = e.team, damage = damage,position=launchOrigin,previousPosition=launchOrigin,aim=target.position,
                                     height=deckUp,previousHeight=deckUp,antiAirMissile=true});
                                 MissilesLaunched++; Events.Add(new SimEvent { type = "missile", source = e.id, target = target.id, team = e.team, from = launchOrigin, to = target.position, fromHeight = deckUp, toHeight=target.height+.5f });
-                                if(mobileSalvo)
+                                if(towerSalvo)
                                 {
                                     if(!salvo) { e.salvoRemaining=2; e.salvoTarget=target.id; e.salvoIndex=1; }
                                     else { e.salvoRemaining--; e.salvoIndex++; }
