@@ -34,10 +34,10 @@ namespace Ember.Testing { public sealed class GroundMovementRandomBenchmark {
     private void BuildCornerObstacleCourse(){
         // Low interior walls create several pockets while leaving the
         // perimeter and passable gaps free.
-        for(int x=46;x<=98;x++)if(x<70||x>76)world.Nav.Terrain[64*144+x]=true;
-        for(int z=65;z<=100;z++)if(z<84||z>90)world.Nav.Terrain[z*144+104]=true;
-        for(int x=55;x<=92;x++)if(x<73||x>80)world.Nav.Terrain[92*144+x]=true;
-        for(int z=75;z<=92;z++)if(z<84||z>90)world.Nav.Terrain[z*144+55]=true;
+        for(int x=46;x<=98;x++)if(x<70||x>76)world.Nav.Terrain[64*Navigation.Size+x]=true;
+        for(int z=65;z<=100;z++)if(z<84||z>90)world.Nav.Terrain[z*Navigation.Size+104]=true;
+        for(int x=55;x<=92;x++)if(x<73||x>80)world.Nav.Terrain[92*Navigation.Size+x]=true;
+        for(int z=75;z<=92;z++)if(z<84||z>90)world.Nav.Terrain[z*Navigation.Size+55]=true;
     }
     private void PrepareUnits(int unitCount){
         // Remove the opposing force. This keeps

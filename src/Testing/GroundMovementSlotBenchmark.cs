@@ -36,13 +36,13 @@ public sealed class GroundMovementSlotBenchmark {
         // A broken C/U course keeps every target reachable while forcing units
         // through different local topology. Destinations remain in the open,
         // so benchmark failures are about movement topology, not impossible orders.
-        for(int x=42;x<=100;x++) if(x<64||x>72) world.Nav.Terrain[64*144+x]=true;
-        for(int z=65;z<=106;z++) if(z<84||z>92) world.Nav.Terrain[z*144+104]=true;
-        for(int x=36;x<=94;x++) if(x<54||x>62) world.Nav.Terrain[92*144+x]=true;
-        for(int z=42;z<=92;z++) if(z<60||z>70) world.Nav.Terrain[z*144+55]=true;
+        for(int x=42;x<=100;x++) if(x<64||x>72) world.Nav.Terrain[64*Navigation.Size+x]=true;
+        for(int z=65;z<=106;z++) if(z<84||z>92) world.Nav.Terrain[z*Navigation.Size+104]=true;
+        for(int x=36;x<=94;x++) if(x<54||x>62) world.Nav.Terrain[92*Navigation.Size+x]=true;
+        for(int z=42;z<=92;z++) if(z<60||z>70) world.Nav.Terrain[z*Navigation.Size+55]=true;
         // A central divider with one gap forces units crossing the middle
         // through a shared opening.
-        for(int z=24;z<=112;z++) if(z<38||z>48) world.Nav.Terrain[z*144+76]=true;
+        for(int z=24;z<=112;z++) if(z<38||z>48) world.Nav.Terrain[z*Navigation.Size+76]=true;
     }
     private void PrepareUnits(){
         foreach(Entity e in world.Entities){

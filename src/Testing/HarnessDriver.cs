@@ -89,12 +89,12 @@ namespace Ember.Testing {
         if (scenario.ground_movement_zts_200) {
           Session.World.WideSpacingGroundTest = true;
           // The terrain grid is row-major with 144 cells per row: index = Cell(z) * 144 + Cell(x).
-          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * 144 + Navigation.Cell(tree.x)] = false;
+          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * Navigation.Size + Navigation.Cell(tree.x)] = false;
           Session.World.Trees.Clear();
         }
         if (scenario.ground_movement_50_point_b) {
           Session.World.WideSpacingGroundTest = true;
-          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * 144 + Navigation.Cell(tree.x)] = false;
+          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * Navigation.Size + Navigation.Cell(tree.x)] = false;
           Session.World.Trees.Clear();
           SetupGroundMovementPointB(50);
         }
@@ -195,8 +195,8 @@ namespace Ember.Testing {
         Point start = ReactivePlayerStartPosition(players.IndexOf(unit));
         // A candidate cell must fit the unit's radius plus a 0.04 margin, must not already be
         // taken by another start cell, and must keep clearance from units placed earlier.
-        Point clear = Session.World.Nav.Nearest(start, q => Session.World.Nav.CanFit(q, unit.definition.radius + 0.04f) && !startCells.Contains(Navigation.Cell(q.z) * 144 + Navigation.Cell(q.x)) && ReactiveSlotAvailable(unit, q, startUnits, startPositions));
-        startCells.Add(Navigation.Cell(clear.z) * 144 + Navigation.Cell(clear.x));
+        Point clear = Session.World.Nav.Nearest(start, q => Session.World.Nav.CanFit(q, unit.definition.radius + 0.04f) && !startCells.Contains(Navigation.Cell(q.z) * Navigation.Size + Navigation.Cell(q.x)) && ReactiveSlotAvailable(unit, q, startUnits, startPositions));
+        startCells.Add(Navigation.Cell(clear.z) * Navigation.Size + Navigation.Cell(clear.x));
         startUnits.Add(unit); startPositions.Add(clear);
         unit.orderDestination = unit.destination = unit.previousPosition = unit.position = clear;
         unit.target = 0; unit.order = "stop"; unit.forcedMove = true; unit.path.Clear(); unit.pathIndex = 0; unit.moving = false;
