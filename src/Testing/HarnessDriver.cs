@@ -603,7 +603,7 @@ namespace Ember.Testing {
       // time on 8 cores is 25%.
       double cpuPercent = cpuFrameMs / wallFrameMs / Math.Max(1, SystemInfo.processorCount) * 100;
       double totalCpuMs = (processTicks - cpuStartTicks) / 10000.0;
-      int trafficStuckUnits = world.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= 50).Count;
+      int trafficStuckUnits = world.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= World.TrafficStuckThresholdTicks).Count;
       FrameTimingManager.CaptureFrameTimings();
       // GPU time is reported only when a timing is returned and it is positive. Otherwise it is 0
       // with the availability flag set false.
@@ -732,7 +732,7 @@ namespace Ember.Testing {
           int wait = entity.maxWaitTicks; maxWait = Math.Max(maxWait, wait);
           // A ground unit counts as stuck once its maximum wait reaches 50 ticks. Telemetry uses
           // the same threshold.
-          if (wait >= 50) { stuck++; if (entity.team == 0) playerStuck++; else enemyStuck++; }
+          if (wait >= World.TrafficStuckThresholdTicks) { stuck++; if (entity.team == 0) playerStuck++; else enemyStuck++; }
         }
         if (entity.team == 0 && entity.definition.Building) playerBuildings++;
         if (entity.team == 1) { if (world.CanSee(0, entity.position)) visibleEnemies++; else unseenEnemies++; }
