@@ -163,9 +163,9 @@ namespace Ember.Testing {
       if (stationary) for (int i = 0; i < perSide; i++) {
         // Both lists are rebuilt on every iteration. Index i assumes each side has at least
         // perSide live non-building units after the spawns above.
-        Entity pl = Session.World.Entities.FindAll(e => e.Alive && e.team == 0 && !e.definition.Building)[i], er = Session.World.Entities.FindAll(e => e.Alive && e.team == 1 && !e.definition.Building)[i]; Point p;
-        pl.orderDestination = pl.destination = pl.previousPosition = pl.position = p = StationaryCombatPosition(0, i, perSide); pl.path.Clear(); pl.pathIndex = 0; pl.moving = false;
-        er.orderDestination = er.destination = er.previousPosition = er.position = p = StationaryCombatPosition(1, i, perSide); er.path.Clear(); er.pathIndex = 0; er.moving = false;
+        Entity pl = Session.World.Entities.FindAll(e => e.Alive && e.team == 0 && !e.definition.Building)[i], er = Session.World.Entities.FindAll(e => e.Alive && e.team == 1 && !e.definition.Building)[i];
+        pl.orderDestination = pl.destination = pl.previousPosition = pl.position = StationaryCombatPosition(0, i, perSide); pl.path.Clear(); pl.pathIndex = 0; pl.moving = false;
+        er.orderDestination = er.destination = er.previousPosition = er.position = StationaryCombatPosition(1, i, perSide); er.path.Clear(); er.pathIndex = 0; er.moving = false;
       }
       Session.World.RevealMap = true; Session.World.Reveal();
       int[] playerIds = Session.World.Entities.FindAll(e => e.Alive && e.team == 0 && !e.definition.Building).ConvertAll(e => e.id).ToArray();
