@@ -89,12 +89,12 @@ namespace Ember.Testing {
         if (scenario.ground_movement_zts_200) {
           Session.World.WideSpacingGroundTest = true;
           // The terrain grid is row-major with 144 cells per row: index = Cell(z) * 144 + Cell(x).
-          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * 144 + Navigation.Cell(tree.x)] = false;
+          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * Navigation.Size + Navigation.Cell(tree.x)] = false;
           Session.World.Trees.Clear();
         }
         if (scenario.ground_movement_50_point_b) {
           Session.World.WideSpacingGroundTest = true;
-          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * 144 + Navigation.Cell(tree.x)] = false;
+          foreach (Point tree in Session.World.Trees) Session.World.Nav.Terrain[Navigation.Cell(tree.z) * Navigation.Size + Navigation.Cell(tree.x)] = false;
           Session.World.Trees.Clear();
           SetupGroundMovementPointB(50);
         }
@@ -163,9 +163,9 @@ namespace Ember.Testing {
       if (stationary) for (int i = 0; i < perSide; i++) {
         // Both lists are rebuilt on every iteration. Index i assumes each side has at least
         // perSide live non-building units after the spawns above.
-        Entity pl = Session.World.Entities.FindAll(e => e.Alive && e.team == 0 && !e.definition.Building)[i], er = Session.World.Entities.FindAll(e => e.Alive && e.team == 1 && !e.definition.Building)[i]; Point p;
-        pl.orderDestination = pl.destination = pl.previousPosition = pl.position = p = StationaryCombatPosition(0, i, perSide); pl.path.Clear(); pl.pathIndex = 0; pl.moving = false;
-        er.orderDestination = er.destination = er.previousPosition = er.position = p = StationaryCombatPosition(1, i, perSide); er.path.Clear(); er.pathIndex = 0; er.moving = false;
+        Entity pl = Session.World.Entities.FindAll(e => e.Alive && e.team == 0 && !e.definition.Building)[i], er = Session.World.Entities.FindAll(e => e.Alive && e.team == 1 && !e.definition.Building)[i];
+        pl.orderDestination = pl.destination = pl.previousPosition = pl.position = StationaryCombatPosition(0, i, perSide); pl.path.Clear(); pl.pathIndex = 0; pl.moving = false;
+        er.orderDestination = er.destination = er.previousPosition = er.position = StationaryCombatPosition(1, i, perSide); er.path.Clear(); er.pathIndex = 0; er.moving = false;
       }
       Session.World.RevealMap = true; Session.World.Reveal();
       int[] playerIds = Session.World.Entities.FindAll(e => e.Alive && e.team == 0 && !e.definition.Building).ConvertAll(e => e.id).ToArray();
@@ -195,8 +195,8 @@ namespace Ember.Testing {
         Point start = ReactivePlayerStartPosition(players.IndexOf(unit));
         // A candidate cell must fit the unit's radius plus a 0.04 margin, must not already be
         // taken by another start cell, and must keep clearance from units placed earlier.
-        Point clear = Session.World.Nav.Nearest(start, q => Session.World.Nav.CanFit(q, unit.definition.radius + 0.04f) && !startCells.Contains(Navigation.Cell(q.z) * 144 + Navigation.Cell(q.x)) && ReactiveSlotAvailable(unit, q, startUnits, startPositions));
-        startCells.Add(Navigation.Cell(clear.z) * 144 + Navigation.Cell(clear.x));
+        Point clear = Session.World.Nav.Nearest(start, q => Session.World.Nav.CanFit(q, unit.definition.radius + 0.04f) && !startCells.Contains(Navigation.Cell(q.z) * Navigation.Size + Navigation.Cell(q.x)) && ReactiveSlotAvailable(unit, q, startUnits, startPositions));
+        startCells.Add(Navigation.Cell(clear.z) * Navigation.Size + Navigation.Cell(clear.x));
         startUnits.Add(unit); startPositions.Add(clear);
         unit.orderDestination = unit.destination = unit.previousPosition = unit.position = clear;
         unit.target = 0; unit.order = "stop"; unit.forcedMove = true; unit.path.Clear(); unit.pathIndex = 0; unit.moving = false;
@@ -603,7 +603,7 @@ namespace Ember.Testing {
       // time on 8 cores is 25%.
       double cpuPercent = cpuFrameMs / wallFrameMs / Math.Max(1, SystemInfo.processorCount) * 100;
       double totalCpuMs = (processTicks - cpuStartTicks) / 10000.0;
-      int trafficStuckUnits = world.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= 50).Count;
+      int trafficStuckUnits = world.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= World.TrafficStuckThresholdTicks).Count;
       FrameTimingManager.CaptureFrameTimings();
       // GPU time is reported only when a timing is returned and it is positive. Otherwise it is 0
       // with the availability flag set false.
@@ -732,7 +732,7 @@ namespace Ember.Testing {
           int wait = entity.maxWaitTicks; maxWait = Math.Max(maxWait, wait);
           // A ground unit counts as stuck once its maximum wait reaches 50 ticks. Telemetry uses
           // the same threshold.
-          if (wait >= 50) { stuck++; if (entity.team == 0) playerStuck++; else enemyStuck++; }
+          if (wait >= World.TrafficStuckThresholdTicks) { stuck++; if (entity.team == 0) playerStuck++; else enemyStuck++; }
         }
         if (entity.team == 0 && entity.definition.Building) playerBuildings++;
         if (entity.team == 1) { if (world.CanSee(0, entity.position)) visibleEnemies++; else unseenEnemies++; }
