@@ -1160,9 +1160,8 @@ namespace Ember.Presentation {
                     }
                 } else {
                 if (ev.type == "shot") {
-                    const int maxProjectileCreatesPerFrame = MaxProjectileCreatesPerFrame;
                     // Shot visuals beyond eight per frame are dropped, not deferred.
-                    if (effectsThisFrame >= maxProjectileCreatesPerFrame) continue;
+                    if (effectsThisFrame >= MaxProjectileCreatesPerFrame) continue;
                     effectsThisFrame++;
                     Entity shooter = World.Get(ev.source);
                     // All rifle tanks share one firing sequence.
@@ -1202,10 +1201,9 @@ namespace Ember.Presentation {
                         // Destroyed impacts are a little stronger than a hit.
                         battleScars.Stamp(impact, (ev.type == "destroyed" ? 2f : 1.65f) * impactScale, 0);
                         // Cap heavy concurrent impact sparks and smoke puffs.
-                        const int maxImpactEffectsPerFrame = MaxImpactEffectsPerFrame;
                         // Only the burst is capped, at four per frame. The scar above has already
                         // been stamped.
-                        if (impactEffectsThisFrame >= maxImpactEffectsPerFrame) continue;
+                        if (impactEffectsThisFrame >= MaxImpactEffectsPerFrame) continue;
                         impactEffectsThisFrame++;
                         artilleryEffects.Burst(impact, true, impactScale);
                 }
@@ -1234,10 +1232,9 @@ namespace Ember.Presentation {
                 bool gunRound = p.rapidMissile || p.heavyMissile || p.fighterMissile || p.helicopterMissile || p.antiAirMissile;
                 bool isNew = false;
                 if (!missiles.TryGetValue(p.id, out GameObject go)) {
-                    const int maxProjectileCreatesPerFrame = MaxProjectileCreatesPerFrame;
                     // Projectiles over the creation cap get no object this frame. They are still
                     // added to activeMissileIds, so they are not pruned and are created later.
-                    if (missileCreates >= maxProjectileCreatesPerFrame) continue;
+                    if (missileCreates >= MaxProjectileCreatesPerFrame) continue;
                     missileCreates++;
                     isNew = true;
                     // Heavy and rapid missiles from a known launcher follow a launch path from the
