@@ -376,11 +376,11 @@ namespace Ember.Presentation {
             float oasis = Mathf.SmoothStep(0, 1, Mathf.Clamp01(1 - Mathf.Sqrt((x - 108) * (x - 108) + (z - 38) * (z - 38)) / 68f + noise));
             float dunes = Mathf.SmoothStep(0, 1, Mathf.Clamp01(1 - Mathf.Sqrt((x - 78) * (x - 78) + (z - 112) * (z - 112)) / 60f + noise));
             var darkSoil = ColorTheme.TerrainSoil; var frontierTurf = ColorTheme.TerrainMeadow;
-            var wetReed = ColorTheme.TerrainGolden; var blueshiftDune = ColorTheme.TerrainDry;
+            var wetReed = ColorTheme.TerrainGolden; var dryDune = ColorTheme.TerrainDry;
             // The soil weight .32 keeps the total above zero, so the division is defined far from
             // every region.
             float total = .32f + plateau + oasis + dunes;
-            Color blended = (darkSoil * .32f + frontierTurf * plateau + wetReed * oasis + blueshiftDune * dunes) / total;
+            Color blended = (darkSoil * .32f + frontierTurf * plateau + wetReed * oasis + dryDune * dunes) / total;
             float edge = Mathf.Min(Mathf.Min(x, 144 - x), Mathf.Min(z, 144 - z));
             // border is 1 at the map edge and fades to 0 eight units in.
             float border = 1 - Mathf.SmoothStep(0, 8, Mathf.Max(0, edge));
@@ -931,17 +931,17 @@ namespace Ember.Presentation {
                 if (rig != null) rig.SetMoveNormalized(!e.definition.Building && e.definition.speed > .001f ? Mathf.Clamp01(motion.magnitude / Mathf.Max(.001f, delta * e.definition.speed)) : 0f);
                 var artillery = model.GetComponent<ArtilleryModel>();
                 if (artillery != null) artillery.Sync(e, World.Get(e.target));
-                var strikeTank = model.GetComponent<TankGun>();
-                if (strikeTank != null) {
+                var tankGun = model.GetComponent<TankGun>();
+                if (tankGun != null) {
                     Entity tracked = e.target != 0 ? World.Get(e.target) : null;
                     if (tracked != null && tracked.Alive && known)
-                        strikeTank.TrackTarget(CombatAim(model.transform.position,
+                        tankGun.TrackTarget(CombatAim(model.transform.position,
                             new Vector3(tracked.position.x, tracked.height, tracked.position.z), e.id, tracked.id));
                     else if (!e.definition.Building) {
                         var moveDirection = new Vector3(e.position.x - e.previousPosition.x, 0, e.position.z - e.previousPosition.z);
-                        if (moveDirection.sqrMagnitude > .001f) strikeTank.TrackDirection(moveDirection);
-                        else strikeTank.StopTracking();
-                    } else strikeTank.StopTracking();
+                        if (moveDirection.sqrMagnitude > .001f) tankGun.TrackDirection(moveDirection);
+                        else tankGun.StopTracking();
+                    } else tankGun.StopTracking();
                 }
                 if (e.definition.fixedWing) {
                     // Interpolate across the simulation heading discontinuity;
@@ -1104,29 +1104,29 @@ namespace Ember.Presentation {
                 if (ev.type == "produced" && productionFactoryDoors.ContainsKey(ev.source)) productionFactoryDoorOpenUntil[ev.source] = Time.time + FactoryDoorHoldSeconds;
                 // Maintain production timing even when hidden by fog.
                 if (ev.type == "produced") {
-                    Entity producedTank = World.Get(ev.target), producedFactory = World.Get(ev.source);
-                    if (producedTank != null && producedFactory != null &&
+                    Entity producedUnit = World.Get(ev.target), producedFactory = World.Get(ev.source);
+                    if (producedUnit != null && producedFactory != null &&
                         (producedFactory.definition.id == "missile_factory" || producedFactory.definition.id == "foundry") &&
-                        !producedTank.definition.Building) {
-                        Vector3 exit = new Vector3(producedFactory.position.x, producedTank.height, producedFactory.position.z);
-                        Vector3 destination = new Vector3(ev.from.x, producedTank.height, ev.from.z);
+                        !producedUnit.definition.Building) {
+                        Vector3 exit = new Vector3(producedFactory.position.x, producedUnit.height, producedFactory.position.z);
+                        Vector3 destination = new Vector3(ev.from.x, producedUnit.height, ev.from.z);
                         // Fog can end while the gate remains off-screen. Always
                         // supply a fallback bay before consuming this completion.
                         if (productionFactoryDoors.TryGetValue(ev.source, out var exitDoor)) {
                             if (exitDoor.authored != null) {
                                 // The native production node keeps the same exit height as the parking bay.
                                 Vector3 spawn = exitDoor.authored.GetProductionExitPosition();
-                                exit = new Vector3(spawn.x, producedTank.height, spawn.z);
+                                exit = new Vector3(spawn.x, producedUnit.height, spawn.z);
                             } else if (exitDoor.controller != null && exitDoor.controller.tankSpawnPoint != null) {
                                 Vector3 spawn = exitDoor.controller.tankSpawnPoint.position;
-                                exit = new Vector3(spawn.x, producedTank.height, spawn.z);
+                                exit = new Vector3(spawn.x, producedUnit.height, spawn.z);
                             }
                         }
                         Vector3 direction = destination - exit; direction.y = 0;
                         // A unit that appears almost on its exit point (under .2 units away) rolls
                         // out backward along -z.
                         if (direction.sqrMagnitude < .04f) direction = Vector3.back; direction.Normalize();
-                        productionExitVisuals[producedTank.id] = new ProductionExitVisual {
+                        productionExitVisuals[producedUnit.id] = new ProductionExitVisual {
                             from = exit - direction * .75f, to = destination, started = Time.time, duration = 1.65f
                         };
                     }
@@ -1229,7 +1229,7 @@ namespace Ember.Presentation {
             foreach (var p in World.Projectiles) {
                 activeMissileIds.Add(p.id);
                 // Missile kinds listed here get a MissileExhaust instead of a trail.
-                bool gunRound = p.rapidMissile || p.heavyMissile || p.fighterMissile || p.helicopterMissile || p.antiAirMissile;
+                bool exhaustMissile = p.rapidMissile || p.heavyMissile || p.fighterMissile || p.helicopterMissile || p.antiAirMissile;
                 bool isNew = false;
                 if (!missiles.TryGetValue(p.id, out GameObject go)) {
                     // Projectiles over the creation cap get no object this frame. They are still
@@ -1252,8 +1252,8 @@ namespace Ember.Presentation {
                     Vector3 scale = p.rapidMissile ? new Vector3(.105f, .26f, .105f) : p.artilleryShell ? new Vector3(.18f, .32f, .18f) : p.heavyMissile ? new Vector3(.20f, .48f, .20f) : p.helicopterMissile ? new Vector3(.23f, .56f, .23f) : new Vector3(.18f, .5f, .18f);
                     Color color = p.artilleryShell ? Art.Dark : p.bomb ? Art.Dark : p.heavyMissile ? Art.OreColor : p.helicopterMissile ? Art.OreColor : Art.Ivory;
                     go = Factory.Part(transform, PrimitiveType.Capsule, Vector3.zero, scale, color); missiles[p.id] = go;
-                    if (!gunRound) {
-                        // Trails go only on projectiles outside the gunRound kinds.
+                    if (!exhaustMissile) {
+                        // Trails go only on projectiles outside the exhaustMissile kinds.
                         var trail = go.AddComponent<TrailRenderer>(); trail.sharedMaterial = Factory.Material(p.bomb ? Art.OreColor : p.heavyMissile ? new Color(.95f, .98f, .96f) : p.helicopterMissile ? new Color(1f, .55f, .1f) : new Color(.8f, .8f, .72f)); trail.time = p.artilleryShell ? 1.3f : p.heavyMissile ? 1.05f : p.helicopterMissile ? .72f : .55f; trail.startWidth = p.artilleryShell ? .16f : p.heavyMissile ? .28f : p.helicopterMissile ? .18f : .15f; trail.endWidth = .01f; trail.minVertexDistance = .08f;
                     }
                     // Keep the rocket exhaust off bombs and artillery shells
@@ -1269,7 +1269,7 @@ namespace Ember.Presentation {
                         var core = Factory.Part(fire.transform, PrimitiveType.Sphere, new Vector3(0, .05f, 0), Vector3.one * (p.heavyMissile ? .14f : p.helicopterMissile ? .10f : .085f), new Color(1, .9f, .36f));
                         core.name = "Hot yellow core";
                         core.GetComponent<Renderer>().sharedMaterial = Factory.EmissiveMaterial(new Color(1, .72f, .14f));
-                        if (!gunRound) {
+                        if (!exhaustMissile) {
                             var exhaustTrail = fire.AddComponent<TrailRenderer>();
                             exhaustTrail.sharedMaterial = Factory.EmissiveMaterial(new Color(1f, .28f, .015f));
                             exhaustTrail.time = p.heavyMissile ? .28f : p.helicopterMissile ? .22f : .18f;
@@ -1281,7 +1281,7 @@ namespace Ember.Presentation {
                         var nose = Factory.Part(go.transform, PrimitiveType.Sphere, new Vector3(0, .42f, 0), Vector3.one * .15f, Art.Coral);
                         nose.name = "Missile nose";
                     }
-                    if (gunRound) missileExhausts[p.id] = MissileExhaust.Create(transform, p.heavyMissile ? MissileExhaust.Profile.Heavy : MissileExhaust.Profile.Missile);
+                    if (exhaustMissile) missileExhausts[p.id] = MissileExhaust.Create(transform, p.heavyMissile ? MissileExhaust.Profile.Heavy : MissileExhaust.Profile.Missile);
                 }
                 // Each projectile is shown only inside the player's current sight.
                 go.SetActive(World.CanSee(0, p.position));
@@ -1297,13 +1297,13 @@ namespace Ember.Presentation {
                 Vector3 pos = Vector3.Lerp(from, to, interpolation);
                 Vector3 direction = to - from;
                 // The launch path replaces the interpolated position and heading.
-                if (missileLaunchPaths.TryGetValue(p.id, out MissileLaunchPath stealthPath)) {
+                if (missileLaunchPaths.TryGetValue(p.id, out MissileLaunchPath launchPath)) {
                     Entity tracked = World.Get(p.target);
-                    float stealthTargetHeight = tracked != null ? tracked.height + .5f : .5f;
+                    float launchTargetHeight = tracked != null ? tracked.height + .5f : .5f;
                     // The launch path is sampled .1 s behind simulated age and advances with the
                     // interpolation fraction. It is never negative.
-                    float stealthAge = Mathf.Max(0, p.age - .1f + Mathf.Clamp01(interpolation) * .1f);
-                    stealthPath.Evaluate(p, stealthAge, stealthTargetHeight, out pos, out direction);
+                    float launchAge = Mathf.Max(0, p.age - .1f + Mathf.Clamp01(interpolation) * .1f);
+                    launchPath.Evaluate(p, launchAge, launchTargetHeight, out pos, out direction);
                 }
                 // Fighter and helicopter missiles that did not move this tick are pointed at their
                 // aim point, so their rotation stays defined.
@@ -1357,7 +1357,7 @@ namespace Ember.Presentation {
             foreach (var kv in missiles) if (!activeMissileIds.Contains(kv.Key)) { Destroy(kv.Value); staleMissileIds.Add(kv.Key); }
             foreach (int key in staleMissileIds) {
                 missiles.Remove(key); projectileSurfaceAnchors.Remove(key); missileLaunchPaths.Remove(key);
-                // Gun-round exhausts are told to finish instead of being destroyed with the
+                // Missile exhausts are told to finish instead of being destroyed with the
                 // capsule.
                 if (missileExhausts.TryGetValue(key, out MissileExhaust exhaust)) { exhaust.Finish(); missileExhausts.Remove(key); }
             }
