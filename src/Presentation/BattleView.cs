@@ -88,7 +88,7 @@ namespace Ember.Presentation {
         Mesh fogMesh; Color[] fogColors; Texture2D fogTexture;
         Material fogMaterial; bool lastFogRevealMap;
         public bool CameraTunerOpen;
-        public Vector3 Focus = new Vector3(19, 0, DefaultFixedZoom);
+        public Vector3 Focus = new Vector3(19, 0, 18);
         public float Zoom = DefaultFixedZoom, Pitch = DefaultPitch, Yaw = 0, FieldOfView = DefaultPerspectiveFov;
         public CameraViewMode ViewMode = CameraViewMode.AerialPerspective;
         private float fixedPitch, fixedYaw, fixedZoom;
@@ -489,7 +489,7 @@ namespace Ember.Presentation {
             Zoom = Mathf.Clamp(Zoom, Mathf.Min(11, maximumCameraDistance), Mathf.Min(SettingsMaxZoom, maximumCameraDistance));
             float visibleWidth = Zoom * Camera.aspect;
             float visibleDepth = Zoom / flatView;
-            float panMargin = ViewMode == CameraViewMode.AerialPerspective ? CameraPanSmoothness : 6;
+            float panMargin = ViewMode == CameraViewMode.AerialPerspective ? 12f : 6;
             // Focus is kept far enough from the edges that the view mostly stays over the map.
             // panMargin lets the view overshoot by 12 in perspective and 6 in orthographic. If the
             // view is wider than the map, the lower bound exceeds the upper one and Mathf.Clamp
@@ -544,7 +544,7 @@ namespace Ember.Presentation {
         }
 
         public void ResetCameraTuning() {
-            Focus = new Vector3(19f, 0f, DefaultFixedZoom);
+            Focus = new Vector3(19f, 0f, 18f);
             if (ViewMode == CameraViewMode.AerialPerspective) {
                 Pitch = DefaultPitch; Yaw = 0f; Zoom = DefaultAerialZoom; FieldOfView = DefaultPerspectiveFov;
             } else {
@@ -764,8 +764,8 @@ namespace Ember.Presentation {
             if (door.roofHatch) {
                 var left = door.panels.Length > 0 ? door.panels[0] : null;
                 var right = door.panels.Length > 1 ? door.panels[1] : null;
-                if (left != null) { left.localPosition = Vector3.Lerp(new Vector3(-.56f, FactoryDoorPreOpenSeconds, -.12f), new Vector3(-1.72f, 2.92f, -.12f), opening); left.localRotation = Quaternion.Euler(0, 0, -28 * opening); }
-                if (right != null) { right.localPosition = Vector3.Lerp(new Vector3(.56f, FactoryDoorPreOpenSeconds, -.12f), new Vector3(1.72f, 2.92f, -.12f), opening); right.localRotation = Quaternion.Euler(0, 0, 28 * opening); }
+                if (left != null) { left.localPosition = Vector3.Lerp(new Vector3(-.56f, 2.4f, -.12f), new Vector3(-1.72f, 2.92f, -.12f), opening); left.localRotation = Quaternion.Euler(0, 0, -28 * opening); }
+                if (right != null) { right.localPosition = Vector3.Lerp(new Vector3(.56f, 2.4f, -.12f), new Vector3(1.72f, 2.92f, -.12f), opening); right.localRotation = Quaternion.Euler(0, 0, 28 * opening); }
             } else {
                 for (int i = 0; i < door.panels.Length; i++) {
                     var panel = door.panels[i];
@@ -897,7 +897,7 @@ namespace Ember.Presentation {
                 var stabilizers = model.transform.Find("Missile Stabilizers");
                 var skyguard = model.GetComponent<SkyguardRig>();
                 if (skyguard != null) skyguard.SetDeployment(e.retractionClock > 0
-                    ? e.retractionStart * e.retractionClock / FactoryDoorCloseSeconds
+                    ? e.retractionStart * e.retractionClock / .8f
                     : e.deployed ? 1f : Mathf.Clamp01(e.deploymentClock / World.DeploymentDuration(e)));
                 if (stabilizers != null && skyguard == null) {
                     bool visible = e.deployed || e.deploymentClock > 0;
