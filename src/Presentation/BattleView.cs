@@ -336,7 +336,7 @@ namespace Ember.Presentation {
             var vertices = new List<Vector3>(); var colors = new List<Color>(); var triangles = new List<int>();
             // A 36 x 36 grid of 4-unit quads. Each quad has its own four vertices, so colours stay
             // per-quad.
-            for (int row = 0; row < 144; row += 4) for (int col = 0; col < 144; col += 4) {
+            for (int row = 0; row < Navigation.Size; row += 4) for (int col = 0; col < Navigation.Size; col += 4) {
                 int first = vertices.Count;
                 Vector3[] quad = { new Vector3(col, .015f, row), new Vector3(col, .015f, row + 4), new Vector3(col + 4, .015f, row + 4), new Vector3(col + 4, .015f, row) };
                 foreach (var corner in quad) {
@@ -381,7 +381,7 @@ namespace Ember.Presentation {
             // every region.
             float total = .32f + plateau + oasis + dunes;
             Color blended = (darkSoil * .32f + frontierTurf * plateau + wetReed * oasis + dryDune * dunes) / total;
-            float edge = Mathf.Min(Mathf.Min(x, 144 - x), Mathf.Min(z, 144 - z));
+            float edge = Mathf.Min(Mathf.Min(x, Navigation.Size - x), Mathf.Min(z, Navigation.Size - z));
             // border is 1 at the map edge and fades to 0 eight units in.
             float border = 1 - Mathf.SmoothStep(0, 8, Mathf.Max(0, edge));
             // Keep a readable border ring while avoiding hard-edged build lanes.
@@ -423,7 +423,7 @@ namespace Ember.Presentation {
 
         void BuildPerimeter() {
             var wall = new GameObject("Tactical perimeter"); wall.transform.SetParent(transform, false);
-            float w = 1.4f, d = 144;
+            float w = 1.4f, d = Navigation.Size;
             Color teal = new Color(.1f, .72f, .68f), orange = new Color(.92f, .27f, .18f);
             Factory.EmissivePart(wall.transform, PrimitiveType.Cube, new Vector3(d * .5f, .065f, w), new Vector3(d - 5, .045f, .12f), teal);
             Factory.EmissivePart(wall.transform, PrimitiveType.Cube, new Vector3(d * .5f, .065f, d - w), new Vector3(d - 5, .045f, .12f), orange);
@@ -444,18 +444,18 @@ namespace Ember.Presentation {
         void BuildFog() {
             // The margin is ceil(24 * 1.2) = 29 cells, so the texture is 144 + 58 = 202 texels
             // square.
-            int margin = Mathf.CeilToInt(24f * 1.2f), resolution = 144 + margin * 2;
+            int margin = Mathf.CeilToInt(24f * 1.2f), resolution = Navigation.Size + margin * 2;
             fogTexture = new Texture2D(resolution, resolution, TextureFormat.RGBA32, false); fogTexture.filterMode = FilterMode.Bilinear; fogTexture.wrapMode = TextureWrapMode.Clamp; lastFogTick = -1;
             // Render queue 3100 draws the fog after the default transparent queue (3000).
             fogMaterial = new Material(Shader.Find("Sprites/Default")); fogMaterial.mainTexture = fogTexture; fogMaterial.renderQueue = 3100;
             var go = new GameObject("Tactical fog"); go.transform.SetParent(transform);
             fogMesh = new Mesh();
-            float outer = margin, inner = 144;
+            float outer = margin, inner = Navigation.Size;
             float[] edgeX = { -outer, 0, inner, inner + outer };
             // The UV breakpoints line up with edgeX: 29/202 at world 0 and 173/202 at world 144.
             // This puts each fog texel over its game cell, and the padding stretches across the
             // outer skirt.
-            float[] edgeU = { 0, margin / (float)resolution, (margin + 144) / (float)resolution, 1 };
+            float[] edgeU = { 0, margin / (float)resolution, (margin + Navigation.Size) / (float)resolution, 1 };
             var vertices = new List<Vector3>(); var uvs = new List<Vector2>(); var triangles = new List<int>();
             // This builds a 4 x 4 vertex grid, 3 x 3 quads, at height 4.5 so the fog sits above
             // units and buildings. The outer ring of quads extends 29 units past the map.
@@ -483,7 +483,7 @@ namespace Ember.Presentation {
             // The largest zoom that still fits the 144-unit map, limited by width or by depth. At
             // aspect 16:9 the width limit is 144 / 3.56 = 40.5. At pitch 60 the depth limit is 144
             // * .866 / 2 = 62.4, so 40.5 applies.
-            float maximumCameraDistance = Mathf.Min(144f / (2f * Camera.aspect), 144 * flatView / 2f);
+            float maximumCameraDistance = Mathf.Min(144f / (2f * Camera.aspect), Navigation.Size * flatView / 2f);
             // When the map fits fewer than 11 units, both bounds collapse to maximumCameraDistance
             // and zoom is pinned there.
             Zoom = Mathf.Clamp(Zoom, Mathf.Min(11, maximumCameraDistance), Mathf.Min(SettingsMaxZoom, maximumCameraDistance));
@@ -494,8 +494,8 @@ namespace Ember.Presentation {
             // panMargin lets the view overshoot by 12 in perspective and 6 in orthographic. If the
             // view is wider than the map, the lower bound exceeds the upper one and Mathf.Clamp
             // returns the upper bound.
-            Focus = new Vector3(Mathf.Clamp(Focus.x, Mathf.Max(0, visibleWidth - panMargin), 144 - Mathf.Max(0, visibleWidth - panMargin)),
-                0, Mathf.Clamp(Focus.z, Mathf.Max(0, visibleDepth - panMargin), 144 - Mathf.Max(0, visibleDepth - panMargin)));
+            Focus = new Vector3(Mathf.Clamp(Focus.x, Mathf.Max(0, visibleWidth - panMargin), Navigation.Size - Mathf.Max(0, visibleWidth - panMargin)),
+                0, Mathf.Clamp(Focus.z, Mathf.Max(0, visibleDepth - panMargin), Navigation.Size - Mathf.Max(0, visibleDepth - panMargin)));
             // A snap jumps the rendered camera straight to the target. It is used after mode
             // changes and resets.
             if (snapCamera) { renderedFocus = Focus; renderedZoom = Zoom; snapCamera = false; }
@@ -1074,14 +1074,14 @@ namespace Ember.Presentation {
             if (lastFogTick >= 0 && World.Tick / 5 == lastFogTick / 5 && lastFogRevealMap == World.RevealMap) return;
             // The texture is padded by the same margin on every side. With resolution 202 this
             // gives o = 29, so texel 29 maps to game cell 0.
-            int o = (fogTexture.width - 144) / 2;
+            int o = (fogTexture.width - Navigation.Size) / 2;
             for (int y = 0; y < fogTexture.width; y++) for (int x = 0; x < fogTexture.width; x++) {
                 // Clamping repeats the outermost game cells across the padding, so the fog beyond
                 // the map edge matches its nearest border cell.
                 int gameX = Mathf.Clamp(x - o, 0, 143), gameZ = Mathf.Clamp(y - o, 0, 143);
                 // World.Visible and World.Explored are row-major 144 x 144 grids indexed z * 144 +
                 // x. fogColors is row-major over the padded texture.
-                int index = gameZ * 144 + gameX, rowIndex = y * fogTexture.width + x;
+                int index = gameZ * Navigation.Size + gameX, rowIndex = y * fogTexture.width + x;
                 // Alpha 0 reveals a visible cell, .20 dims an explored one and .52 covers one
                 // never seen.
                 fogColors[rowIndex] = new Color(.065f, .115f, .140f, World.Visible[0][index] ? 0f : World.Explored[index] ? .20f : .52f);

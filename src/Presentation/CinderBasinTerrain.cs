@@ -15,14 +15,14 @@ public void Build(World state){world=state;solidMaterial=Mat("BasinNature");leaf
 /// searches a 13 by 13 window, so with no rock within 6 cells the distance stays at the cap of 8.
 /// The 144 stride must match Size.
 /// </summary>
-void CacheObstacles(){rockCells=(bool[])world.Nav.Terrain.Clone();foreach(var t in world.Trees)rockCells[Navigation.Cell(t.z)*144+Navigation.Cell(t.x)]=false;rockDistance=new float[rockCells.Length];for(int z=0;z<144;z++)for(int x=0;x<144;x++){float best=8;for(int dz=-6;dz<=6;dz++)for(int dx=-6;dx<=6;dx++){int cx=x+dx,cz=z+dz;if(cx>=0&&cz>=0&&cx<Size&&cz<Size&&rockCells[cz*144+cx])best=Mathf.Min(best,Mathf.Sqrt(dx*dx+dz*dz));}rockDistance[z*144+x]=best;}}
-float RockDistance(float x,float z)=>rockDistance[Navigation.Cell(z)*144+Navigation.Cell(x)];
+void CacheObstacles(){rockCells=(bool[])world.Nav.Terrain.Clone();foreach(var t in world.Trees)rockCells[Navigation.Cell(t.z)*Navigation.Size+Navigation.Cell(t.x)]=false;rockDistance=new float[rockCells.Length];for(int z=0;z<Navigation.Size;z++)for(int x=0;x<Navigation.Size;x++){float best=8;for(int dz=-6;dz<=6;dz++)for(int dx=-6;dx<=6;dx++){int cx=x+dx,cz=z+dz;if(cx>=0&&cz>=0&&cx<Size&&cz<Size&&rockCells[cz*Navigation.Size+cx])best=Mathf.Min(best,Mathf.Sqrt(dx*dx+dz*dz));}rockDistance[z*Navigation.Size+x]=best;}}
+float RockDistance(float x,float z)=>rockDistance[Navigation.Cell(z)*Navigation.Size+Navigation.Cell(x)];
 /// <summary>
 /// This blends the four nearest cell centres, which sit at cell index plus 0.5. For example, x=10.5
 /// hits cell 10 exactly, and x=11.0 is an even mix of cells 10 and 11. The clamp keeps edge samples
 /// on the outermost cells.
 /// </summary>
-float GroundRockDistance(float x,float z){float sampleX=Mathf.Clamp(x-.5f,0,143),sampleZ=Mathf.Clamp(z-.5f,0,143);int x0=Mathf.FloorToInt(sampleX),z0=Mathf.FloorToInt(sampleZ),x1=Mathf.Min(x0+1,143),z1=Mathf.Min(z0+1,143);float fx=sampleX-x0,fz=sampleZ-z0;float south=Mathf.Lerp(rockDistance[z0*144+x0],rockDistance[z0*144+x1],fx),north=Mathf.Lerp(rockDistance[z1*144+x0],rockDistance[z1*144+x1],fx);return Mathf.Lerp(south,north,fz);} 
+float GroundRockDistance(float x,float z){float sampleX=Mathf.Clamp(x-.5f,0,143),sampleZ=Mathf.Clamp(z-.5f,0,143);int x0=Mathf.FloorToInt(sampleX),z0=Mathf.FloorToInt(sampleZ),x1=Mathf.Min(x0+1,143),z1=Mathf.Min(z0+1,143);float fx=sampleX-x0,fz=sampleZ-z0;float south=Mathf.Lerp(rockDistance[z0*Navigation.Size+x0],rockDistance[z0*Navigation.Size+x1],fx),north=Mathf.Lerp(rockDistance[z1*Navigation.Size+x0],rockDistance[z1*Navigation.Size+x1],fx);return Mathf.Lerp(south,north,fz);} 
 static float Noise(float x,float z)=>Mathf.PerlinNoise(x,z);static float Smooth(float low,float high,float value)=>Mathf.SmoothStep(0,1,Mathf.InverseLerp(low,high,value));
 public static Color MapColor(float x,float z){var grass=Noise(x*.052f+27,z*.052f+13);return Color.Lerp(C(.73f,.56f,.29f),C(.36f,.51f,.17f),Smooth(.46f,.57f,grass));}
 void BuildGround(){
@@ -83,7 +83,7 @@ Geometry Batch(Dictionary<int,Geometry> batches,Vector3 p){int key=Mathf.FloorTo
 /// "cathedral" stone also needs rock to the east and north, and the bounds test keeps those
 /// neighbour reads inside the grid.
 /// </summary>
-void BuildRidges(){for(int z=0;z<Size;z++)for(int x=0;x<Size;x++){if(!rockCells[z*144+x])continue;var p=new Vector3(x+.5f,0,z+.5f);var geometry=Batch(stone,p);Rock(geometry,p,new(.69f,R(.24f,.56f),.69f),R(0,6.28f),C(.36f,.4f,.4f));if(x%2!=0||z%2!=0)continue;bool cathedral=x>0&&z>0&&x+1<Size&&z+1<Size&&rockCells[z*144+x+1]&&rockCells[(z+1)*144+x];float height=cathedral?R(1.7f,2.8f)+Noise(x*.31f,z*.31f)*1.3f:R(.7f,1.65f);p+=new Vector3(R(-.25f,.25f),.13f,R(-.25f,.25f));Rock(geometry,p,new(cathedral?R(1.12f,1.43f):.72f,height,cathedral?R(1.1f,1.4f):.72f),R(0,6.28f),C(.43f,.47f,.48f));if(cathedral)Rock(geometry,p+new Vector3(.6f,.1f,-.6f),new(.74f,height*.53f,.64f),R(0,6.28f),C(.48f,.5f,.46f));}}
+void BuildRidges(){for(int z=0;z<Size;z++)for(int x=0;x<Size;x++){if(!rockCells[z*Navigation.Size+x])continue;var p=new Vector3(x+.5f,0,z+.5f);var geometry=Batch(stone,p);Rock(geometry,p,new(.69f,R(.24f,.56f),.69f),R(0,6.28f),C(.36f,.4f,.4f));if(x%2!=0||z%2!=0)continue;bool cathedral=x>0&&z>0&&x+1<Size&&z+1<Size&&rockCells[z*Navigation.Size+x+1]&&rockCells[(z+1)*Navigation.Size+x];float height=cathedral?R(1.7f,2.8f)+Noise(x*.31f,z*.31f)*1.3f:R(.7f,1.65f);p+=new Vector3(R(-.25f,.25f),.13f,R(-.25f,.25f));Rock(geometry,p,new(cathedral?R(1.12f,1.43f):.72f,height,cathedral?R(1.1f,1.4f):.72f),R(0,6.28f),C(.43f,.47f,.48f));if(cathedral)Rock(geometry,p+new Vector3(.6f,.1f,-.6f),new(.74f,height*.53f,.64f),R(0,6.28f),C(.48f,.5f,.46f));}}
 void Rock(Geometry g,Vector3 p,Vector3 scale,float yaw,Color color){
 Vector3[,] ring=new Vector3[4,7];float[] radii={1,.94f,.76f,.53f},heights={0,.29f,.73f,1};float lean=R(-.18f,.18f);
 for(int r=0;r<4;r++)for(int i=0;i<7;i++){float angle=yaw+i*Mathf.PI*2/7,radius=radii[r]*R(.87f,1.12f);ring[r,i]=p+Vector3.Scale(new(Mathf.Cos(angle)*radius+lean*r,heights[r]+(r==0?0:R(-.055f,.055f)),Mathf.Sin(angle)*radius),scale);}
