@@ -306,9 +306,9 @@ namespace Ember.Presentation
             layer.transform.localPosition = new Vector3(0f, 0f, offset);
             Mesh mesh = new Mesh();
             mesh.name = name;
-            // Despite its name, endRadius is the depth along -Z of the middle ring. For example,
+            // middleDepth is the depth along -Z of the middle ring. For example,
             // length 0.9 puts the middle ring at z = -0.468 and the tip at z = -0.9.
-            float endRadius = length * 0.52f;
+            float middleDepth = length * 0.52f;
             float rearRadius = radius * 0.58f;
             // The cross-section is a diamond 0.62 times as tall as it is wide. The front ring is
             // at z = 0, the middle ring at 0.58 of the radius, and the single tip point closes the
@@ -316,7 +316,7 @@ namespace Ember.Presentation
             Vector3[] vertices = new Vector3[9]
             {
                 new Vector3(-radius, 0f, 0f), new Vector3(0f, radius * 0.62f, 0f), new Vector3(radius, 0f, 0f), new Vector3(0f, -radius * 0.62f, 0f),
-                new Vector3(-rearRadius, 0f, -endRadius), new Vector3(0f, rearRadius * 0.62f, -endRadius), new Vector3(rearRadius, 0f, -endRadius), new Vector3(0f, -rearRadius * 0.62f, -endRadius),
+                new Vector3(-rearRadius, 0f, -middleDepth), new Vector3(0f, rearRadius * 0.62f, -middleDepth), new Vector3(rearRadius, 0f, -middleDepth), new Vector3(0f, -rearRadius * 0.62f, -middleDepth),
                 new Vector3(0f, 0f, -length)
             };
             // There are twelve triangles: eight join the front and middle rings, and four close
@@ -712,7 +712,7 @@ namespace Ember.Presentation
                 case "missile_truck":
                 {
                     Color chassisBlack = new Color(0.055f, 0.075f, 0.08f);
-                    Color graphiteOrange = new Color(0.035f, 0.12f, 0.14f);
+                    Color graphiteTeal = new Color(0.035f, 0.12f, 0.14f);
                     Color graphiteAccent = new Color(0.18f, 0.25f, 0.27f);
                     Color teamLow = e.team == 0
                         ? Color.Lerp(Ivory, Dark, 0.1f) : Color.Lerp(Coral, Dark, 0.3f);
@@ -731,7 +731,7 @@ namespace Ember.Presentation
                     BeveledBox(root.transform, new Vector3(0f, 0.78f, 0.35f), new Vector3(1.65f, 0.28f, 1.65f), teamLow, 0.13f);
                     BeveledBox(root.transform, new Vector3(0f, 1.03f, -0.72f), new Vector3(1.42f, 0.72f, 0.92f), teamLow, 0.12f, new Vector3(-8f, 0f, 0f));
                     BeveledBox(root.transform, new Vector3(0f, 0.72f, -1.18f), new Vector3(1.55f, 0.18f, 0.22f), teamPanel, 0.06f, new Vector3(-12f, 0f, 0f));
-                    Part(root.transform, PrimitiveType.Cube, new Vector3(0f, 1.1f, -1.2f), new Vector3(1.12f, 0.18f, 0.08f), graphiteOrange, new Vector3(-12f, 0f, 0f));
+                    Part(root.transform, PrimitiveType.Cube, new Vector3(0f, 1.1f, -1.2f), new Vector3(1.12f, 0.18f, 0.08f), graphiteTeal, new Vector3(-12f, 0f, 0f));
                     Part(root.transform, PrimitiveType.Cube, new Vector3(-0.74f, 1.01f, -0.72f), new Vector3(0.08f, 0.45f, 0.72f), team, new Vector3(0f, 0f, -8f));
                     Part(root.transform, PrimitiveType.Cube, new Vector3(0.74f, 1.01f, -0.72f), new Vector3(0.08f, 0.45f, 0.72f), team, new Vector3(0f, 0f, 8f));
                     Part(root.transform, PrimitiveType.Cube, new Vector3(0f, 0.72f, -1.27f), new Vector3(1.65f, 0.16f, 0.12f), Dark);
