@@ -88,7 +88,7 @@ namespace Ember.Presentation {
         Mesh fogMesh; Color[] fogColors; Texture2D fogTexture;
         Material fogMaterial; bool lastFogRevealMap;
         public bool CameraTunerOpen;
-        public Vector3 Focus = new Vector3(19, 0, DefaultFixedZoom);
+        public Vector3 Focus = new Vector3(19, 0, 18);
         public float Zoom = DefaultFixedZoom, Pitch = DefaultPitch, Yaw = 0, FieldOfView = DefaultPerspectiveFov;
         public CameraViewMode ViewMode = CameraViewMode.AerialPerspective;
         private float fixedPitch, fixedYaw, fixedZoom;
@@ -336,7 +336,7 @@ namespace Ember.Presentation {
             var vertices = new List<Vector3>(); var colors = new List<Color>(); var triangles = new List<int>();
             // A 36 x 36 grid of 4-unit quads. Each quad has its own four vertices, so colours stay
             // per-quad.
-            for (int row = 0; row < 144; row += 4) for (int col = 0; col < 144; col += 4) {
+            for (int row = 0; row < Navigation.Size; row += 4) for (int col = 0; col < Navigation.Size; col += 4) {
                 int first = vertices.Count;
                 Vector3[] quad = { new Vector3(col, .015f, row), new Vector3(col, .015f, row + 4), new Vector3(col + 4, .015f, row + 4), new Vector3(col + 4, .015f, row) };
                 foreach (var corner in quad) {
@@ -376,12 +376,12 @@ namespace Ember.Presentation {
             float oasis = Mathf.SmoothStep(0, 1, Mathf.Clamp01(1 - Mathf.Sqrt((x - 108) * (x - 108) + (z - 38) * (z - 38)) / 68f + noise));
             float dunes = Mathf.SmoothStep(0, 1, Mathf.Clamp01(1 - Mathf.Sqrt((x - 78) * (x - 78) + (z - 112) * (z - 112)) / 60f + noise));
             var darkSoil = ColorTheme.TerrainSoil; var frontierTurf = ColorTheme.TerrainMeadow;
-            var wetReed = ColorTheme.TerrainGolden; var blueshiftDune = ColorTheme.TerrainDry;
+            var wetReed = ColorTheme.TerrainGolden; var dryDune = ColorTheme.TerrainDry;
             // The soil weight .32 keeps the total above zero, so the division is defined far from
             // every region.
             float total = .32f + plateau + oasis + dunes;
-            Color blended = (darkSoil * .32f + frontierTurf * plateau + wetReed * oasis + blueshiftDune * dunes) / total;
-            float edge = Mathf.Min(Mathf.Min(x, 144 - x), Mathf.Min(z, 144 - z));
+            Color blended = (darkSoil * .32f + frontierTurf * plateau + wetReed * oasis + dryDune * dunes) / total;
+            float edge = Mathf.Min(Mathf.Min(x, Navigation.Size - x), Mathf.Min(z, Navigation.Size - z));
             // border is 1 at the map edge and fades to 0 eight units in.
             float border = 1 - Mathf.SmoothStep(0, 8, Mathf.Max(0, edge));
             // Keep a readable border ring while avoiding hard-edged build lanes.
@@ -423,7 +423,7 @@ namespace Ember.Presentation {
 
         void BuildPerimeter() {
             var wall = new GameObject("Tactical perimeter"); wall.transform.SetParent(transform, false);
-            float w = 1.4f, d = 144;
+            float w = 1.4f, d = Navigation.Size;
             Color teal = new Color(.1f, .72f, .68f), orange = new Color(.92f, .27f, .18f);
             Factory.EmissivePart(wall.transform, PrimitiveType.Cube, new Vector3(d * .5f, .065f, w), new Vector3(d - 5, .045f, .12f), teal);
             Factory.EmissivePart(wall.transform, PrimitiveType.Cube, new Vector3(d * .5f, .065f, d - w), new Vector3(d - 5, .045f, .12f), orange);
@@ -444,18 +444,18 @@ namespace Ember.Presentation {
         void BuildFog() {
             // The margin is ceil(24 * 1.2) = 29 cells, so the texture is 144 + 58 = 202 texels
             // square.
-            int margin = Mathf.CeilToInt(24f * 1.2f), resolution = 144 + margin * 2;
+            int margin = Mathf.CeilToInt(24f * 1.2f), resolution = Navigation.Size + margin * 2;
             fogTexture = new Texture2D(resolution, resolution, TextureFormat.RGBA32, false); fogTexture.filterMode = FilterMode.Bilinear; fogTexture.wrapMode = TextureWrapMode.Clamp; lastFogTick = -1;
             // Render queue 3100 draws the fog after the default transparent queue (3000).
             fogMaterial = new Material(Shader.Find("Sprites/Default")); fogMaterial.mainTexture = fogTexture; fogMaterial.renderQueue = 3100;
             var go = new GameObject("Tactical fog"); go.transform.SetParent(transform);
             fogMesh = new Mesh();
-            float outer = margin, inner = 144;
+            float outer = margin, inner = Navigation.Size;
             float[] edgeX = { -outer, 0, inner, inner + outer };
             // The UV breakpoints line up with edgeX: 29/202 at world 0 and 173/202 at world 144.
             // This puts each fog texel over its game cell, and the padding stretches across the
             // outer skirt.
-            float[] edgeU = { 0, margin / (float)resolution, (margin + 144) / (float)resolution, 1 };
+            float[] edgeU = { 0, margin / (float)resolution, (margin + Navigation.Size) / (float)resolution, 1 };
             var vertices = new List<Vector3>(); var uvs = new List<Vector2>(); var triangles = new List<int>();
             // This builds a 4 x 4 vertex grid, 3 x 3 quads, at height 4.5 so the fog sits above
             // units and buildings. The outer ring of quads extends 29 units past the map.
@@ -483,19 +483,19 @@ namespace Ember.Presentation {
             // The largest zoom that still fits the 144-unit map, limited by width or by depth. At
             // aspect 16:9 the width limit is 144 / 3.56 = 40.5. At pitch 60 the depth limit is 144
             // * .866 / 2 = 62.4, so 40.5 applies.
-            float maximumCameraDistance = Mathf.Min(144f / (2f * Camera.aspect), 144 * flatView / 2f);
+            float maximumCameraDistance = Mathf.Min(144f / (2f * Camera.aspect), Navigation.Size * flatView / 2f);
             // When the map fits fewer than 11 units, both bounds collapse to maximumCameraDistance
             // and zoom is pinned there.
             Zoom = Mathf.Clamp(Zoom, Mathf.Min(11, maximumCameraDistance), Mathf.Min(SettingsMaxZoom, maximumCameraDistance));
             float visibleWidth = Zoom * Camera.aspect;
             float visibleDepth = Zoom / flatView;
-            float panMargin = ViewMode == CameraViewMode.AerialPerspective ? CameraPanSmoothness : 6;
+            float panMargin = ViewMode == CameraViewMode.AerialPerspective ? 12f : 6;
             // Focus is kept far enough from the edges that the view mostly stays over the map.
             // panMargin lets the view overshoot by 12 in perspective and 6 in orthographic. If the
             // view is wider than the map, the lower bound exceeds the upper one and Mathf.Clamp
             // returns the upper bound.
-            Focus = new Vector3(Mathf.Clamp(Focus.x, Mathf.Max(0, visibleWidth - panMargin), 144 - Mathf.Max(0, visibleWidth - panMargin)),
-                0, Mathf.Clamp(Focus.z, Mathf.Max(0, visibleDepth - panMargin), 144 - Mathf.Max(0, visibleDepth - panMargin)));
+            Focus = new Vector3(Mathf.Clamp(Focus.x, Mathf.Max(0, visibleWidth - panMargin), Navigation.Size - Mathf.Max(0, visibleWidth - panMargin)),
+                0, Mathf.Clamp(Focus.z, Mathf.Max(0, visibleDepth - panMargin), Navigation.Size - Mathf.Max(0, visibleDepth - panMargin)));
             // A snap jumps the rendered camera straight to the target. It is used after mode
             // changes and resets.
             if (snapCamera) { renderedFocus = Focus; renderedZoom = Zoom; snapCamera = false; }
@@ -544,7 +544,7 @@ namespace Ember.Presentation {
         }
 
         public void ResetCameraTuning() {
-            Focus = new Vector3(19f, 0f, DefaultFixedZoom);
+            Focus = new Vector3(19f, 0f, 18f);
             if (ViewMode == CameraViewMode.AerialPerspective) {
                 Pitch = DefaultPitch; Yaw = 0f; Zoom = DefaultAerialZoom; FieldOfView = DefaultPerspectiveFov;
             } else {
@@ -764,8 +764,8 @@ namespace Ember.Presentation {
             if (door.roofHatch) {
                 var left = door.panels.Length > 0 ? door.panels[0] : null;
                 var right = door.panels.Length > 1 ? door.panels[1] : null;
-                if (left != null) { left.localPosition = Vector3.Lerp(new Vector3(-.56f, FactoryDoorPreOpenSeconds, -.12f), new Vector3(-1.72f, 2.92f, -.12f), opening); left.localRotation = Quaternion.Euler(0, 0, -28 * opening); }
-                if (right != null) { right.localPosition = Vector3.Lerp(new Vector3(.56f, FactoryDoorPreOpenSeconds, -.12f), new Vector3(1.72f, 2.92f, -.12f), opening); right.localRotation = Quaternion.Euler(0, 0, 28 * opening); }
+                if (left != null) { left.localPosition = Vector3.Lerp(new Vector3(-.56f, 2.4f, -.12f), new Vector3(-1.72f, 2.92f, -.12f), opening); left.localRotation = Quaternion.Euler(0, 0, -28 * opening); }
+                if (right != null) { right.localPosition = Vector3.Lerp(new Vector3(.56f, 2.4f, -.12f), new Vector3(1.72f, 2.92f, -.12f), opening); right.localRotation = Quaternion.Euler(0, 0, 28 * opening); }
             } else {
                 for (int i = 0; i < door.panels.Length; i++) {
                     var panel = door.panels[i];
@@ -897,7 +897,7 @@ namespace Ember.Presentation {
                 var stabilizers = model.transform.Find("Missile Stabilizers");
                 var skyguard = model.GetComponent<SkyguardRig>();
                 if (skyguard != null) skyguard.SetDeployment(e.retractionClock > 0
-                    ? e.retractionStart * e.retractionClock / FactoryDoorCloseSeconds
+                    ? e.retractionStart * e.retractionClock / .8f
                     : e.deployed ? 1f : Mathf.Clamp01(e.deploymentClock / World.DeploymentDuration(e)));
                 if (stabilizers != null && skyguard == null) {
                     bool visible = e.deployed || e.deploymentClock > 0;
@@ -931,17 +931,17 @@ namespace Ember.Presentation {
                 if (rig != null) rig.SetMoveNormalized(!e.definition.Building && e.definition.speed > .001f ? Mathf.Clamp01(motion.magnitude / Mathf.Max(.001f, delta * e.definition.speed)) : 0f);
                 var artillery = model.GetComponent<ArtilleryModel>();
                 if (artillery != null) artillery.Sync(e, World.Get(e.target));
-                var strikeTank = model.GetComponent<TankGun>();
-                if (strikeTank != null) {
+                var tankGun = model.GetComponent<TankGun>();
+                if (tankGun != null) {
                     Entity tracked = e.target != 0 ? World.Get(e.target) : null;
                     if (tracked != null && tracked.Alive && known)
-                        strikeTank.TrackTarget(CombatAim(model.transform.position,
+                        tankGun.TrackTarget(CombatAim(model.transform.position,
                             new Vector3(tracked.position.x, tracked.height, tracked.position.z), e.id, tracked.id));
                     else if (!e.definition.Building) {
                         var moveDirection = new Vector3(e.position.x - e.previousPosition.x, 0, e.position.z - e.previousPosition.z);
-                        if (moveDirection.sqrMagnitude > .001f) strikeTank.TrackDirection(moveDirection);
-                        else strikeTank.StopTracking();
-                    } else strikeTank.StopTracking();
+                        if (moveDirection.sqrMagnitude > .001f) tankGun.TrackDirection(moveDirection);
+                        else tankGun.StopTracking();
+                    } else tankGun.StopTracking();
                 }
                 if (e.definition.fixedWing) {
                     // Interpolate across the simulation heading discontinuity;
@@ -1074,14 +1074,14 @@ namespace Ember.Presentation {
             if (lastFogTick >= 0 && World.Tick / 5 == lastFogTick / 5 && lastFogRevealMap == World.RevealMap) return;
             // The texture is padded by the same margin on every side. With resolution 202 this
             // gives o = 29, so texel 29 maps to game cell 0.
-            int o = (fogTexture.width - 144) / 2;
+            int o = (fogTexture.width - Navigation.Size) / 2;
             for (int y = 0; y < fogTexture.width; y++) for (int x = 0; x < fogTexture.width; x++) {
                 // Clamping repeats the outermost game cells across the padding, so the fog beyond
                 // the map edge matches its nearest border cell.
                 int gameX = Mathf.Clamp(x - o, 0, 143), gameZ = Mathf.Clamp(y - o, 0, 143);
                 // World.Visible and World.Explored are row-major 144 x 144 grids indexed z * 144 +
                 // x. fogColors is row-major over the padded texture.
-                int index = gameZ * 144 + gameX, rowIndex = y * fogTexture.width + x;
+                int index = gameZ * Navigation.Size + gameX, rowIndex = y * fogTexture.width + x;
                 // Alpha 0 reveals a visible cell, .20 dims an explored one and .52 covers one
                 // never seen.
                 fogColors[rowIndex] = new Color(.065f, .115f, .140f, World.Visible[0][index] ? 0f : World.Explored[index] ? .20f : .52f);
@@ -1104,29 +1104,29 @@ namespace Ember.Presentation {
                 if (ev.type == "produced" && productionFactoryDoors.ContainsKey(ev.source)) productionFactoryDoorOpenUntil[ev.source] = Time.time + FactoryDoorHoldSeconds;
                 // Maintain production timing even when hidden by fog.
                 if (ev.type == "produced") {
-                    Entity producedTank = World.Get(ev.target), producedFactory = World.Get(ev.source);
-                    if (producedTank != null && producedFactory != null &&
+                    Entity producedUnit = World.Get(ev.target), producedFactory = World.Get(ev.source);
+                    if (producedUnit != null && producedFactory != null &&
                         (producedFactory.definition.id == "missile_factory" || producedFactory.definition.id == "foundry") &&
-                        !producedTank.definition.Building) {
-                        Vector3 exit = new Vector3(producedFactory.position.x, producedTank.height, producedFactory.position.z);
-                        Vector3 destination = new Vector3(ev.from.x, producedTank.height, ev.from.z);
+                        !producedUnit.definition.Building) {
+                        Vector3 exit = new Vector3(producedFactory.position.x, producedUnit.height, producedFactory.position.z);
+                        Vector3 destination = new Vector3(ev.from.x, producedUnit.height, ev.from.z);
                         // Fog can end while the gate remains off-screen. Always
                         // supply a fallback bay before consuming this completion.
                         if (productionFactoryDoors.TryGetValue(ev.source, out var exitDoor)) {
                             if (exitDoor.authored != null) {
                                 // The native production node keeps the same exit height as the parking bay.
                                 Vector3 spawn = exitDoor.authored.GetProductionExitPosition();
-                                exit = new Vector3(spawn.x, producedTank.height, spawn.z);
+                                exit = new Vector3(spawn.x, producedUnit.height, spawn.z);
                             } else if (exitDoor.controller != null && exitDoor.controller.tankSpawnPoint != null) {
                                 Vector3 spawn = exitDoor.controller.tankSpawnPoint.position;
-                                exit = new Vector3(spawn.x, producedTank.height, spawn.z);
+                                exit = new Vector3(spawn.x, producedUnit.height, spawn.z);
                             }
                         }
                         Vector3 direction = destination - exit; direction.y = 0;
                         // A unit that appears almost on its exit point (under .2 units away) rolls
                         // out backward along -z.
                         if (direction.sqrMagnitude < .04f) direction = Vector3.back; direction.Normalize();
-                        productionExitVisuals[producedTank.id] = new ProductionExitVisual {
+                        productionExitVisuals[producedUnit.id] = new ProductionExitVisual {
                             from = exit - direction * .75f, to = destination, started = Time.time, duration = 1.65f
                         };
                     }
@@ -1160,9 +1160,8 @@ namespace Ember.Presentation {
                     }
                 } else {
                 if (ev.type == "shot") {
-                    const int maxProjectileCreatesPerFrame = MaxProjectileCreatesPerFrame;
                     // Shot visuals beyond eight per frame are dropped, not deferred.
-                    if (effectsThisFrame >= maxProjectileCreatesPerFrame) continue;
+                    if (effectsThisFrame >= MaxProjectileCreatesPerFrame) continue;
                     effectsThisFrame++;
                     Entity shooter = World.Get(ev.source);
                     // All rifle tanks share one firing sequence.
@@ -1202,10 +1201,9 @@ namespace Ember.Presentation {
                         // Destroyed impacts are a little stronger than a hit.
                         battleScars.Stamp(impact, (ev.type == "destroyed" ? 2f : 1.65f) * impactScale, 0);
                         // Cap heavy concurrent impact sparks and smoke puffs.
-                        const int maxImpactEffectsPerFrame = MaxImpactEffectsPerFrame;
                         // Only the burst is capped, at four per frame. The scar above has already
                         // been stamped.
-                        if (impactEffectsThisFrame >= maxImpactEffectsPerFrame) continue;
+                        if (impactEffectsThisFrame >= MaxImpactEffectsPerFrame) continue;
                         impactEffectsThisFrame++;
                         artilleryEffects.Burst(impact, true, impactScale);
                 }
@@ -1231,13 +1229,12 @@ namespace Ember.Presentation {
             foreach (var p in World.Projectiles) {
                 activeMissileIds.Add(p.id);
                 // Missile kinds listed here get a MissileExhaust instead of a trail.
-                bool gunRound = p.rapidMissile || p.heavyMissile || p.fighterMissile || p.helicopterMissile || p.antiAirMissile;
+                bool exhaustMissile = p.rapidMissile || p.heavyMissile || p.fighterMissile || p.helicopterMissile || p.antiAirMissile;
                 bool isNew = false;
                 if (!missiles.TryGetValue(p.id, out GameObject go)) {
-                    const int maxProjectileCreatesPerFrame = MaxProjectileCreatesPerFrame;
                     // Projectiles over the creation cap get no object this frame. They are still
                     // added to activeMissileIds, so they are not pruned and are created later.
-                    if (missileCreates >= maxProjectileCreatesPerFrame) continue;
+                    if (missileCreates >= MaxProjectileCreatesPerFrame) continue;
                     missileCreates++;
                     isNew = true;
                     // Heavy and rapid missiles from a known launcher follow a launch path from the
@@ -1255,8 +1252,8 @@ namespace Ember.Presentation {
                     Vector3 scale = p.rapidMissile ? new Vector3(.105f, .26f, .105f) : p.artilleryShell ? new Vector3(.18f, .32f, .18f) : p.heavyMissile ? new Vector3(.20f, .48f, .20f) : p.helicopterMissile ? new Vector3(.23f, .56f, .23f) : new Vector3(.18f, .5f, .18f);
                     Color color = p.artilleryShell ? Art.Dark : p.bomb ? Art.Dark : p.heavyMissile ? Art.OreColor : p.helicopterMissile ? Art.OreColor : Art.Ivory;
                     go = Factory.Part(transform, PrimitiveType.Capsule, Vector3.zero, scale, color); missiles[p.id] = go;
-                    if (!gunRound) {
-                        // Trails go only on projectiles outside the gunRound kinds.
+                    if (!exhaustMissile) {
+                        // Trails go only on projectiles outside the exhaustMissile kinds.
                         var trail = go.AddComponent<TrailRenderer>(); trail.sharedMaterial = Factory.Material(p.bomb ? Art.OreColor : p.heavyMissile ? new Color(.95f, .98f, .96f) : p.helicopterMissile ? new Color(1f, .55f, .1f) : new Color(.8f, .8f, .72f)); trail.time = p.artilleryShell ? 1.3f : p.heavyMissile ? 1.05f : p.helicopterMissile ? .72f : .55f; trail.startWidth = p.artilleryShell ? .16f : p.heavyMissile ? .28f : p.helicopterMissile ? .18f : .15f; trail.endWidth = .01f; trail.minVertexDistance = .08f;
                     }
                     // Keep the rocket exhaust off bombs and artillery shells
@@ -1272,7 +1269,7 @@ namespace Ember.Presentation {
                         var core = Factory.Part(fire.transform, PrimitiveType.Sphere, new Vector3(0, .05f, 0), Vector3.one * (p.heavyMissile ? .14f : p.helicopterMissile ? .10f : .085f), new Color(1, .9f, .36f));
                         core.name = "Hot yellow core";
                         core.GetComponent<Renderer>().sharedMaterial = Factory.EmissiveMaterial(new Color(1, .72f, .14f));
-                        if (!gunRound) {
+                        if (!exhaustMissile) {
                             var exhaustTrail = fire.AddComponent<TrailRenderer>();
                             exhaustTrail.sharedMaterial = Factory.EmissiveMaterial(new Color(1f, .28f, .015f));
                             exhaustTrail.time = p.heavyMissile ? .28f : p.helicopterMissile ? .22f : .18f;
@@ -1284,7 +1281,7 @@ namespace Ember.Presentation {
                         var nose = Factory.Part(go.transform, PrimitiveType.Sphere, new Vector3(0, .42f, 0), Vector3.one * .15f, Art.Coral);
                         nose.name = "Missile nose";
                     }
-                    if (gunRound) missileExhausts[p.id] = MissileExhaust.Create(transform, p.heavyMissile ? MissileExhaust.Profile.Heavy : MissileExhaust.Profile.Missile);
+                    if (exhaustMissile) missileExhausts[p.id] = MissileExhaust.Create(transform, p.heavyMissile ? MissileExhaust.Profile.Heavy : MissileExhaust.Profile.Missile);
                 }
                 // Each projectile is shown only inside the player's current sight.
                 go.SetActive(World.CanSee(0, p.position));
@@ -1300,13 +1297,13 @@ namespace Ember.Presentation {
                 Vector3 pos = Vector3.Lerp(from, to, interpolation);
                 Vector3 direction = to - from;
                 // The launch path replaces the interpolated position and heading.
-                if (missileLaunchPaths.TryGetValue(p.id, out MissileLaunchPath stealthPath)) {
+                if (missileLaunchPaths.TryGetValue(p.id, out MissileLaunchPath launchPath)) {
                     Entity tracked = World.Get(p.target);
-                    float stealthTargetHeight = tracked != null ? tracked.height + .5f : .5f;
+                    float launchTargetHeight = tracked != null ? tracked.height + .5f : .5f;
                     // The launch path is sampled .1 s behind simulated age and advances with the
                     // interpolation fraction. It is never negative.
-                    float stealthAge = Mathf.Max(0, p.age - .1f + Mathf.Clamp01(interpolation) * .1f);
-                    stealthPath.Evaluate(p, stealthAge, stealthTargetHeight, out pos, out direction);
+                    float launchAge = Mathf.Max(0, p.age - .1f + Mathf.Clamp01(interpolation) * .1f);
+                    launchPath.Evaluate(p, launchAge, launchTargetHeight, out pos, out direction);
                 }
                 // Fighter and helicopter missiles that did not move this tick are pointed at their
                 // aim point, so their rotation stays defined.
@@ -1360,7 +1357,7 @@ namespace Ember.Presentation {
             foreach (var kv in missiles) if (!activeMissileIds.Contains(kv.Key)) { Destroy(kv.Value); staleMissileIds.Add(kv.Key); }
             foreach (int key in staleMissileIds) {
                 missiles.Remove(key); projectileSurfaceAnchors.Remove(key); missileLaunchPaths.Remove(key);
-                // Gun-round exhausts are told to finish instead of being destroyed with the
+                // Missile exhausts are told to finish instead of being destroyed with the
                 // capsule.
                 if (missileExhausts.TryGetValue(key, out MissileExhaust exhaust)) { exhaust.Finish(); missileExhausts.Remove(key); }
             }
