@@ -106,7 +106,7 @@ namespace Ember.Presentation {
 	string[] ids = building.definition.id == "foundry" ? new [] { "ranger", "bulwark", "sp_artillery" } : building.definition.id == "missile_factory" ? new [] { "missile_truck", "skyguard", "rocket_crawler" } : new [] { "helicopter", "fighter", "bomber", "spectre" };
 	// Slot width shares the panel's inner width between the slots with 8 px gaps. For a 428-wide
 	// panel with three slots: (428 - 36 - 16) / 3 ≈ 125.3.
-	float w2 = (r.width - 36f - (ids.Length - 1) * 8f) / ids.Length;
+	float slotWidth = (r.width - 36f - (ids.Length - 1) * 8f) / ids.Length;
 	for (int i = 0; i < ids.Length; i++) {
 		Definition def = w.Catalog.Get(ids[i]); bool researched = w.ResearchUnlocked(0, def); bool inProgress = building.queued == def.id;
 		bool fixedWingReady = !def.fixedWing || (w.Building(0, "airfield") != null && w.HasHangarCapacity(0));
@@ -116,7 +116,7 @@ namespace Ember.Presentation {
 		// A line can only take a new order when it is idle, or add to the unit it is already
 		// building. A different unit waits until the current queue is cleared.
 		bool canProduce = building.Ready && (building.queued == "" || inProgress) && affordable && researched && fixedWingReady;
-		Rect slot = new Rect(x + i * (w2 + 8f), y + 174f, w2, 136f);
+		Rect slot = new Rect(x + i * (slotWidth + 8f), y + 174f, slotWidth, 136f);
 		if (ContextButton(slot, "", canProduce, inProgress)) Session.Issue(new Order { action = "train", entity = building.id, kind = def.id, quantity = queueQuantity, auto = queueAuto });
 		Box(new Rect(slot.x + 1f, slot.y + 1f, slot.width - 2f, 100f), new Color(.09f, .15f, .19f));
 		DrawProductionThumbnail(new Rect(slot.x + 3f, slot.y + 2f, slot.width - 6f, 98f), def);
@@ -202,18 +202,18 @@ namespace Ember.Presentation {
 			float orthographicSize = definition.id == "foundry" || definition.id == "missile_factory" ? 7.2f : definition.id == "airfield" ? 8f : definition.id == "aircraft_factory" ? 6.2f : definition.id == "aegis_tower" ? 5f : definition.id == "construction_yard" ? 4.8f : 4.2f;
 			cameraObject = new GameObject("Building card preview camera");
 			cameraObject.hideFlags = HideFlags.HideAndDontSave;
-			var icon = cameraObject.AddComponent<Camera>();
+			var camera = cameraObject.AddComponent<Camera>();
 			// The camera stays disabled and renders once through Render(), so it never draws
 			// during normal frames.
-			icon.enabled = false;
-			icon.orthographic = true; icon.orthographicSize = orthographicSize;
-			icon.aspect = 1f; icon.nearClipPlane = .1f; icon.farClipPlane = 40f;
-			icon.clearFlags = CameraClearFlags.SolidColor;
-			icon.backgroundColor = new Color(0f, 0f, 0f, 0f);
-			icon.cullingMask = int.MinValue;
-			icon.allowHDR = false; icon.allowMSAA = true;
-			icon.transform.position = focus + new Vector3(6.8f, 5.1f, 8.3f);
-			icon.transform.LookAt(focus + Vector3.up * .12f);
+			camera.enabled = false;
+			camera.orthographic = true; camera.orthographicSize = orthographicSize;
+			camera.aspect = 1f; camera.nearClipPlane = .1f; camera.farClipPlane = 40f;
+			camera.clearFlags = CameraClearFlags.SolidColor;
+			camera.backgroundColor = new Color(0f, 0f, 0f, 0f);
+			camera.cullingMask = int.MinValue;
+			camera.allowHDR = false; camera.allowMSAA = true;
+			camera.transform.position = focus + new Vector3(6.8f, 5.1f, 8.3f);
+			camera.transform.LookAt(focus + Vector3.up * .12f);
 			lightObject = new GameObject("Building card preview key light");
 			lightObject.hideFlags = HideFlags.HideAndDontSave;
 			var light = lightObject.AddComponent<Light>();
@@ -222,12 +222,12 @@ namespace Ember.Presentation {
 			light.transform.rotation = Quaternion.Euler(38f, -32f, 0f);
 
 			target = new RenderTexture(256, 256, 16, RenderTextureFormat.ARGB32) { antiAliasing = 2 };
-			icon.targetTexture = target;
+			camera.targetTexture = target;
 			// The target is cleared to transparent before rendering, so the card background shows
 			// through the empty areas.
 			RenderTexture.active = target;
 			GL.Clear(true, true, new Color(0f, 0f, 0f, 0f));
-			icon.Render();
+			camera.Render();
 			// Render can leave another target active, so the target is set again before
 			// ReadPixels.
 			RenderTexture.active = target;
@@ -1760,7 +1760,7 @@ namespace Ember.Presentation {
 		if (pressed) Event.current.Use();
 		return pressed || MenuButton(r, label, active);
 	}
-	bool MenuModeCard (Rect r, MissionCardUI card, string description, string statA, string statB, string action, int missionIndex) {
+	bool MenuModeCard (Rect r, MissionCardUI card, string description, string startStat, string opponentStat, string action, int missionIndex) {
 		bool phone = menuLayout.Mode == MissionSelectLayoutMode.Phone;
 		bool hover = r.Contains(Event.current.mousePosition);
 		bool selected = selectedMission == missionIndex;
@@ -1789,8 +1789,8 @@ namespace Ember.Presentation {
 		float buttonHeight = 54f / Mathf.Max(.1f, menuLayout.Scale);
 		float buttonY = r.y + r.height - 20f - buttonHeight;
 		float statY = phone ? buttonY - 54f : r.y + 302f;
-		Label(textX, statY, textWidth, (Language.Code == "vi" ? "KHỞI ĐẦU  " : "START  ") + statA, menuSmall, Art.OreColor);
-		Label(textX, statY + 18f, textWidth, (Language.Code == "vi" ? "ĐỐI THỦ  " : "OPPONENT  ") + statB, menuSmall, muted);
+		Label(textX, statY, textWidth, (Language.Code == "vi" ? "KHỞI ĐẦU  " : "START  ") + startStat, menuSmall, Art.OreColor);
+		Label(textX, statY + 18f, textWidth, (Language.Code == "vi" ? "ĐỐI THỦ  " : "OPPONENT  ") + opponentStat, menuSmall, muted);
 		Rect start = phone ? new Rect(r.x + r.width - 250f, buttonY, 226f, buttonHeight) : new Rect(r.x + 24f, buttonY, r.width - 48f, buttonHeight);
 		if (MenuButton(start, Language.Code == "vi" ? "VÀO TRẬN" : "START BATTLE", selected)) return true;
 		Event current = Event.current;
