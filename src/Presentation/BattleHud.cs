@@ -95,7 +95,7 @@ namespace Ember.Presentation {
 			else { demolishConfirmId = building.id; demolishConfirmUntil = Time.unscaledTime + 3.5f; Session.Toast("Press again to confirm demolishing this building."); }
 		}
 	}
-	void RadialProduction (World w, Entity building) {
+	void DrawProductionPanel (World w, Entity building) {
 		Rect r = ProductionPanelRect(building);
 		ContextHeader(r, building, Local("ĐIỀU KHIỂN CÔNG TRÌNH  /  SẢN XUẤT", "STRUCTURE CONTROL  /  PRODUCTION"));
 		float x = r.x + 18f, y = r.y;
@@ -924,8 +924,8 @@ namespace Ember.Presentation {
 				// click.
 				if (focusedBuilding.hasRally && !Session.RallyOrder) RallyPreview(w, focusedBuilding);
 				if (Session.RallyOrder) RallyPreview(w, focusedBuilding);
-				else if (production && Session.ShowProduction) RadialProduction(w, focusedBuilding);
-				else if (research && Session.ShowProduction) RadialResearch(w, focusedBuilding);
+				else if (production && Session.ShowProduction) DrawProductionPanel(w, focusedBuilding);
+				else if (research && Session.ShowProduction) DrawResearchPanel(w, focusedBuilding);
 				else if (!production) BuildingContext(w, focusedBuilding);
 			}
 			float commandTop = Session.ShowCommands ? height - CommandDockHeight : height - 12f;
@@ -1562,8 +1562,8 @@ namespace Ember.Presentation {
 		}
 		if (first != null && first.definition.Building) {
 			string id = first.definition.id;
-			if (id == "foundry" || id == "missile_factory" || id == "aircraft_factory") RadialProduction(w, first);
-			else if (id == "relay") RadialResearch(w, first);
+			if (id == "foundry" || id == "missile_factory" || id == "aircraft_factory") DrawProductionPanel(w, first);
+			else if (id == "relay") DrawResearchPanel(w, first);
 			else {
 				Vector3 screen = Session.View.Camera.WorldToScreenPoint(Session.View.VisualPosition(first) + Vector3.up * 1.8f);
 				float sx = screen.x / scale, sy = (Screen.height - screen.y) / scale;
@@ -1631,7 +1631,7 @@ namespace Ember.Presentation {
 	bool ResearchCard (Rect r, string label, bool available, bool researched) {
 		return Button(r, label, available, researched);
 	}
-	void RadialResearch (World w, Entity building) {
+	void DrawResearchPanel (World w, Entity building) {
 		Rect r = ResearchPanelRect(building);
 		ContextHeader(r, building, Local("KHOA HỌC  /  TRUNG TÂM NGHIÊN CỨU", "SCIENCE  /  RESEARCH CENTER"));
 		string[] ids = { "weapons", "heavy_armor", "aviation" };
