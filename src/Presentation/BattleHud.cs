@@ -278,7 +278,6 @@ namespace Ember.Presentation {
 		Vector3 focus = new Vector3(0f, .48f, 0f);
 		GameObject cameraObject = new GameObject("Production thumbnail camera");
 		cameraObject.hideFlags = HideFlags.HideAndDontSave;
-		bool airborne = definition.airborne;
 		float orthographicSize = definition.id == "helicopter" ? 2.3f : definition.id == "spectre" ? 2.8f : definition.id == "fighter" ? 2.65f : definition.id == "bomber" ? 4.6f : 2.25f;
 		var camera = cameraObject.AddComponent<Camera>();
 		camera.enabled = false;
@@ -290,7 +289,7 @@ namespace Ember.Presentation {
 		camera.allowHDR = false; camera.allowMSAA = true;
 		// The helicopter is shot from a low side angle. Other airborne units are shot nearly
 		// top-down, and ground units from a raised three-quarter view.
-		Vector3 offset = definition.id == "helicopter" ? new Vector3(6.2f, 2.7f, .8f) : airborne ? new Vector3(0f, 10f, 4.2f) : new Vector3(4.6f, 5.5f, 6.2f);
+		Vector3 offset = definition.id == "helicopter" ? new Vector3(6.2f, 2.7f, .8f) : definition.airborne ? new Vector3(0f, 10f, 4.2f) : new Vector3(4.6f, 5.5f, 6.2f);
 		camera.transform.position = focus + offset;
 		camera.transform.LookAt(focus);
 
@@ -588,11 +587,10 @@ namespace Ember.Presentation {
 		Box(new Rect(r.x, r.yMax - 1, r.width, 1), new Color(.17f, .27f, .29f, .52f));
 		Box(new Rect(r.x + 3, r.y + 2, r.width - 6, 1), new Color(.73f, .88f, .84f, .09f));
 		bool pressed = Button(r, "", enabled, active, false, false, true);
-		int iconIndex = icon;
 		// Icons load lazily from Resources under UI/Tactical. A missing icon stays null and the
 		// button is drawn without art.
-		if (tacticalIcons[iconIndex] == null) tacticalIcons[iconIndex] = Resources.Load<Texture2D>("UI/Tactical/" + TacticalIconNames[iconIndex]);
-		Texture2D texture = tacticalIcons[iconIndex];
+		if (tacticalIcons[icon] == null) tacticalIcons[icon] = Resources.Load<Texture2D>("UI/Tactical/" + TacticalIconNames[icon]);
+		Texture2D texture = tacticalIcons[icon];
 		if (texture != null) {
 			Color old = GUI.color;
 			GUI.color = interactive ? Color.white : new Color(.55f,.62f,.62f,.42f);
