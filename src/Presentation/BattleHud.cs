@@ -822,7 +822,7 @@ namespace Ember.Presentation {
 		// 7-hub limit but unaffordable reports missing alloy.
 		if (w.Teams[0].credits < def.cost) { status = Language.Code == "vi" ? "THIẾU HỢP KIM" : "INSUFFICIENT ALLOY"; return false; }
 		if (def.id == "aircraft_factory" && w.Building(0, "airfield") == null) { status = Language.Code == "vi" ? "CẦN SÂN BAY" : "REQUIRES AIRFIELD"; return false; }
-		if (def.id == "resource_hub" && w.ResourceHubs(0, true) >= 7) { status = Language.Code == "vi" ? "ĐÃ ĐỦ 7 TRẠM" : "LIMIT REACHED"; return false; }
+		if (def.id == "resource_hub" && w.ResourceHubs(0, true) >= World.MaxResourceHubs) { status = Language.Code == "vi" ? "ĐÃ ĐỦ 7 TRẠM" : "LIMIT REACHED"; return false; }
 		return true;
 	}
 
@@ -834,7 +834,7 @@ namespace Ember.Presentation {
 	}
 	void MatchClock (World w, float x, float width) {
 		// The clock assumes 10 simulation ticks per second: tick 754 shows 01:15.
-		int seconds = Mathf.Max(0, Mathf.FloorToInt(w.Tick * .1f));
+		int seconds = Mathf.Max(0, Mathf.FloorToInt(w.Tick * World.Step));
 		Label(x, 22f, width, (Language.Code == "vi" ? "THỜI GIAN  " : "TIME  ") + (seconds / 60).ToString("00") + ":" + (seconds % 60).ToString("00"), hudStat, Art.Teal);
 	}
 		string FormatMemory (float megabytes) {
@@ -1120,7 +1120,7 @@ namespace Ember.Presentation {
 		Label(x + 16, y + 84, width - 32, (vi ? "Đã tới đích: " : "Reached: ") + benchmark.TargetsReached + "  /  " + (vi ? "góc: " : "corners: ") + benchmark.CornerTargetsReached, small, white);
 		Label(x + 16, y + 108, width - 32, "FPS " + Mathf.RoundToInt(Session.Fps) + "   CPU " + Session.CpuUsagePercent.ToString("0.0") + "%   " + (vi ? "còn lại " : "distance ") + benchmark.AverageDistanceToAssignedTarget().ToString("0.0"), small, Art.Teal);
 		// Counts live ground units that have waited 50 or more ticks as stuck.
-		int stuck = w.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= 50).Count;
+		int stuck = w.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= World.TrafficStuckThresholdTicks).Count;
 		Label(x + 16, y + 132, width - 32, "COLL " + w.CollisionViolations + "   STUCK " + stuck, small, w.CollisionViolations == 0 ? Art.Teal : Art.Coral);
 	}
 	void CameraTuner () {

@@ -423,10 +423,10 @@ void Update() {
   // The simulation advances in fixed 0.10 s ticks, which is 10 ticks per second whatever the frame
   // rate. For example, 0.25 s of accumulated time runs two ticks and leaves 0.05 s. The benchmark
   // hook runs before each tick so it sees the tick number that is about to be simulated.
-  while (accumulator >= 0.10f) { if (MovementBenchmark != null) MovementBenchmark.BeforeTick(World.Tick); AdvanceOneTick(); accumulator -= 0.10f; }
+  while (accumulator >= World.Step) { if (MovementBenchmark != null) MovementBenchmark.BeforeTick(World.Tick); AdvanceOneTick(); accumulator -= World.Step; }
   // The leftover fraction, accumulator / 0.10 in the range [0, 1), lets the view interpolate
   // between ticks. With 0.05 s left over it draws halfway to the next state.
-  View.Sync(Selected, Time.deltaTime, accumulator / 0.10f);
+  View.Sync(Selected, Time.deltaTime, accumulator / World.Step);
 }
 void UpdatePerformanceMetrics(bool force) {
   float realtime = Time.realtimeSinceStartup;
