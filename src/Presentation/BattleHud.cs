@@ -715,8 +715,8 @@ namespace Ember.Presentation {
 		buildCardName.normal.textColor = white;
 		// The 144×144 minimap matches the map grid one-to-one. Point filtering keeps the cells
 		// crisp when scaled up.
-		map = new Texture2D(144, 144, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
-		pixels = new Color[144 * 144];
+		map = new Texture2D(Navigation.Size, Navigation.Size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
+		pixels = new Color[Navigation.Size * Navigation.Size];
 	}
 	void Box (Rect r, Color c) { Color old = GUI.color; GUI.color = c; GUI.DrawTexture(r, Texture2D.whiteTexture); GUI.color = old; }
 	void Label (float x, float y, float w, string value, GUIStyle style = null, Color? color = null) { 
@@ -1325,8 +1325,8 @@ namespace Ember.Presentation {
 		return Mathf.Abs(area) * .5f;
 	}
 	void MinimapPixel (int x, int y, Color color, float opacity = 1f) {
-		if (x < 0 || x >= 144 || y < 0 || y >= 144) return;
-		int index = y * 144 + x;
+		if (x < 0 || x >= Navigation.Size || y < 0 || y >= Navigation.Size) return;
+		int index = y * Navigation.Size + x;
 		// Blends rather than overwrites, and caps opacity at 95%, so the terrain under the
 		// footprint line stays faintly visible.
 		pixels[index] = Color.Lerp(pixels[index], color, Mathf.Clamp01(opacity * .95f));
@@ -1388,8 +1388,8 @@ namespace Ember.Presentation {
 			// Unexplored cells are painted black and skipped, so neither ore nor terrain leaks
 			// through fog of war. Explored cells that are not currently visible are darkened by
 			// 56% instead.
-			for (int y = 0; y < 144; y++) for (int x = 0; x < 144; x++) {
-				int index = y * 144 + x;
+			for (int y = 0; y < Navigation.Size; y++) for (int x = 0; x < Navigation.Size; x++) {
+				int index = y * Navigation.Size + x;
 				if (!w.Explored[index]) { pixels[index] = Color.black; continue; }
 				bool visible = w.Visible[0][index];
 				Color ground = w.Nav.Terrain[index] ? ColorTheme.TerrainObstacle : CinderBasinTerrain.MapColor(x + .5f, y + .5f);
@@ -1398,16 +1398,16 @@ namespace Ember.Presentation {
 			foreach (Ore ore in w.Ores) {
 				// Ore positions are truncated to whole cells. An ore at (12.9, 40.2) lands on
 				// index 40 * 144 + 12.
-				int index = (int)ore.position.z * 144 + (int)ore.position.x;
+				int index = (int)ore.position.z * Navigation.Size + (int)ore.position.x;
 				if (w.Explored[index]) pixels[index] = w.Visible[0][index] ? Art.OreColor : Color.Lerp(Art.OreColor, Color.black, .56f);
 			}
 			foreach (Entity entity in w.Entities) {
 				if (!w.IsKnown(0, entity)) continue;
 				int cx = Navigation.Cell(entity.position.x), cz = Navigation.Cell(entity.position.z);
-				pixels[cz * 144 + cx] = entity.team == 0 ? Art.Teal : w.CanSee(0, entity.position) ? Art.Coral : Color.Lerp(Art.Coral, Color.gray, .55f);
+				pixels[cz * Navigation.Size + cx] = entity.team == 0 ? Art.Teal : w.CanSee(0, entity.position) ? Art.Coral : Color.Lerp(Art.Coral, Color.gray, .55f);
 				// Buildings are drawn two pixels wide so they stand out from single-pixel units.
 				// The cx < 143 guard keeps the second pixel from wrapping onto the next row.
-				if (entity.definition.Building && cx < 143) pixels[cz * 144 + cx + 1] = pixels[cz * 144 + cx];
+				if (entity.definition.Building && cx < 143) pixels[cz * Navigation.Size + cx + 1] = pixels[cz * Navigation.Size + cx];
 			}
 			// The four viewport corners are projected onto the ground in map space. Under
 			// perspective or yaw they can come out in any winding order, so they are hulled before
