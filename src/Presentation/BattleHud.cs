@@ -95,7 +95,7 @@ namespace Ember.Presentation {
 			else { demolishConfirmId = building.id; demolishConfirmUntil = Time.unscaledTime + 3.5f; Session.Toast("Press again to confirm demolishing this building."); }
 		}
 	}
-	void RadialProduction (World w, Entity building) {
+	void DrawProductionPanel (World w, Entity building) {
 		Rect r = ProductionPanelRect(building);
 		ContextHeader(r, building, Local("ĐIỀU KHIỂN CÔNG TRÌNH  /  SẢN XUẤT", "STRUCTURE CONTROL  /  PRODUCTION"));
 		float x = r.x + 18f, y = r.y;
@@ -106,7 +106,7 @@ namespace Ember.Presentation {
 	string[] ids = building.definition.id == "foundry" ? new [] { "ranger", "bulwark", "sp_artillery" } : building.definition.id == "missile_factory" ? new [] { "missile_truck", "skyguard", "rocket_crawler" } : new [] { "helicopter", "fighter", "bomber", "spectre" };
 	// Slot width shares the panel's inner width between the slots with 8 px gaps. For a 428-wide
 	// panel with three slots: (428 - 36 - 16) / 3 ≈ 125.3.
-	float w2 = (r.width - 36f - (ids.Length - 1) * 8f) / ids.Length;
+	float slotWidth = (r.width - 36f - (ids.Length - 1) * 8f) / ids.Length;
 	for (int i = 0; i < ids.Length; i++) {
 		Definition def = w.Catalog.Get(ids[i]); bool researched = w.ResearchUnlocked(0, def); bool inProgress = building.queued == def.id;
 		bool fixedWingReady = !def.fixedWing || (w.Building(0, "airfield") != null && w.HasHangarCapacity(0));
@@ -116,7 +116,7 @@ namespace Ember.Presentation {
 		// A line can only take a new order when it is idle, or add to the unit it is already
 		// building. A different unit waits until the current queue is cleared.
 		bool canProduce = building.Ready && (building.queued == "" || inProgress) && affordable && researched && fixedWingReady;
-		Rect slot = new Rect(x + i * (w2 + 8f), y + 174f, w2, 136f);
+		Rect slot = new Rect(x + i * (slotWidth + 8f), y + 174f, slotWidth, 136f);
 		if (ContextButton(slot, "", canProduce, inProgress)) Session.Issue(new Order { action = "train", entity = building.id, kind = def.id, quantity = queueQuantity, auto = queueAuto });
 		Box(new Rect(slot.x + 1f, slot.y + 1f, slot.width - 2f, 100f), new Color(.09f, .15f, .19f));
 		DrawProductionThumbnail(new Rect(slot.x + 3f, slot.y + 2f, slot.width - 6f, 98f), def);
@@ -202,18 +202,18 @@ namespace Ember.Presentation {
 			float orthographicSize = definition.id == "foundry" || definition.id == "missile_factory" ? 7.2f : definition.id == "airfield" ? 8f : definition.id == "aircraft_factory" ? 6.2f : definition.id == "aegis_tower" ? 5f : definition.id == "construction_yard" ? 4.8f : 4.2f;
 			cameraObject = new GameObject("Building card preview camera");
 			cameraObject.hideFlags = HideFlags.HideAndDontSave;
-			var icon = cameraObject.AddComponent<Camera>();
+			var camera = cameraObject.AddComponent<Camera>();
 			// The camera stays disabled and renders once through Render(), so it never draws
 			// during normal frames.
-			icon.enabled = false;
-			icon.orthographic = true; icon.orthographicSize = orthographicSize;
-			icon.aspect = 1f; icon.nearClipPlane = .1f; icon.farClipPlane = 40f;
-			icon.clearFlags = CameraClearFlags.SolidColor;
-			icon.backgroundColor = new Color(0f, 0f, 0f, 0f);
-			icon.cullingMask = int.MinValue;
-			icon.allowHDR = false; icon.allowMSAA = true;
-			icon.transform.position = focus + new Vector3(6.8f, 5.1f, 8.3f);
-			icon.transform.LookAt(focus + Vector3.up * .12f);
+			camera.enabled = false;
+			camera.orthographic = true; camera.orthographicSize = orthographicSize;
+			camera.aspect = 1f; camera.nearClipPlane = .1f; camera.farClipPlane = 40f;
+			camera.clearFlags = CameraClearFlags.SolidColor;
+			camera.backgroundColor = new Color(0f, 0f, 0f, 0f);
+			camera.cullingMask = int.MinValue;
+			camera.allowHDR = false; camera.allowMSAA = true;
+			camera.transform.position = focus + new Vector3(6.8f, 5.1f, 8.3f);
+			camera.transform.LookAt(focus + Vector3.up * .12f);
 			lightObject = new GameObject("Building card preview key light");
 			lightObject.hideFlags = HideFlags.HideAndDontSave;
 			var light = lightObject.AddComponent<Light>();
@@ -222,12 +222,12 @@ namespace Ember.Presentation {
 			light.transform.rotation = Quaternion.Euler(38f, -32f, 0f);
 
 			target = new RenderTexture(256, 256, 16, RenderTextureFormat.ARGB32) { antiAliasing = 2 };
-			icon.targetTexture = target;
+			camera.targetTexture = target;
 			// The target is cleared to transparent before rendering, so the card background shows
 			// through the empty areas.
 			RenderTexture.active = target;
 			GL.Clear(true, true, new Color(0f, 0f, 0f, 0f));
-			icon.Render();
+			camera.Render();
 			// Render can leave another target active, so the target is set again before
 			// ReadPixels.
 			RenderTexture.active = target;
@@ -278,7 +278,6 @@ namespace Ember.Presentation {
 		Vector3 focus = new Vector3(0f, .48f, 0f);
 		GameObject cameraObject = new GameObject("Production thumbnail camera");
 		cameraObject.hideFlags = HideFlags.HideAndDontSave;
-		bool airborne = definition.airborne;
 		float orthographicSize = definition.id == "helicopter" ? 2.3f : definition.id == "spectre" ? 2.8f : definition.id == "fighter" ? 2.65f : definition.id == "bomber" ? 4.6f : 2.25f;
 		var camera = cameraObject.AddComponent<Camera>();
 		camera.enabled = false;
@@ -290,7 +289,7 @@ namespace Ember.Presentation {
 		camera.allowHDR = false; camera.allowMSAA = true;
 		// The helicopter is shot from a low side angle. Other airborne units are shot nearly
 		// top-down, and ground units from a raised three-quarter view.
-		Vector3 offset = definition.id == "helicopter" ? new Vector3(6.2f, 2.7f, .8f) : airborne ? new Vector3(0f, 10f, 4.2f) : new Vector3(4.6f, 5.5f, 6.2f);
+		Vector3 offset = definition.id == "helicopter" ? new Vector3(6.2f, 2.7f, .8f) : definition.airborne ? new Vector3(0f, 10f, 4.2f) : new Vector3(4.6f, 5.5f, 6.2f);
 		camera.transform.position = focus + offset;
 		camera.transform.LookAt(focus);
 
@@ -588,11 +587,10 @@ namespace Ember.Presentation {
 		Box(new Rect(r.x, r.yMax - 1, r.width, 1), new Color(.17f, .27f, .29f, .52f));
 		Box(new Rect(r.x + 3, r.y + 2, r.width - 6, 1), new Color(.73f, .88f, .84f, .09f));
 		bool pressed = Button(r, "", enabled, active, false, false, true);
-		int iconIndex = icon;
 		// Icons load lazily from Resources under UI/Tactical. A missing icon stays null and the
 		// button is drawn without art.
-		if (tacticalIcons[iconIndex] == null) tacticalIcons[iconIndex] = Resources.Load<Texture2D>("UI/Tactical/" + TacticalIconNames[iconIndex]);
-		Texture2D texture = tacticalIcons[iconIndex];
+		if (tacticalIcons[icon] == null) tacticalIcons[icon] = Resources.Load<Texture2D>("UI/Tactical/" + TacticalIconNames[icon]);
+		Texture2D texture = tacticalIcons[icon];
 		if (texture != null) {
 			Color old = GUI.color;
 			GUI.color = interactive ? Color.white : new Color(.55f,.62f,.62f,.42f);
@@ -717,8 +715,8 @@ namespace Ember.Presentation {
 		buildCardName.normal.textColor = white;
 		// The 144×144 minimap matches the map grid one-to-one. Point filtering keeps the cells
 		// crisp when scaled up.
-		map = new Texture2D(144, 144, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
-		pixels = new Color[144 * 144];
+		map = new Texture2D(Navigation.Size, Navigation.Size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
+		pixels = new Color[Navigation.Size * Navigation.Size];
 	}
 	void Box (Rect r, Color c) { Color old = GUI.color; GUI.color = c; GUI.DrawTexture(r, Texture2D.whiteTexture); GUI.color = old; }
 	void Label (float x, float y, float w, string value, GUIStyle style = null, Color? color = null) { 
@@ -824,7 +822,7 @@ namespace Ember.Presentation {
 		// 7-hub limit but unaffordable reports missing alloy.
 		if (w.Teams[0].credits < def.cost) { status = Language.Code == "vi" ? "THIẾU HỢP KIM" : "INSUFFICIENT ALLOY"; return false; }
 		if (def.id == "aircraft_factory" && w.Building(0, "airfield") == null) { status = Language.Code == "vi" ? "CẦN SÂN BAY" : "REQUIRES AIRFIELD"; return false; }
-		if (def.id == "resource_hub" && w.ResourceHubs(0, true) >= 7) { status = Language.Code == "vi" ? "ĐÃ ĐỦ 7 TRẠM" : "LIMIT REACHED"; return false; }
+		if (def.id == "resource_hub" && w.ResourceHubs(0, true) >= World.MaxResourceHubs) { status = Language.Code == "vi" ? "ĐÃ ĐỦ 7 TRẠM" : "LIMIT REACHED"; return false; }
 		return true;
 	}
 
@@ -836,7 +834,7 @@ namespace Ember.Presentation {
 	}
 	void MatchClock (World w, float x, float width) {
 		// The clock assumes 10 simulation ticks per second: tick 754 shows 01:15.
-		int seconds = Mathf.Max(0, Mathf.FloorToInt(w.Tick * .1f));
+		int seconds = Mathf.Max(0, Mathf.FloorToInt(w.Tick * World.Step));
 		Label(x, 22f, width, (Language.Code == "vi" ? "THỜI GIAN  " : "TIME  ") + (seconds / 60).ToString("00") + ":" + (seconds % 60).ToString("00"), hudStat, Art.Teal);
 	}
 		string FormatMemory (float megabytes) {
@@ -924,8 +922,8 @@ namespace Ember.Presentation {
 				// click.
 				if (focusedBuilding.hasRally && !Session.RallyOrder) RallyPreview(w, focusedBuilding);
 				if (Session.RallyOrder) RallyPreview(w, focusedBuilding);
-				else if (production && Session.ShowProduction) RadialProduction(w, focusedBuilding);
-				else if (research && Session.ShowProduction) RadialResearch(w, focusedBuilding);
+				else if (production && Session.ShowProduction) DrawProductionPanel(w, focusedBuilding);
+				else if (research && Session.ShowProduction) DrawResearchPanel(w, focusedBuilding);
 				else if (!production) BuildingContext(w, focusedBuilding);
 			}
 			float commandTop = Session.ShowCommands ? height - CommandDockHeight : height - 12f;
@@ -1122,7 +1120,7 @@ namespace Ember.Presentation {
 		Label(x + 16, y + 84, width - 32, (vi ? "Đã tới đích: " : "Reached: ") + benchmark.TargetsReached + "  /  " + (vi ? "góc: " : "corners: ") + benchmark.CornerTargetsReached, small, white);
 		Label(x + 16, y + 108, width - 32, "FPS " + Mathf.RoundToInt(Session.Fps) + "   CPU " + Session.CpuUsagePercent.ToString("0.0") + "%   " + (vi ? "còn lại " : "distance ") + benchmark.AverageDistanceToAssignedTarget().ToString("0.0"), small, Art.Teal);
 		// Counts live ground units that have waited 50 or more ticks as stuck.
-		int stuck = w.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= 50).Count;
+		int stuck = w.Entities.FindAll(e => e.Alive && !e.definition.Building && !e.definition.airborne && e.maxWaitTicks >= World.TrafficStuckThresholdTicks).Count;
 		Label(x + 16, y + 132, width - 32, "COLL " + w.CollisionViolations + "   STUCK " + stuck, small, w.CollisionViolations == 0 ? Art.Teal : Art.Coral);
 	}
 	void CameraTuner () {
@@ -1327,8 +1325,8 @@ namespace Ember.Presentation {
 		return Mathf.Abs(area) * .5f;
 	}
 	void MinimapPixel (int x, int y, Color color, float opacity = 1f) {
-		if (x < 0 || x >= 144 || y < 0 || y >= 144) return;
-		int index = y * 144 + x;
+		if (x < 0 || x >= Navigation.Size || y < 0 || y >= Navigation.Size) return;
+		int index = y * Navigation.Size + x;
 		// Blends rather than overwrites, and caps opacity at 95%, so the terrain under the
 		// footprint line stays faintly visible.
 		pixels[index] = Color.Lerp(pixels[index], color, Mathf.Clamp01(opacity * .95f));
@@ -1390,8 +1388,8 @@ namespace Ember.Presentation {
 			// Unexplored cells are painted black and skipped, so neither ore nor terrain leaks
 			// through fog of war. Explored cells that are not currently visible are darkened by
 			// 56% instead.
-			for (int y = 0; y < 144; y++) for (int x = 0; x < 144; x++) {
-				int index = y * 144 + x;
+			for (int y = 0; y < Navigation.Size; y++) for (int x = 0; x < Navigation.Size; x++) {
+				int index = y * Navigation.Size + x;
 				if (!w.Explored[index]) { pixels[index] = Color.black; continue; }
 				bool visible = w.Visible[0][index];
 				Color ground = w.Nav.Terrain[index] ? ColorTheme.TerrainObstacle : CinderBasinTerrain.MapColor(x + .5f, y + .5f);
@@ -1400,16 +1398,16 @@ namespace Ember.Presentation {
 			foreach (Ore ore in w.Ores) {
 				// Ore positions are truncated to whole cells. An ore at (12.9, 40.2) lands on
 				// index 40 * 144 + 12.
-				int index = (int)ore.position.z * 144 + (int)ore.position.x;
+				int index = (int)ore.position.z * Navigation.Size + (int)ore.position.x;
 				if (w.Explored[index]) pixels[index] = w.Visible[0][index] ? Art.OreColor : Color.Lerp(Art.OreColor, Color.black, .56f);
 			}
 			foreach (Entity entity in w.Entities) {
 				if (!w.IsKnown(0, entity)) continue;
 				int cx = Navigation.Cell(entity.position.x), cz = Navigation.Cell(entity.position.z);
-				pixels[cz * 144 + cx] = entity.team == 0 ? Art.Teal : w.CanSee(0, entity.position) ? Art.Coral : Color.Lerp(Art.Coral, Color.gray, .55f);
+				pixels[cz * Navigation.Size + cx] = entity.team == 0 ? Art.Teal : w.CanSee(0, entity.position) ? Art.Coral : Color.Lerp(Art.Coral, Color.gray, .55f);
 				// Buildings are drawn two pixels wide so they stand out from single-pixel units.
 				// The cx < 143 guard keeps the second pixel from wrapping onto the next row.
-				if (entity.definition.Building && cx < 143) pixels[cz * 144 + cx + 1] = pixels[cz * 144 + cx];
+				if (entity.definition.Building && cx < 143) pixels[cz * Navigation.Size + cx + 1] = pixels[cz * Navigation.Size + cx];
 			}
 			// The four viewport corners are projected onto the ground in map space. Under
 			// perspective or yaw they can come out in any winding order, so they are hulled before
@@ -1562,8 +1560,8 @@ namespace Ember.Presentation {
 		}
 		if (first != null && first.definition.Building) {
 			string id = first.definition.id;
-			if (id == "foundry" || id == "missile_factory" || id == "aircraft_factory") RadialProduction(w, first);
-			else if (id == "relay") RadialResearch(w, first);
+			if (id == "foundry" || id == "missile_factory" || id == "aircraft_factory") DrawProductionPanel(w, first);
+			else if (id == "relay") DrawResearchPanel(w, first);
 			else {
 				Vector3 screen = Session.View.Camera.WorldToScreenPoint(Session.View.VisualPosition(first) + Vector3.up * 1.8f);
 				float sx = screen.x / scale, sy = (Screen.height - screen.y) / scale;
@@ -1631,7 +1629,7 @@ namespace Ember.Presentation {
 	bool ResearchCard (Rect r, string label, bool available, bool researched) {
 		return Button(r, label, available, researched);
 	}
-	void RadialResearch (World w, Entity building) {
+	void DrawResearchPanel (World w, Entity building) {
 		Rect r = ResearchPanelRect(building);
 		ContextHeader(r, building, Local("KHOA HỌC  /  TRUNG TÂM NGHIÊN CỨU", "SCIENCE  /  RESEARCH CENTER"));
 		string[] ids = { "weapons", "heavy_armor", "aviation" };
@@ -1760,7 +1758,7 @@ namespace Ember.Presentation {
 		if (pressed) Event.current.Use();
 		return pressed || MenuButton(r, label, active);
 	}
-	bool MenuModeCard (Rect r, MissionCardUI card, string description, string statA, string statB, string action, int missionIndex) {
+	bool MenuModeCard (Rect r, MissionCardUI card, string description, string startStat, string opponentStat, string action, int missionIndex) {
 		bool phone = menuLayout.Mode == MissionSelectLayoutMode.Phone;
 		bool hover = r.Contains(Event.current.mousePosition);
 		bool selected = selectedMission == missionIndex;
@@ -1789,8 +1787,8 @@ namespace Ember.Presentation {
 		float buttonHeight = 54f / Mathf.Max(.1f, menuLayout.Scale);
 		float buttonY = r.y + r.height - 20f - buttonHeight;
 		float statY = phone ? buttonY - 54f : r.y + 302f;
-		Label(textX, statY, textWidth, (Language.Code == "vi" ? "KHỞI ĐẦU  " : "START  ") + statA, menuSmall, Art.OreColor);
-		Label(textX, statY + 18f, textWidth, (Language.Code == "vi" ? "ĐỐI THỦ  " : "OPPONENT  ") + statB, menuSmall, muted);
+		Label(textX, statY, textWidth, (Language.Code == "vi" ? "KHỞI ĐẦU  " : "START  ") + startStat, menuSmall, Art.OreColor);
+		Label(textX, statY + 18f, textWidth, (Language.Code == "vi" ? "ĐỐI THỦ  " : "OPPONENT  ") + opponentStat, menuSmall, muted);
 		Rect start = phone ? new Rect(r.x + r.width - 250f, buttonY, 226f, buttonHeight) : new Rect(r.x + 24f, buttonY, r.width - 48f, buttonHeight);
 		if (MenuButton(start, Language.Code == "vi" ? "VÀO TRẬN" : "START BATTLE", selected)) return true;
 		Event current = Event.current;
