@@ -28,9 +28,8 @@ namespace Ember.Presentation
             AircraftContrails component = root.AddComponent<AircraftContrails>();
             if (material == null)
             {
-                Material m = new Material(Resources.Load<Shader>("AircraftContrail"));
-                m.name = "Soft white aircraft contrails";
-                material = m;
+                material = new Material(Resources.Load<Shader>("AircraftContrail"));
+                material.name = "Soft white aircraft contrails";
             }
             for (int side = 0; side < 2; side++)
             {

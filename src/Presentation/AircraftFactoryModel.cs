@@ -242,9 +242,8 @@ public static class AircraftFactoryModel
     {
         if (hullMaterial == null)
         {
-            Material m = new Material(Resources.Load<Shader>("AircraftFactory"));
-            m.name = "Aircraft factory workshop paint";
-            hullMaterial = m;
+            hullMaterial = new Material(Resources.Load<Shader>("AircraftFactory"));
+            hullMaterial.name = "Aircraft factory workshop paint";
         }
         return hullMaterial;
     }

@@ -22,7 +22,7 @@ public void Bake(Transform parent,Art art){
   // Deactivating the part keeps it out of later searches before a deferred Destroy takes effect.
   foreach(int t in m.triangles)triangles.Add(t+offset);filter.gameObject.SetActive(false);if(Application.isPlaying)Destroy(filter.gameObject);else DestroyImmediate(filter.gameObject);
  }
- var stock=new Mesh();stock.name="Skyguard baked assembly";var mesh=stock;mesh.SetVertices(vertices);mesh.SetNormals(normals);mesh.SetColors(colors);mesh.SetTriangles(triangles,0);mesh.RecalculateBounds();owned.Add(mesh);
+ var mesh=new Mesh();mesh.name="Skyguard baked assembly";mesh.SetVertices(vertices);mesh.SetNormals(normals);mesh.SetColors(colors);mesh.SetTriangles(triangles,0);mesh.RecalculateBounds();owned.Add(mesh);
  var go=new GameObject("Batched geometry");go.transform.SetParent(parent,false);go.AddComponent<MeshFilter>().sharedMesh=mesh;go.AddComponent<MeshRenderer>().sharedMaterial=art.Material(Color.white);
 }
 /// <summary>

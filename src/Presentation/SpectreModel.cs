@@ -24,11 +24,10 @@ namespace Ember.Presentation
             // shader is missing.
             if (material == null)
             {
-                var titanium = new Material(
+                material = new Material(
                     Resources.Load<Shader>("SpectreAirframe"));
-                titanium.name =
+                material.name =
                     "Spectre titanium and smoked glass";
-                material = titanium;
             }
             var surface = new GameObject("Spectre airframe");
             surface.transform.SetParent(root.transform, false);
