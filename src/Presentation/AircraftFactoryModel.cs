@@ -14,7 +14,6 @@ public static class AircraftFactoryModel
     public static void Build(Art art, GameObject root, int team)
     {
         Color ivory = new Color(0.84f, 0.86f, 0.79f);
-        Color bright = ivory;
         // Team 0 gets Teal; every other team value gets Coral.
         Color strongAccent = team == 0 ? Art.Teal : Art.Coral;
         // The accent colour is the team colour mixed 42% into a dark teal-grey, so painted panels
@@ -46,7 +45,7 @@ public static class AircraftFactoryModel
                 armor.Box(new Vector3(side * 2.21f, .49f, end * 2.15f),
                           new Vector3(.56f, .36f, .64f), dark, .13f);
                 armor.Box(new Vector3(side * 2.23f, 1.06f, end * 2.18f),
-                          new Vector3(.48f, 1.16f, .48f), bright, .07f);
+                          new Vector3(.48f, 1.16f, .48f), ivory, .07f);
                 illumination.Box(new Vector3(side * 2.23f, 1.13f, end * 2.382f),
                                  new Vector3(.1f, .18f, .025f), Color.white, .01f);
                 armor.Box(new Vector3(side * 2.23f, 1.71f, end * 2.18f),
@@ -54,7 +53,7 @@ public static class AircraftFactoryModel
                 armor.Tube(new Vector3(side * 2.23f, 1.82f, end * 2.18f),
                            new Vector3(side * 2.23f, 1.93f, end * 2.18f), .062f, ochre);
                 armor.Box(new Vector3(side * 1.64f, 1.05f, end * 2.31f),
-                          new Vector3(.35f, 1.43f, .3f), bright, .06f);
+                          new Vector3(.35f, 1.43f, .3f), ivory, .06f);
                 armor.Box(new Vector3(side * 1.64f, .40f, end * 2.37f),
                           new Vector3(.52f, .18f, .40f), shadow, .08f);
                 for (int rib = 0; rib < 3; rib++)
@@ -65,14 +64,14 @@ public static class AircraftFactoryModel
             {
                 float localZ = pillar * .82f;
                 armor.Box(new Vector3(side * 2.37f, .80f, localZ),
-                          new Vector3(.32f, .75f, .62f), bright, .06f);
+                          new Vector3(.32f, .75f, .62f), ivory, .06f);
                 armor.Box(new Vector3(side * 2.545f, .84f, localZ),
                           new Vector3(.035f, .48f, .44f), dark, .01f);
                 for (int groove = 0; groove < 5; groove++)
                     armor.Box(new Vector3(side * 2.567f, .65f + groove * .09f, localZ),
                               new Vector3(.024f, .025f, .38f), shadow, .006f);
             }
-            armor.Tube(new Vector3(side * 2.43f, .57f, 1.49f), new Vector3(side * 2.43f, 1.34f, 1.49f), .14f, bright);
+            armor.Tube(new Vector3(side * 2.43f, .57f, 1.49f), new Vector3(side * 2.43f, 1.34f, 1.49f), .14f, ivory);
             armor.Tube(new Vector3(side * 2.43f, .87f, 1.49f), new Vector3(side * 2.43f, 1.03f, 1.49f), .148f, accent);
             armor.Tube(new Vector3(side * 2.43f, 1.38f, 1.49f), new Vector3(side * 2.43f, 1.38f, .92f), .05f, shadow);
             armor.Tube(new Vector3(side * 2.43f, 1.38f, .92f), new Vector3(side * 2.43f, 1.1f, .92f), .05f, shadow);
@@ -100,7 +99,7 @@ public static class AircraftFactoryModel
                     armor.Box(new Vector3(bay * 1.16f - .35f + slit * .175f, 1.5f, z + end * .16f),
                               new Vector3(.065f, .15f, .024f), shadow, .008f);
                 armor.Box(new Vector3(bay * 1.16f, .92f, z + end * .13f), new Vector3(1.03f, .69f, .055f),
-                          bay == 0 ? accent : bright, .07f);
+                          bay == 0 ? accent : ivory, .07f);
             }
             armor.Box(new Vector3(0f, 2.35f, z), new Vector3(1.18f, .13f, .32f), dark, .04f);
             illumination.Box(new Vector3(0f, 2.427f, z), new Vector3(.77f, .028f, .11f),
@@ -124,9 +123,9 @@ public static class AircraftFactoryModel
             for (int lamp = -1; lamp <= 1; lamp += 2)
             {
                 armor.Box(new Vector3(earSide * 2.25f, 2.13f, lamp * 1.78f),
-                          new Vector3(.35f, .33f, .45f), bright, .055f);
+                          new Vector3(.35f, .33f, .45f), ivory, .055f);
                 armor.Box(new Vector3(earSide * 1.05f, 2.05f, lamp * 2.425f),
-                          new Vector3(.72f, .26f, .06f), bright, .025f);
+                          new Vector3(.72f, .26f, .06f), ivory, .025f);
                 armor.Box(new Vector3(earSide * 1.05f, 1.82f, lamp * 2.44f),
                           new Vector3(.72f, .09f, .05f), accent, .015f);
             }
@@ -170,7 +169,7 @@ public static class AircraftFactoryModel
                 for (int rib = 0; rib < 3; rib++)
                 {
                     float z0 = -2.04f + rib * 1.37f;
-                    panel.Arc(x - .30f, x + .30f, z0, z0 + 1.25f, bright, .035f);
+                    panel.Arc(x - .30f, x + .30f, z0, z0 + 1.25f, ivory, .035f);
                     // Only the innermost leaves carry the accent strip. It is fixed at x from 0.06
                     // to 0.30 on each side of the ridge, which lies inside the first leaf's span.
                     if (leaf == 0)
@@ -218,7 +217,7 @@ public static class AircraftFactoryModel
         platform.Box(new Vector3(0f, .456f, 0f), new Vector3(3.55f, .012f, 3.75f), dark, .20f);
         for (int side = -1; side <= 1; side += 2)
         {
-            platform.Box(new Vector3(side * 1.61f, .468f, 0f), new Vector3(.075f, .018f, 3.22f), bright, .01f);
+            platform.Box(new Vector3(side * 1.61f, .468f, 0f), new Vector3(.075f, .018f, 3.22f), ivory, .01f);
             for (int lamp = 0; lamp < 7; lamp++)
                 platform.Box(new Vector3(-1.4f + lamp * .46f, .468f, side * 1.83f),
                              new Vector3(.22f, .018f, .1f), ochre, .008f);
