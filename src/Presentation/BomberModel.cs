@@ -49,11 +49,11 @@ namespace Ember.Presentation
             return new Vector3(x, y, z);
         }
 
-        private static Mesh Create(int team)
+        private static Mesh Create(int slot)
         {
             Geometry g = new Geometry();
             Color graphite = new Color(.245f, .265f, .285f), charcoal = new Color(.12f, .14f, .16f), edge = new Color(.31f, .33f, .35f);
-            Color dark = new Color(.035f, .045f, .055f), accent = team == 0 ? Art.Teal : Art.Coral;
+            Color dark = new Color(.035f, .045f, .055f), accent = slot == 0 ? Art.Teal : Art.Coral;
             for (int side = -1; side <= 1; side += 2)
             {
                 for (int s = 0; s < span.Length - 1; s++)
@@ -85,7 +85,7 @@ namespace Ember.Presentation
                 g.Line(new Vector3(side * .025f, .506f, .69f), new Vector3(side * .255f, .466f, .65f), .012f, edge);
                 g.Line(new Vector3(side * .29f, .113f, .25f), new Vector3(side * .29f, .137f, -.49f), .012f, dark);
             }
-            return g.Finish("Shared flying wing bomber " + team);
+            return g.Finish("Shared flying wing bomber " + slot);
         }
 
         private sealed class Geometry

@@ -32,12 +32,12 @@ namespace Ember.Presentation
         /// The airframe is built symmetrically: the loop runs direction -1 then +1 to mirror each
         /// side across x = 0.
         /// </summary>
-        static Mesh Create(int team)
+        static Mesh Create(int slot)
         {
             var g = new Geometry();
             Color ivory = Art.Ivory, inlay = Color.Lerp(ivory, Art.Steel, .55f);
             Color graphite = Art.Dark;
-            Color markColor = team == 0 ? Color.Lerp(Art.Teal, Art.Dark, .18f) : Art.Coral;
+            Color markColor = slot == 0 ? Color.Lerp(Art.Teal, Art.Dark, .18f) : Art.Coral;
             Color square = new(.055f, .19f, .23f);
 
             // Fuselage, nose band, canopy frame and glazing.
@@ -95,7 +95,7 @@ namespace Ember.Presentation
                         V(direction * .45f, .474f, -.455f - rib * .12f), V(direction * .23f, .474f, -.455f - rib * .12f) },
                         Vector3.up * .008f, graphite);
             }
-            return g.Finish("Shared modern fighter " + team);
+            return g.Finish("Shared modern fighter " + slot);
         }
 
         static Vector3 V(float x, float y, float z) { return new(x, y, z); }

@@ -61,14 +61,14 @@ namespace Ember.Presentation
         }
 
         /// <summary>
-        /// team is the cache slot, 0 or 1, not the game's team number.
+        /// slot is the cache slot, 0 or 1, not the game's team number.
         /// </summary>
-        static Mesh CreateHull(int team)
+        static Mesh CreateHull(int slot)
         {
             Geometry g = new Geometry();
             Color ivory = Art.Ivory, dark = new Color(.105f, .150f, .170f);
             Color panel = Color.Lerp(ivory, Art.Steel, .58f), glass = new Color(.045f, .230f, .290f), glare = new Color(.200f, .490f, .560f);
-            Color teamColor = team == 0 ? Art.Teal : Art.Coral;
+            Color teamColor = slot == 0 ? Art.Teal : Art.Coral;
 
             // Cabin and sensor prow.
             g.Loft(new[] {1.45f, 1.13f, .50f, -.35f, -.88f, -1.12f}, new[] {.13f, .32f, .47f, .45f, .29f, .16f}, new[] {.43f, .64f, .85f, .83f, .62f, .58f}, new[] {.25f, .10f, .02f, .08f, .26f, .37f}, ivory, 0f);
@@ -165,7 +165,7 @@ namespace Ember.Presentation
             g.Tube(V(0f, .07f, 1.07f), V(0f, .07f, 1.48f), .033f, .027f, dark, 8);
             g.Beam(V(0f, .68f, -1.12f), V(0f, .98f, -1.31f), .021f, dark);
 
-            return g.Finish("Shared attack helicopter airframe " + team);
+            return g.Finish("Shared attack helicopter airframe " + slot);
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace Ember.Presentation
         /// <summary>
         /// The parameter is the variant index from Build, so only 0 gets the teal identity colour.
         /// </summary>
-        private static Mesh Create(int team)
+        private static Mesh Create(int variant)
         {
             var g = new Geometry();
             Color glass = new Color(0.26f, 0.28f, 0.305f, 0.78f);
@@ -121,7 +121,7 @@ namespace Ember.Presentation
             Color blackCockpit = new Color(0.055f, 0.047f, 0.042f, 1f);
             Color bright = new Color(0.38f, 0.395f, 0.415f, 0.6f);
             Color shade = new Color(0.12f, 0.14f, 0.17f, 0.72f);
-            Color identity = team == 0
+            Color identity = variant == 0
                 ? new Color(0.18f, 0.66f, 0.71f, 0.6f)
                 : new Color(0.88f, 0.3f, 0.2f, 0.6f);
 
@@ -235,7 +235,7 @@ namespace Ember.Presentation
                     0.030f, navigation);
             }
             return g.Finish("F-47 arrowhead shared airframe faction " +
-                team);
+                variant);
         }
 
         /// <summary>
