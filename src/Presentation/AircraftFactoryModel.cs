@@ -87,9 +87,9 @@ public static class AircraftFactoryModel
                 float x = lamella * .375f;
                 // Each gable slat reaches up to the roof curve at its outer edge (half of the
                 // 0.375 width, rounded to 0.19), dropped 0.07 so it stays under the roof surface.
-                float beaconHeight = RoofHeight(Mathf.Abs(x) + .19f) - .07f;
-                armor.Box(new Vector3(x, (1.54f + beaconHeight) * .5f, z),
-                    new Vector3(.375f, beaconHeight - 1.54f, .2f), dark, .018f);
+                float slatTop = RoofHeight(Mathf.Abs(x) + .19f) - .07f;
+                armor.Box(new Vector3(x, (1.54f + slatTop) * .5f, z),
+                    new Vector3(.375f, slatTop - 1.54f, .2f), dark, .018f);
             }
             for (int bay = -1; bay <= 1; bay++)
             {
@@ -160,8 +160,8 @@ public static class AircraftFactoryModel
                 // The pivot sits on the roof surface at the leaf's centre. ClosedPositions stores
                 // it so the roof can put leaves back exactly.
                 Vector3 hinge = new Vector3(x, RoofHeight(x), 0f);
-                GameObject disc = new GameObject("Retracting vault leaf " + leaf);
-                Transform t = disc.transform;
+                GameObject leafObject = new GameObject("Retracting vault leaf " + leaf);
+                Transform t = leafObject.transform;
                 t.SetParent(roll, false);
                 t.localPosition = hinge;
                 Geometry panel = new Geometry();
