@@ -51,11 +51,11 @@ namespace Ember.Presentation
                 shape.radius = 0.045f; shape.angle = 2f;   // point back, no spray
                 var color = ps.colorOverLifetime; color.enabled = true;
                 // Team 0 burns blue, any other team red-orange.
-                Color jetBlue = team == 0 ? new(.08f, .48f, 1f) : new(1, .1f, .025f);
+                Color jetStart = team == 0 ? new(.08f, .48f, 1f) : new(1, .1f, .025f);
                 Color jetMid = team == 0 ? new(.05f, .2f, .95f) : new(1, .34f, .025f);
                 Color jetEnd = team == 0 ? new(.015f, .06f, .55f) : new(.62f, .025f, .005f);
                 var grad = new Gradient();
-                grad.SetKeys(new[] { new GradientColorKey(jetBlue, 0), new GradientColorKey(jetMid, .3f), new GradientColorKey(jetEnd, .75f) },
+                grad.SetKeys(new[] { new GradientColorKey(jetStart, 0), new GradientColorKey(jetMid, .3f), new GradientColorKey(jetEnd, .75f) },
                     new[] { new GradientAlphaKey(.95f, 0), new GradientAlphaKey(.72f, .45f), new GradientAlphaKey(0, 1) });
                 color.color = grad;
                 var sizeLife = ps.sizeOverLifetime; sizeLife.enabled = true;
@@ -116,10 +116,10 @@ namespace Ember.Presentation
             Vector3 position = transform.position;
             // Distance moved since the last update, not a rate: delta is not used. The first call
             // after build or OnDisable reads 0.
-            float speed = hasPosition ? Vector3.Distance(previousPosition, position) : 0;
+            float moved = hasPosition ? Vector3.Distance(previousPosition, position) : 0;
             // A jump of more than 10 units in one update is treated as a teleport and hides the
             // effects for that frame, so the trail is not stretched across the gap.
-            bool teleported = speed > 10;
+            bool teleported = moved > 10;
             for (int n = 0; n < 2; n++)
             {
                 bool active = flying && visible && !teleported;
