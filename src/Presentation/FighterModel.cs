@@ -38,7 +38,7 @@ namespace Ember.Presentation
             Color ivory = Art.Ivory, inlay = Color.Lerp(ivory, Art.Steel, .55f);
             Color graphite = Art.Dark;
             Color markColor = slot == 0 ? Color.Lerp(Art.Teal, Art.Dark, .18f) : Art.Coral;
-            Color square = new(.055f, .19f, .23f);
+            Color glazing = new(.055f, .19f, .23f);
 
             // Fuselage, nose band, canopy frame and glazing.
             g.Loft(new[] { 2.02f, 1.36f, .6f, -.35f, -1.38f }, new[] { .015f, .2f, .43f, .61f, .49f },
@@ -49,7 +49,7 @@ namespace Ember.Presentation
             g.Loft(new[] { 1.22f, .91f, .4f, .17f }, new[] { .045f, .19f, .22f, .13f },
                 new[] { .43f, .69f, .72f, .48f }, new[] { .4f, .445f, .46f, .44f }, graphite);
             g.Loft(new[] { 1.13f, .87f, .43f, .24f }, new[] { .035f, .16f, .18f, .1f },
-                new[] { .455f, .685f, .705f, .51f }, new[] { .44f, .48f, .49f, .47f }, square);
+                new[] { .455f, .685f, .705f, .51f }, new[] { .44f, .48f, .49f, .47f }, glazing);
             // Dorsal strip behind the canopy.
             g.Panel(new[] { V(-.027f, .711f, .44f), V(.027f, .711f, .44f), V(.023f, .692f, .86f), V(-.023f, .692f, .86f) },
                 Vector3.up * .008f, inlay);
