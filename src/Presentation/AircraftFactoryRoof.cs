@@ -126,7 +126,7 @@ namespace Ember.Presentation
             Combine(root);
 
             void Box(string name, float x, float y, float z, float w, float h, float d, Color c, float bevel = .025f)
-            { var object_ = BeveledBox(art, t, new Vector3(x, y, z), new Vector3(w, h, d), c, bevel); object_.name = name; }
+            { var box = BeveledBox(art, t, new Vector3(x, y, z), new Vector3(w, h, d), c, bevel); box.name = name; }
             // All marks share one height and a 0.012 thickness, so they sit just above the flight
             // deck top at 0.85.
             void Mark(float x, float z, float w, float d, Color? c = null) => Box("Flight deck marking", x, 0.858f, z, w, 0.012f, d, c ?? Art.Ivory, 0.002f);
@@ -189,8 +189,8 @@ namespace Ember.Presentation
             foreach (var group in groups)
             {
                 var mesh = new Mesh { name = "Airfield combined surface" }; mesh.CombineMeshes(group.Value.ToArray()); combined.Add(mesh);
-                var object_ = new GameObject("Airfield surface"); object_.transform.SetParent(root.transform, false);
-                object_.AddComponent<MeshFilter>().sharedMesh = mesh; object_.AddComponent<MeshRenderer>().sharedMaterial = group.Key;
+                var surface = new GameObject("Airfield surface"); surface.transform.SetParent(root.transform, false);
+                surface.AddComponent<MeshFilter>().sharedMesh = mesh; surface.AddComponent<MeshRenderer>().sharedMaterial = group.Key;
             }
             // The combined meshes are new assets, so root keeps a list of them. They are freed
             // when root is destroyed.
