@@ -16,8 +16,8 @@ public void Bake(Transform parent,Art art){
  var vertices=new List<Vector3>();var normals=new List<Vector3>();var colors=new List<Color>();var triangles=new List<int>();
  // Transforms vertices into parent space. Normals use the inverse-transpose, so they stay
  // perpendicular under non-uniform scale.
- foreach(var filter in parent.GetComponentsInChildren<MeshFilter>()){var m=filter.sharedMesh;var rend=filter.GetComponent<MeshRenderer>();var l2w=parent.worldToLocalMatrix*filter.transform.localToWorldMatrix;var nm=(l2w.inverse).transpose;var mv=m.vertices;var mn=m.normals;int offset=vertices.Count;var c=rend.sharedMaterial.color;
-  for(int i=0;i<mv.Length;i++){vertices.Add(l2w.MultiplyPoint3x4(mv[i]));normals.Add(nm.MultiplyVector(mn[i]).normalized);colors.Add(c);}
+ foreach(var filter in parent.GetComponentsInChildren<MeshFilter>()){var m=filter.sharedMesh;var rend=filter.GetComponent<MeshRenderer>();var toParent=parent.worldToLocalMatrix*filter.transform.localToWorldMatrix;var nm=(toParent.inverse).transpose;var mv=m.vertices;var mn=m.normals;int offset=vertices.Count;var c=rend.sharedMaterial.color;
+  for(int i=0;i<mv.Length;i++){vertices.Add(toParent.MultiplyPoint3x4(mv[i]));normals.Add(nm.MultiplyVector(mn[i]).normalized);colors.Add(c);}
   // Indices are shifted by the vertex count already added, so they point into the combined list.
   // Deactivating the part keeps it out of later searches before a deferred Destroy takes effect.
   foreach(int t in m.triangles)triangles.Add(t+offset);filter.gameObject.SetActive(false);if(Application.isPlaying)Destroy(filter.gameObject);else DestroyImmediate(filter.gameObject);
