@@ -22,7 +22,7 @@ namespace Ember.Presentation
             var weapon = new GameObject("Missile Launcher").transform;
             weapon.SetParent(root, false);
             weapon.localPosition = new Vector3(0,1.42F,.35F);
-            Color paintColor=new Color(.72F,.77F,.74F), dark=new Color(.12F,.18F,.20F), steel=new Color(.39F,.49F,.51F), glass=new Color(.84F,.86F,.79F), lamp=new Color(.92F,.61F,.22F);
+            Color paintColor=new Color(.72F,.77F,.74F), dark=new Color(.12F,.18F,.20F), steel=new Color(.39F,.49F,.51F), ivory=new Color(.84F,.86F,.79F), lamp=new Color(.92F,.61F,.22F);
 
             // The bearing sits on root, just below the launcher pivot at y 1.42, so it is not part
             // of the baked launcher.
@@ -36,12 +36,12 @@ namespace Ember.Presentation
                 // Three canisters per pod, stacked at heights -0.03, 0.22 and 0.47.
                 for (int tube=0; tube<3; tube++)
                 {
-                    float z=-.03F+tube*.25F;
-                    Part(art,weapon,"Sealed SAM canister",PrimitiveType.Cube,new Vector3(inset,z,0),new Vector3(.51F,.21F,1.38F),paintColor);
-                    Part(art,weapon,"Recessed launch aperture",PrimitiveType.Cylinder,new Vector3(inset,z,.705F),new Vector3(.18F,.015F,.18F),dark,new Vector3(90,0,0));
-                    Part(art,weapon,"Inner missile cap",PrimitiveType.Cylinder,new Vector3(inset,z,.725F),new Vector3(.09F,.007F,.09F),steel,new Vector3(90,0,0));
-                    Part(art,weapon,"Rear closure",PrimitiveType.Cube,new Vector3(inset,z,-.71F),new Vector3(.43F,.16F,.05F),steel);
-                    for(int band=-1;band<=1;band+=2)Part(art,weapon,"Canister reinforcement",PrimitiveType.Cube,new Vector3(inset,z,band*.43F),new Vector3(.54F,.23F,.045F),glass);
+                    float y=-.03F+tube*.25F;
+                    Part(art,weapon,"Sealed SAM canister",PrimitiveType.Cube,new Vector3(inset,y,0),new Vector3(.51F,.21F,1.38F),paintColor);
+                    Part(art,weapon,"Recessed launch aperture",PrimitiveType.Cylinder,new Vector3(inset,y,.705F),new Vector3(.18F,.015F,.18F),dark,new Vector3(90,0,0));
+                    Part(art,weapon,"Inner missile cap",PrimitiveType.Cylinder,new Vector3(inset,y,.725F),new Vector3(.09F,.007F,.09F),steel,new Vector3(90,0,0));
+                    Part(art,weapon,"Rear closure",PrimitiveType.Cube,new Vector3(inset,y,-.71F),new Vector3(.43F,.16F,.05F),steel);
+                    for(int band=-1;band<=1;band+=2)Part(art,weapon,"Canister reinforcement",PrimitiveType.Cube,new Vector3(inset,y,band*.43F),new Vector3(.54F,.23F,.045F),ivory);
                 }
                 // The stripe uses the supplied paint material. Bake copies only that material's
                 // colour into the merged mesh.
@@ -55,7 +55,7 @@ namespace Ember.Presentation
             // Radar parts are parented here so that after baking, the single merged mesh still
             // turns with this transform.
             var radar=new GameObject("Search radar").transform;radar.SetParent(root,false);radar.localPosition=new Vector3(0,2.1F,-.67F);
-            Part(art,radar,"Radar armored frame",PrimitiveType.Cube,Vector3.zero,new Vector3(.73F,.43F,.14F),glass,new Vector3(-12,0,0));
+            Part(art,radar,"Radar armored frame",PrimitiveType.Cube,Vector3.zero,new Vector3(.73F,.43F,.14F),ivory,new Vector3(-12,0,0));
             Part(art,radar,"Phased array face",PrimitiveType.Cube,new Vector3(0,0,-.087F),new Vector3(.63F,.33F,.026F),dark,new Vector3(-12,0,0));
             // A 6 x 3 element grid with 0.1 spacing, spanning x from -0.25 to 0.25.
             for(int y=0;y<3;y++)for(int x=0;x<6;x++)Part(art,radar,"Radar element",PrimitiveType.Cube,new Vector3(-.25F+x*.1F,-.1F+y*.1F,-.11F),new Vector3(.065F,.055F,.013F),steel);
