@@ -60,10 +60,10 @@ namespace Ember.Presentation
                     new Vector3(0, 0.53f, 0), new Vector3(0.17f, 0.30f, 0.22f),
                     bright, 0.025f);
                 cylinderHousing.name = "Jack cylinder housing";
-                GameObject shericalJoint = art.Part(assembly,
+                GameObject paintPanel = art.Part(assembly,
                     PrimitiveType.Cube, new Vector3(side * 0.09f, 0.54f, 0),
                     new Vector3(0.025f, 0.17f, 0.17f), Color.white);
-                shericalJoint.GetComponent<Renderer>()
+                paintPanel.GetComponent<Renderer>()
                     .sharedMaterial = paint;
                 GameObject rod = art.Part(assembly, PrimitiveType.Cylinder,
                     Vector3.zero, new Vector3(0.07f, 0.15f, 0.07f), steel);
