@@ -28,11 +28,11 @@ namespace Ember.Presentation
                 GameObject child=new GameObject(part.material); child.transform.SetParent(parent,false);child.AddComponent<MeshFilter>().sharedMesh=mesh;
                 child.AddComponent<MeshRenderer>().sharedMaterial=art.Material(Palette(part.material,team));
             }
-            Color team2=team==0?Art.Teal:Art.Coral;
+            Color teamColor=team==0?Art.Teal:Art.Coral;
             for(int side=-1;side<=1;side+=2){
-                art.Part(elevation,PrimitiveType.Cube,new Vector3(side*.864f,.367f,0),new Vector3(.15f,.018f,.86f),team2).name="Pod roof team stripe";
-                art.Part(elevation,PrimitiveType.Cube,new Vector3(side*1.207f,0,0),new Vector3(.018f,.27f,.68f),team2).name="Pod side team stripe";
-                art.Part(body,PrimitiveType.Cube,new Vector3(0,3.06f,side*.417f),new Vector3(.16f,1.35f,.018f),team2,new Vector3(-side*6.67f,0,0)).name="Mast team stripe";
+                art.Part(elevation,PrimitiveType.Cube,new Vector3(side*.864f,.367f,0),new Vector3(.15f,.018f,.86f),teamColor).name="Pod roof team stripe";
+                art.Part(elevation,PrimitiveType.Cube,new Vector3(side*1.207f,0,0),new Vector3(.018f,.27f,.68f),teamColor).name="Pod side team stripe";
+                art.Part(body,PrimitiveType.Cube,new Vector3(0,3.06f,side*.417f),new Vector3(.16f,1.35f,.018f),teamColor,new Vector3(-side*6.67f,0,0)).name="Mast team stripe";
             }
             SkyguardGeometry geometry=root.AddComponent<SkyguardGeometry>();geometry.CollectGeneratedMeshes();geometry.Bake(body,art);
             // Pivots are detached with world positions kept while azimuth is baked, then
