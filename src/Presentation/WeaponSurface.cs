@@ -16,11 +16,11 @@ namespace Ember.Presentation
             int source, int targetId, List<Renderer> surfaces)
         {
             surfaces.Clear(); target.GetComponentsInChildren(false, surfaces);
-            Bounds targetBounds = default; bool complete = false;
+            Bounds targetBounds = default; bool found = false;
             foreach (var r in surfaces) if (Solid(r))
-            { if (!complete) targetBounds = r.bounds; else targetBounds.Encapsulate(r.bounds); complete = true; }
+            { if (!found) targetBounds = r.bounds; else targetBounds.Encapsulate(r.bounds); found = true; }
             // With no enabled mesh renderer the caller's fallback is used unchanged.
-            if (!complete) return fallback;
+            if (!found) return fallback;
             Vector3 facing = targetBounds.center - from; facing.y = 0f;
             facing = facing.normalized; Vector3 sideways = new(-facing.z, 0, facing.x);
             // Hashing the two ids makes the same shooter hit the same spot on the same target
