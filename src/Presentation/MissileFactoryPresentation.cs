@@ -118,7 +118,7 @@ namespace Ember.Presentation {
         /// With no renderers, this falls back to a fixed default box. The size comes from the
         /// inverse-transformed min and max corners, so a rotated root can give negative components.
         /// </summary>
-        Bounds ImportedBounds() { var renderer=GetComponentsInChildren<Renderer>(true); if(renderer.Length==0) return new Bounds(Vector3.zero,new Vector3(5.8f,3.2f,5.5f)); var bounds=new Bounds(renderer[0].bounds.center,renderer[0].bounds.size); for(int i=1;i<renderer.Length;i++) bounds.Encapsulate(renderer[i].bounds); var c=transform.InverseTransformPoint(bounds.center); var min=transform.InverseTransformPoint(bounds.min); var max=transform.InverseTransformPoint(bounds.max); return new Bounds(c,max-min); }
+        Bounds ImportedBounds() { var renderers=GetComponentsInChildren<Renderer>(true); if(renderers.Length==0) return new Bounds(Vector3.zero,new Vector3(5.8f,3.2f,5.5f)); var bounds=new Bounds(renderers[0].bounds.center,renderers[0].bounds.size); for(int i=1;i<renderers.Length;i++) bounds.Encapsulate(renderers[i].bounds); var c=transform.InverseTransformPoint(bounds.center); var min=transform.InverseTransformPoint(bounds.min); var max=transform.InverseTransformPoint(bounds.max); return new Bounds(c,max-min); }
         void BuildExteriorRocketRacks(int team,Bounds bounds) {
             var signal=team==0?Art.Teal:Art.Coral; var amber=new Color(.92f,.57f,.08f); var dark=Art.Dark; var steel=Art.Steel;
             float side=Mathf.Max(2.75f,bounds.extents.x+.42f), z=bounds.center.z-bounds.extents.z-.45f;
