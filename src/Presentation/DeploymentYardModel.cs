@@ -52,11 +52,11 @@ namespace Ember.Presentation
             geometry.Box(Steel, 0, .275f, 0, 4.34f, .12f, 4.3f, .05f);
             geometry.Box(Frame, 0, .355f, 0, 4.1f, .08f, 4.08f, .03f);
 
-            // One simple low console (concept item 2), with an isolated worn side.
+            // One simple low console, with an isolated worn side.
             geometry.Box(Ivory, -.18f, .405f, -1.76f, 2.55f, .15f, .77f, .07f);
             geometry.Box(Steel, -.18f, .49f, -1.76f, 2.16f, .025f, .64f, .01f);
 
-            // Four cylindrical structural vents (item 1).
+            // Four cylindrical structural vents.
             for (int vx = -1; vx <= 1; vx += 2)
             {
                 for (int vz = -1; vz <= 1; vz += 2)
@@ -75,10 +75,10 @@ namespace Ember.Presentation
                 geometry.Box(Amber, vx * 1.93f, .44f, -1.33f, .18f, .025f, .25f, .01f);
             }
 
-            // Inset apron + open-door shadow well (concept item 3).
+            // Inset apron + open-door shadow well.
             geometry.Box(Recess, -.2f, .49f, -.59f, 2.35f, .12f, 1.9f, .035f);
 
-            // Octagonal production control hall and two side halls (concept items 4–11).
+            // Octagonal production control hall and two side halls.
             geometry.Box(Frame, -.2f, 1.03f, .38f, 2.9f, 1.28f, 1.49f, .08f);
             geometry.Box(Frame, -1.42f, 1.02f, -.62f, .4f, 1.28f, 1.62f, .055f);
             geometry.Box(Frame, 1f, 1.02f, -.62f, .4f, 1.28f, 1.62f, .055f);
@@ -112,7 +112,7 @@ namespace Ember.Presentation
                 geometry.Box(Signal, -.2f + s * .47f, 1.575f, -1.439f, .35f, .045f, .016f, .006f);
             }
 
-            // Sparse command-level lighting bars (item 8), not lit dots.
+            // Sparse command-level lighting bars, not lit dots.
             for (int l = 0; l < 7; l++) geometry.Box(Steel, -.22f, .66f + l * .11f, -.424f, 1.7f, .065f, .035f, .008f);
             // Squared lateral-load bridge aligned with the inner mast wall.
             geometry.Box(Frame, -.23f, .48f, -1.43f, 1.73f, .042f, .18f, .01f);
@@ -160,7 +160,7 @@ namespace Ember.Presentation
             for (int s = 0; s < 6; s++) geometry.Box(Steel, -1.783f, .66f + s * .09f, .89f, .02f, .025f, .32f, 0);
 
             // Three-bay rear repair hall and finish/light-studio hall with
-            // stepped roof mass, vents and corner fixtures (concept items 5–8).
+            // stepped roof mass, vents and corner fixtures.
             geometry.Box(Frame, 1.64f, .49f, 0, .73f, .22f, 2.46f, .045f);
             for (int bay = 0; bay < 3; bay++)
             {
@@ -222,7 +222,7 @@ namespace Ember.Presentation
             }
             radar.Finish();
 
-            // One full construction pallet on the workshop's right (item 12).
+            // One full construction pallet on the workshop's right.
             animator.Pallet = Group(root, "Construction supply shuttle", new(-.2f, 0, -1.48f));
             var pallet = new Geometry(animator.Pallet, materials, animator);
             pallet.Box(Frame, 0, .56f, 0, .73f, .10f, .62f, .026f);
