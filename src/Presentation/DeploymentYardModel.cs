@@ -36,9 +36,8 @@ namespace Ember.Presentation
             for (int m = 0; m < materials.Length; m++)
             {
                 materials[m] = new Material(workshop) { name = "Deployment yard " + m, color = bases[m] };
-                // Only slot 6 (Signal) emits light. Moving Signal to another index without
-                // changing this would make a different material glow.
-                materials[m].SetFloat("_Emission", m == 6 ? 0.7f : 0f);
+                // Only slot 6 (Signal) emits light.
+                materials[m].SetFloat("_Emission", m == Signal ? 0.7f : 0f);
             }
             // The animator receives the shared materials so it can drive them at run time. Every
             // mesh below uses these same instances.
