@@ -77,14 +77,14 @@ namespace Ember.Presentation
                 // This flag is true only when the primary FBX is missing, so the legacy model gets
                 // its own scale cap. The flag is true even if the legacy load also returns null,
                 // but then the imported branch is skipped.
-                bool authoredFbx = imported == null;
-                if (authoredFbx)
+                bool legacyFbx = imported == null;
+                if (legacyFbx)
                     imported = Resources.Load<GameObject>(LegacyFbxResourcePath);
                 if (imported != null && TryCreateImported(imported,
                     parent,
                     team,
                     "Tank factory FBX",
-                    authoredFbx ? LegacyFbxScale : FbxScale))
+                    legacyFbx ? LegacyFbxScale : FbxScale))
                     return true;
                 // The GLB path runs only when neither FBX could be used. If the cached load failed
                 // once, this always returns false.
@@ -252,7 +252,7 @@ namespace Ember.Presentation
         }
 
         /// <summary>
-        /// A legacyScale of 0 means no upper limit on the fit and a fallback scale of 1 for
+        /// A fallbackScale of 0 means no upper limit on the fit and a fallback scale of 1 for
         /// degenerate bounds.
         /// </summary>
         private static bool TryCreateImported(
@@ -260,7 +260,7 @@ namespace Ember.Presentation
             Transform parent,
             int team,
             string rootName,
-            float legacyScale = 0f)
+            float fallbackScale = 0f)
         {
             GameObject root = null;
             try
@@ -280,7 +280,7 @@ namespace Ember.Presentation
                 Renderer[] renderers = imported.GetComponentsInChildren<Renderer>(true);
                 if (renderers == null || renderers.Length == 0)
                     throw new InvalidOperationException("Imported factory has no renderers.");
-                FitImportedModel(imported.transform, renderers, legacyScale);
+                FitImportedModel(imported.transform, renderers, fallbackScale);
                 // The missile presentation is chosen by matching the root name, so the literal
                 // must stay in sync with the one passed from TryCreate.
                 if (rootName == "MissileFactory HQ FBX")
