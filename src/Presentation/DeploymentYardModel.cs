@@ -16,10 +16,10 @@ namespace Ember.Presentation
 
         public static bool TryCreate(Transform parent, int team)
         {
-            Shader workshop = Resources.Load<Shader>("DeploymentYard");
+            Shader shader = Resources.Load<Shader>("DeploymentYard");
             // Returning false before anything is created leaves the parent untouched when the
             // shader cannot be loaded.
-            if (workshop == null) return false;
+            if (shader == null) return false;
 
             var root = Group(parent, "Deployment Workshop - Concept A", Vector3.zero);
             var animator = root.gameObject.AddComponent<DeploymentYardAnimator>();
@@ -35,7 +35,7 @@ namespace Ember.Presentation
             var materials = new Material[bases.Length];
             for (int m = 0; m < materials.Length; m++)
             {
-                materials[m] = new Material(workshop) { name = "Deployment yard " + m, color = bases[m] };
+                materials[m] = new Material(shader) { name = "Deployment yard " + m, color = bases[m] };
                 // Only slot 6 (Signal) emits light.
                 materials[m].SetFloat("_Emission", m == Signal ? 0.7f : 0f);
             }
