@@ -44,17 +44,17 @@ namespace Ember.Presentation
         static void MovePallet(Transform pallet, float seconds)
         {
             // Quarter-circle arc of radius 0.18.
-            const float chassis = .18f * Mathf.PI / 2f;
+            const float quarterTurn = .18f * Mathf.PI / 2f;
             // Total path is four straights (2 × 0.66 + 2 × 0.76 = 2.84) plus four quarter-turns;
             // one lap takes 12 seconds.
-            float traveled = Mathf.Repeat(seconds / 12f, 1f) * (2.84f + 4f * chassis);
+            float traveled = Mathf.Repeat(seconds / 12f, 1f) * (2.84f + 4f * quarterTurn);
             var position = new Vector3(-.76f, 0, -.96f);
             Vector3 heading = Vector3.back;
             for (int i = 0; i < 8; i++)
             {
                 // Segments alternate straight and turn; even indices pick straights of 0.66 or
                 // 0.76.
-                float length = i % 2 == 1 ? chassis : (i % 4 == 0 ? .66f : .76f);
+                float length = i % 2 == 1 ? quarterTurn : (i % 4 == 0 ? .66f : .76f);
                 float distance = Mathf.Min(traveled, length);
                 if (i % 2 == 0) position += heading * distance;
                 else
