@@ -113,7 +113,7 @@ namespace Ember.Presentation {
         public static void Build(Art art, GameObject root, Entity entity) {
             var meshes = new List<Mesh>();
             // Team 0 is accented teal and every other team coral.
-            Color teal = entity.team == 0 ? Art.Teal : Art.Coral, ivory = Art.Ivory;
+            Color accent = entity.team == 0 ? Art.Teal : Art.Coral, ivory = Art.Ivory;
             var b = new Builder(art, root.transform, meshes);
             b.Box(0, 0.12f, 0, 3.86f, 0.24f, 3.86f, Art.Dark, 0.32f);
             b.Box(0, 0.29f, 0, 3.65f, 0.12f, 3.65f, Art.Steel, 0.30f);
@@ -128,22 +128,22 @@ namespace Ember.Presentation {
                 // outside the body radius of 0.56 so they show through it.
                 b.Drum(x, 0.53f, 0.67f, 1.91f, 0.56f, 0.56f, ivory);
                 b.Drum(x, 0.53f, 0.83f, 0.96f, 0.575f, 0.575f, Art.Dark);
-                b.Drum(x, 0.53f, 1.68f, 1.82f, 0.58f, 0.58f, teal);
+                b.Drum(x, 0.53f, 1.68f, 1.82f, 0.58f, 0.58f, accent);
                 b.Drum(x, 0.53f, 1.91f, 2.10f, 0.61f, 0.46f, Art.Steel);
                 b.Drum(x, 0.53f, 2.10f, 2.22f, 0.46f, 0.34f, ivory);
                 b.Drum(x, 0.53f, 2.22f, 2.25f, 0.27f, 0.27f, Art.Dark);
-                b.Box(x, 2.28f, 0.53f, 0.35f, 0.06f, 0.11f, teal, 0.025f);
+                b.Box(x, 2.28f, 0.53f, 0.35f, 0.06f, 0.11f, accent, 0.025f);
                 b.Box(x, 1.29f, -0.034f, 0.20f, 0.53f, 0.035f, Art.Dark, 0.025f);
-                for (int i = 0; i < 3; i++) b.Box(x, 1.10f + i * 0.16f, -0.06f, 0.12f, 0.085f, 0.025f, teal, 0.008f);
+                for (int i = 0; i < 3; i++) b.Box(x, 1.10f + i * 0.16f, -0.06f, 0.12f, 0.085f, 0.025f, accent, 0.008f);
                 b.Box(x, 0.53f, -1.10f, 0.75f, 0.15f, 0.84f, Art.Steel, 0.07f);
                 for (int r = 0; r < 2; r++)
                     for (int k = 0; k < 2; k++)
                         b.Box(x + (r - 0.5f) * 0.30f, 0.67f + k * 0.16f, -1.10f, 0.24f, 0.14f, 0.58f, k == 0 ? ivory : Art.Steel, 0.055f);
                 b.Box(s * 1.53f, 0.96f, -0.5f, 0.25f, 1.05f, 0.32f, Art.Steel, 0.045f);
                 b.Box(s * 1.53f, 1.66f, -0.5f, 0.20f, 1.00f, 0.25f, ivory, 0.035f);
-                b.Box(s * 1.53f, 1.69f, -0.638f, 0.075f, 0.65f, 0.03f, teal, 0.01f);
-                b.Box(s * 1.72f, 0.40f, -1.45f, 0.14f, 0.06f, 0.39f, teal, 0.025f);
-                b.Box(s * 1.72f, 0.40f, 1.45f, 0.14f, 0.06f, 0.39f, teal, 0.025f);
+                b.Box(s * 1.53f, 1.69f, -0.638f, 0.075f, 0.65f, 0.03f, accent, 0.01f);
+                b.Box(s * 1.72f, 0.40f, -1.45f, 0.14f, 0.06f, 0.39f, accent, 0.025f);
+                b.Box(s * 1.72f, 0.40f, 1.45f, 0.14f, 0.06f, 0.39f, accent, 0.025f);
                 b.Box(s * 0.60f, 1.17f, 1.10f, 0.76f, 0.14f, 0.14f, Art.Steel, 0.025f);
             }
             // Converter turret.
@@ -172,7 +172,7 @@ namespace Ember.Presentation {
             b.Box(0, 0.75f, -1.88f, 0.86f, 0.07f, 0.12f, ivory, 0.025f);
             // Crane bridge and its rails.
             b.Box(0, 2.19f, -0.5f, 3.32f, 0.30f, 0.40f, ivory, 0.08f);
-            b.Box(0, 2.19f, -0.709f, 2.72f, 0.11f, 0.025f, teal, 0.018f);
+            b.Box(0, 2.19f, -0.709f, 2.72f, 0.11f, 0.025f, accent, 0.018f);
             b.Box(0, 2.37f, -0.5f, 2.90f, 0.06f, 0.18f, Art.Dark, 0.025f);
             b.Box(0, 2.035f, -0.5f, 2.79f, 0.06f, 0.14f, Art.Steel, 0.02f);
             // Everything drawn before this call becomes fixed station geometry under root.
@@ -186,7 +186,7 @@ namespace Ember.Presentation {
             carriage.localPosition = new Vector3(0, 2.40f, -0.50f);
             b = new Builder(art, carriage, meshes);
             b.Box(0, 0.02f, 0, 0.47f, 0.16f, 0.48f, Art.Steel, 0.065f);
-            b.Box(0, 0.13f, 0, 0.31f, 0.08f, 0.29f, teal, 0.04f);
+            b.Box(0, 0.13f, 0, 0.31f, 0.08f, 0.29f, accent, 0.04f);
             b.Box(0, -0.29f, 0.01f, 0.065f, 0.52f, 0.065f, Art.Dark, 0.01f);
             b.Box(0, -0.55f, 0.01f, 0.29f, 0.14f, 0.23f, Art.OreColor, 0.04f);
             b.Flush("Crane carriage");
@@ -195,12 +195,12 @@ namespace Ember.Presentation {
             for (int i = 0; i < ingots.Length; i++) {
                 // Billets are built at their local origin. The animator supplies their positions,
                 // and Evaluate(0f) below sets the first pose before any frame renders.
-                var hook = new GameObject($"Cast alloy billet {i}").transform;
-                hook.SetParent(root.transform, false);
-                b = new Builder(art, hook, meshes);
+                var billet = new GameObject($"Cast alloy billet {i}").transform;
+                billet.SetParent(root.transform, false);
+                b = new Builder(art, billet, meshes);
                 b.Box(0, 0, 0, 0.39f, 0.13f, 0.25f, Art.OreColor, 0.05f);
                 b.Flush("Alloy billet");
-                ingots[i] = hook;
+                ingots[i] = billet;
             }
             var animator = root.AddComponent<AlloySupplyAnimator>();
             // Session is found by a scene search at build time, so a station built before a
