@@ -10,15 +10,15 @@ namespace Ember.Presentation {
         public static void Build(Art art, GameObject root, int team) {
             Transform t = root.transform;
             // Team 0 is accented teal and every other team coral.
-            Color ivory = Art.Ivory, teal = team == 0 ? Art.Teal : Art.Coral, rubber = new Color(0.045f, 0.055f, 0.06f);
+            Color ivory = Art.Ivory, accent = team == 0 ? Art.Teal : Art.Coral, rubber = new Color(0.045f, 0.055f, 0.06f);
             art.BeveledBox(t, new Vector3(0, 0.37f, 0), new Vector3(1.10f, 0.24f, 1.98f), Art.Dark, 0.16f); // lower hull
             art.BeveledBox(t, new Vector3(0, 0.64f, 0), new Vector3(1.25f, 0.38f, 2.10f), ivory, 0.24f); // upper armour
             art.BeveledBox(t, new Vector3(0, 0.88f, -0.18f), new Vector3(1.06f, 0.30f, 1.35f), ivory, 0.19f);// cabin
             art.BeveledBox(t, new Vector3(0, 0.79f, 0.72f), new Vector3(1.08f, 0.13f, 0.57f), ivory, 0.14f, new Vector3(16, 0, 0));// sloped hood
             for (int side = -1; side <= 1; side += 2) {
                 art.Part(t, PrimitiveType.Cube, new Vector3(side * 0.245f, 0.993f, 0.40f), new Vector3(0.40f, 0.025f, 0.22f), Art.Dark, new Vector3(24, 0, 0));
-                art.Part(t, PrimitiveType.Cube, new Vector3(side * 0.245f, 1.006f, 0.40f), new Vector3(0.32f, 0.014f, 0.055f), teal, new Vector3(24, 0, 0));
-                art.BeveledBox(t, new Vector3(side * 0.59f, 0.74f, -0.30f), new Vector3(0.10f, 0.23f, 0.78f), teal, 0.025f);
+                art.Part(t, PrimitiveType.Cube, new Vector3(side * 0.245f, 1.006f, 0.40f), new Vector3(0.32f, 0.014f, 0.055f), accent, new Vector3(24, 0, 0));
+                art.BeveledBox(t, new Vector3(side * 0.59f, 0.74f, -0.30f), new Vector3(0.10f, 0.23f, 0.78f), accent, 0.025f);
                 art.Part(t, PrimitiveType.Cube, new Vector3(side * 0.60f, 0.66f, 0), new Vector3(0.15f, 0.09f, 1.95f), ivory);
                 art.EmissivePart(t, PrimitiveType.Cube, new Vector3(side * 0.43f, 0.68f, 1.055f), new Vector3(0.19f, 0.085f, 0.03f), new Color(1f, 0.87f, 0.57f));
                 art.Part(t, PrimitiveType.Cube, new Vector3(side * 0.43f, 0.57f, -1.055f), new Vector3(0.15f, 0.075f, 0.03f), Art.Coral);
@@ -56,8 +56,8 @@ namespace Ember.Presentation {
             turret.localPosition = new Vector3(0, 1.10f, -0.05f);
             art.Part(turret, PrimitiveType.Cylinder, Vector3.zero, new Vector3(0.52f, 0.065f, 0.52f), Art.Dark);
             art.BeveledBox(turret, new Vector3(0, 0.13f, 0), new Vector3(0.42f, 0.20f, 0.40f), ivory, 0.07f);
-            art.Part(turret, PrimitiveType.Cube, new Vector3(-0.27f, 0.15f, -0.03f), new Vector3(0.19f, 0.18f, 0.26f), teal);
-            art.EmissivePart(turret, PrimitiveType.Cube, new Vector3(0.13f, 0.25f, 0.17f), new Vector3(0.10f, 0.06f, 0.03f), teal);
+            art.Part(turret, PrimitiveType.Cube, new Vector3(-0.27f, 0.15f, -0.03f), new Vector3(0.19f, 0.18f, 0.26f), accent);
+            art.EmissivePart(turret, PrimitiveType.Cube, new Vector3(0.13f, 0.25f, 0.17f), new Vector3(0.10f, 0.06f, 0.03f), accent);
             // The barrel is a separate child of the turret so the gun can recoil it without moving
             // the turret. The muzzle rides on the barrel.
             Transform barrel = new GameObject("Machine gun recoil").transform;
