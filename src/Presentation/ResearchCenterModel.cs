@@ -108,9 +108,9 @@ namespace Ember.Presentation
             DishSkin(art, elevation, "Reflector outer shell", armor, true);
             DishRim(art, elevation);
             const int radialDivisions = 8, circumferentialDivisions = 8;
-            for (int ring = 0; ring < circumferentialDivisions; ring++)
+            for (int spoke = 0; spoke < circumferentialDivisions; spoke++)
             {
-                float a = ring * Mathf.PI * 2f / circumferentialDivisions;
+                float a = spoke * Mathf.PI * 2f / circumferentialDivisions;
                 for (int step = 0; step < radialDivisions; step++)
                 {
                     float r0 = .1f + .71f * step / radialDivisions;
@@ -180,15 +180,15 @@ namespace Ember.Presentation
             const int ring = 48, tube = 8;
             for (int seg = 0; seg < ring; seg++)
             {
-                for (int ring2 = 0; ring2 < tube; ring2++)
+                for (int tubeSeg = 0; tubeSeg < tube; tubeSeg++)
                 {
-                    float angle = seg * Mathf.PI * 2f / ring, offset = ring2 * Mathf.PI * 2f / tube;
+                    float angle = seg * Mathf.PI * 2f / ring, offset = tubeSeg * Mathf.PI * 2f / tube;
                     float major = .82f + .022f * Mathf.Cos(offset);
                     v.Add(new Vector3(Mathf.Sin(angle) * major, .463f + .027f * Mathf.Sin(offset), Mathf.Cos(angle) * major));
                     // Indices wrap with modulo in both directions, so the torus closes without a
                     // seam and repeats no vertices.
-                    int a = seg * tube + ring2, b = ((seg + 1) % ring) * tube + ring2;
-                    int c = seg * tube + (ring2 + 1) % tube, d = ((seg + 1) % ring) * tube + (ring2 + 1) % tube;
+                    int a = seg * tube + tubeSeg, b = ((seg + 1) % ring) * tube + tubeSeg;
+                    int c = seg * tube + (tubeSeg + 1) % tube, d = ((seg + 1) % ring) * tube + (tubeSeg + 1) % tube;
                     t.AddRange(new[] { a, b, d, a, d, c });
                 }
             }
