@@ -59,7 +59,7 @@ public static void Build(Art art,GameObject root,int team){
  // This finds the single batched hull mesh even while Destroy is still deferred in play mode. The
  // hull is stretched to a fixed 2.08 x 2.74 footprint: a baked width of 2.6 gives an x scale of
  // 0.8.
- var traverseBounds=hull.GetComponentInChildren<MeshFilter>().sharedMesh.bounds.size;hull.localScale=new Vector3(2.08f/traverseBounds.x,.80f,2.74f/traverseBounds.z);weapon.localPosition=new Vector3(0,.9f,0);weapon.localScale=new Vector3(.9f,.92f,1.08f);
+ var hullSize=hull.GetComponentInChildren<MeshFilter>().sharedMesh.bounds.size;hull.localScale=new Vector3(2.08f/hullSize.x,.80f,2.74f/hullSize.z);weapon.localPosition=new Vector3(0,.9f,0);weapon.localScale=new Vector3(.9f,.92f,1.08f);
  // The undercarriage's meshes and materials are freed by the added component when it is destroyed.
  if(TankA01Model.TryCreate(root.transform,team,out var shared,true)){shared.name="Bastion shared undercarriage";shared.AddComponent<RocketCrawlerTrackResources>();}
 }
