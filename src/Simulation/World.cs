@@ -215,7 +215,7 @@ namespace Ember.Simulation
                 // pinned there so they do not drift.
                 fighter.position = fighter.previousPosition = fighter.destination = fighter.orderDestination
                     = fighter.patrolCenter = PadPosition(field, pad);
-                // The deck height equals AirfieldDeckHeight, so the parked aircraft use the small
+                // At the deck height the parked aircraft use the small
                 // ground-level body radius.
                 fighter.height = fighter.previousHeight = AirfieldDeckHeight;
                 fighter.homeAirfield = field.id;
